@@ -1,0 +1,8 @@
+namespace synchronizer.Domain.Entity
+{
+    public enum FilterMatching
+    {
+        AtLeastOneFilter,
+        AllFilters
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace synchronizer.Models.Git
+{
+   public class Commiter
+    {
+        public string Name { get; set; }
+        public DateTime Date { get; set; }
+    }
+}

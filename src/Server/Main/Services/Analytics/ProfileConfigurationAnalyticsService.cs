@@ -1,0 +1,11 @@
+using System;
+
+namespace synchronizer.Services.Analytics {
+	public interface IProfileConfigurationAnalyticsService {
+		void WizardStarted();
+		void StepFinished(string stepId, TimeSpan duration);
+		void WizardFinished();
+		void ManualProfileCreate();
+		void ManualProfileEdit();
+	}
+}

@@ -1,0 +1,9 @@
+using System.Net;
+
+namespace synchronizer.Services
+{
+    public interface IAuthentication
+    {
+        void SetAuthentication(WebRequest req);
+    }
+}

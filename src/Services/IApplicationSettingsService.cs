@@ -1,0 +1,8 @@
+namespace synchronizer.Services
+{
+    public interface IApplicationSettingsService
+    {
+        bool IsAnalyticsOn { get; set; }
+        string AnalyticsClientGuid { get; }
+    }
+}

@@ -1,0 +1,9 @@
+using System.IO;
+
+namespace synchronizer.Services
+{
+    public interface IConfigurationExportService
+    {
+        Stream ExportConfiguration();
+    }
+}

@@ -1,0 +1,7 @@
+namespace synchronizer.Services
+{
+    public interface IConfigured
+    {
+        void configured();
+    }
+}

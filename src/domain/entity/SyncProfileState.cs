@@ -1,0 +1,9 @@
+namespace synchronizer.Domain.Entity
+{
+    public enum SyncProfileState
+    {
+        Draft,
+        Disabled,
+        Enabled
+    }
+}

@@ -1,0 +1,9 @@
+namespace synchronizer.Controllers
+{
+    public enum CopySyncProfileMode
+    {
+        None,
+        CopyAsTfsRepository,
+        CopyAsGitRepository
+    }
+}

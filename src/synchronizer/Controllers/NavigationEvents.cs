@@ -1,0 +1,11 @@
+namespace synchronizer.Controllers
+{
+    public enum NavigationEvents
+    {
+        NextButtonClicked,
+        SaveButtonClicked,
+        BackButtonClicked,
+        TestButtonClicked,
+        ActivateView
+    }
+}

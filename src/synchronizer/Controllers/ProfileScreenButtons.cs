@@ -1,0 +1,12 @@
+namespace synchronizer.Controllers
+{
+    public enum ProfileScreenButtons
+    {
+        NextBack,
+        NextBackTest,
+        OnlyNext,
+        OnlyBack,
+        OnlySave,
+        None
+    }
+}

@@ -1,0 +1,7 @@
+namespace synchronizer.Controllers
+{
+    public enum ValueMappingEvents
+    {
+        MappingDataLoaded,
+    }
+}

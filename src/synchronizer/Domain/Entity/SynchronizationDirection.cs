@@ -1,0 +1,9 @@
+namespace synchronizer.Domain.Entity
+{
+    public enum SynchronizationDirection
+    {
+        Unknown,
+        JiraToTfs,
+        TfsToJira
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace synchronizer.Domain
+{
+    public interface ISynchronizerContext : IDisposable
+    {
+        int SaveChanges();
+    }
+}

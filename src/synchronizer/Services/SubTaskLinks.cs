@@ -1,0 +1,63 @@
+using System.Linq;
+using Microsoft.TeamFoundation.WorkItemTracking.Client;
+using synchronizer.Models.Tfs;
+using WorkItem = Microsoft.TeamFoundation.WorkItemTracking.Client.WorkItem;
+using WorkItemLink = Microsoft.TeamFoundation.WorkItemTracking.Client.WorkItemLink;
+using WorkItemLinkType = Microsoft.TeamFoundation.WorkItemTracking.Client.WorkItemLinkType;
+
+namespace synchronizer.Services
+{
+    public class SubTaskLinks
+    {
+        private readonly TfsFacade tfs;
+        public SubTaskLinks()
+        {
+            this.tfs = new TfsFacade();
+        }
+        public void LinkToParent(WorkItem workItem, WorkItem parentWorkItem, WorkItemLinkType subtaskTfsWorkItemLinkType)
+        {
+            LinkToParent(new TfsWorkItem(workItem), new TfsWorkItem(parentWorkItem), new TfsWorkItemLinkType(subtaskTfsWorkItemLinkType));
+        }
+
+        public void LinkToParent(TfsWorkItem workItem, TfsWorkItem parentWorkItem, TfsWorkItemLinkType subtaskTfsWorkItemLinkType)
+        {
+            if (SubtaskItemTypeNotDefined(subtaskTfsWorkItemLinkType)) return;
+
+            var removedLink = RemoveAllLinksExceptToParent(workItem , subtaskTfsWorkItemLinkType.ReferenceName, parentWorkItem);
+            var isAdded = !workItem.Links.Cast<RelatedLink>().Where(tfs.OnlyWithReferneceNames(subtaskTfsWorkItemLinkType.ReferenceName)).Any(link => link.RelatedWorkItemId.Equals(parentWorkItem.Id));
+            if (isAdded) // only add link to parent if it's not added already
+                tfs.AddLinkToParent(workItem, parentWorkItem, subtaskTfsWorkItemLinkType);
+            if (removedLink || isAdded)
+                workItem.Save();
+        }
+
+        private static bool SubtaskItemTypeNotDefined(TfsWorkItemLinkType subtaskTfsWorkItemLinkType)
+        {
+            return subtaskTfsWorkItemLinkType == null;
+        }
+        public SubTaskLinks(TfsFacade tfs)
+        {
+            this.tfs = tfs;
+
+        }
+        private void AddLinkToParent(TfsWorkItem workItem, TfsWorkItem parentWorkItem, TfsWorkItemLinkType subtaskTfsWorkItemLinkType)
+        {
+            var link = new WorkItemLink(subtaskTfsWorkItemLinkType.ReverseEnd, workItem.Id, parentWorkItem.Id);
+            workItem.Links.Add(link);
+        }
+
+        bool RemoveAllLinksExceptToParent(TfsWorkItem workItem, string referenceName, TfsWorkItem partentTask)
+        {
+            // for some reason Remove(link) marks workItem as dirty
+            // and after saving it the action is undone (link restores)
+            // so I Removed it employing list freezing with ToList()
+            var links = workItem.Links.Cast<RelatedLink>()
+                .Where(tfs.OnlyWithReferneceNames(referenceName))
+                .Where(link => !link.RelatedWorkItemId.Equals(partentTask.Id))
+                .ToList();
+            foreach (var link in links)
+                workItem.Links.Remove(link);
+            return links.Count > 0;
+        }
+    }
+}

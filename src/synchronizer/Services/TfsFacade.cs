@@ -1,0 +1,19 @@
+using System;
+using Microsoft.TeamFoundation.WorkItemTracking.Client;
+using synchronizer.Models.Tfs;
+
+namespace synchronizer.Services
+{
+    public class TfsFacade
+    {
+        public virtual void AddLinkToParent(TfsWorkItem workItem, TfsWorkItem parentWorkItem, TfsWorkItemLinkType subtaskTfsWorkItemLinkType)
+        {
+            var link = new WorkItemLink(subtaskTfsWorkItemLinkType.ReverseEnd, workItem.Id, parentWorkItem.Id);
+            workItem.Links.Add(link);
+        }
+        public virtual Func<RelatedLink, bool> OnlyWithReferneceNames(string referenceName)
+        {
+            return link => link.LinkTypeEnd.LinkType.ReferenceName.Equals(referenceName) && !link.LinkTypeEnd.IsForwardLink;
+        }
+    }
+}
