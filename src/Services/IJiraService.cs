@@ -36,7 +36,7 @@ namespace synchronizer.Services
         JToken GetServerInfo(SyncProfile profile);
 
         List<KeyValuePair<string, string>> GetFieldsWithKeyLike(string filter, string url, string project, string user, string password);
-        List<KeyValuePair<string, string>> GetFieldsWithKeyLike(SyncProfile syncProfile, string filter);
+        List<KeyValuePair<string, string>> GetFieldsWithKeyLike(SyncProfile syncProfile, string filter = null);
         KeyValuePair<string, string>? GetCustomField(SyncProfile syncProfile, string jiraTfsCustomFieldId);
 
         List<KeyValuePair<int, int>> GetCommentMappingFor(string issueKey);

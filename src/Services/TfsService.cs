@@ -18,6 +18,7 @@ using synchronizer.Helpers;
 using synchronizer.Utils;
 using System.Globalization;
 using synchronizer.Services.Analytics;
+using Unity;
 
 namespace synchronizer.Services
 {
@@ -28,7 +29,7 @@ namespace synchronizer.Services
         public ISynchronizationService SynchronizationService { get; set; }
         public ISubtaskSynchronizationService SubtasksSynchronizer { get; set; }
         public IInitialSyncLogService InitialSyncLogService { get; set; }
-        [Microsoft.Practices.Unity.Dependency]
+        [Dependency]
         public IRealtimeSynchronizationAnalyticsService RealtimeSynchronizationAnalyticsService { get; set; }
         private static readonly ILog Log = LogManager.GetLogger(typeof(TfsService));
 
@@ -739,7 +740,7 @@ namespace synchronizer.Services
         /// </summary>
         public string CreateJiraIssueFromTfs(WorkItem workItem, bool noSubtaskSync, out List<Tuple<string, int>> createdSubs)
         {
-            JObject jiraRsp = JiraService.CreateIssue(workItem, noSubtaskSync, false, out createdSubs);
+            JObject jiraRsp = (JObject)JiraService.CreateIssue(workItem, noSubtaskSync, false, out createdSubs);
 
             string issueKey = jiraRsp["key"].Value<string>();
 

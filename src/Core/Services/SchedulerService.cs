@@ -4,11 +4,8 @@ using System.Linq;
 using System.Timers;
 using log4net;
 using synchronizer.Domain;
-using synchronizer.Domain.DTO;
 using synchronizer.Domain.Entity;
 using synchronizer.Models;
-using synchronizer.Repositories;
-using synchronizer.Util;
 
 namespace synchronizer.Services
 {

@@ -5,13 +5,11 @@ using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using log4net;
-using Microsoft.Practices.Unity;
+using Unity;
 using Microsoft.TeamFoundation.Client;
 using Microsoft.TeamFoundation.Common;
 using Microsoft.TeamFoundation.WorkItemTracking.Client;
 using Newtonsoft.Json.Linq;
-using synchronizer.ConnectionLibrary.Jira;
-using synchronizer.ConnectionLibrary.Jira.Models;
 using synchronizer.Domain.Entity;
 using synchronizer.Exceptions;
 using synchronizer.Helpers;
@@ -57,7 +55,7 @@ namespace synchronizer.Services
         var dt = DateTime.UtcNow;
         RealtimeSynchronizationAnalyticsService.SendSynchronizationStartedEvent();
 
-        TfsIdentityCaster.Cache.prune(syncProfile.TfsCollection, timeout: TimeSpan.FromHours(1)); // no point in keeping TFS identity casting cache info very long since identities may be deleted or changed
+        TfsIdentityCaster.Cache.prune(syncProfile.TfsCollection, howOld: TimeSpan.FromHours(1)); // no point in keeping TFS identity casting cache info very long since identities may be deleted or changed
 
         var collection = TfsService.GetProjectCollectionObject(SyncProfile, SyncProfile.TfsCollection);
 
@@ -68,7 +66,7 @@ namespace synchronizer.Services
         IEnumerable<WorkItem> workItems = new List<WorkItem>();
         IEnumerable<WorkItem> workItemsToForceSynchronize = new List<WorkItem>();
 
-        if((SyncProfile.SyncDirection & SynchronizationDirection.JiraToTfs) != SynchronizationDirection.Unknown)
+        if(((SynchronizationDirection)SyncProfile.SyncDirection & SynchronizationDirection.JiraToTfs) != SynchronizationDirection.Unknown)
         {
           jiraIssues = FilterService.FilterIssues(SyncProfile, allFieldsMetadata, RemoveIssuesToSkip(collection,
                                                                                                     JiraService.GetAllIssuesToSync(syncProfile.LastSuccessfulScan)));
@@ -76,7 +74,7 @@ namespace synchronizer.Services
           issuesToForceSynchronize = FilterService.FilterIssues(SyncProfile, allFieldsMetadata, GetIssuesMarkedForForcedSynchronization());
         }
 
-        if((SyncProfile.SyncDirection & SynchronizationDirection.TfsToJira) != SynchronizationDirection.Unknown)
+        if(((SynchronizationDirection)SyncProfile.SyncDirection & SynchronizationDirection.TfsToJira) != SynchronizationDirection.Unknown)
         {
           workItems = FilterService.FilterWorkItems(SyncProfile, RemoveWorkitemsToSkip(collection,
                                                                                        TfsService.GetWorkItemsToSync(syncProfile.LastSuccessfulScan)));
@@ -430,7 +428,7 @@ namespace synchronizer.Services
           throw new Exception("JIRA issue " + issueKey + " linked with no TFS work item not found");
 
         var isSubtask = issueObject["fields"]["issuetype"]["subtask"].Value<bool>();
-        if (isSubtask && (SyncProfile.SubtaskSyncDirection & SynchronizationDirection.JiraToTfs) == 0)
+        if (isSubtask && ((SynchronizationDirection)SyncProfile.SubtaskSyncDirection & SynchronizationDirection.JiraToTfs) == 0)
         {
           var logMessage = string.Format("Issue {0} was skipped because this issue is a subtask and subtask synchronization from JIRA to TFS is not enabled.", issueKey);
           Log.Info(logMessage);
@@ -480,7 +478,7 @@ namespace synchronizer.Services
         if (tfsWorkItem == null)
           throw new Exception("TFS work item " + workItemId + " linked with no JIRA issue not found");
 
-        var skipSubtask = (SyncProfile.SubtaskSyncDirection & SynchronizationDirection.TfsToJira) == 0;
+        var skipSubtask = ((SynchronizationDirection)SyncProfile.SubtaskSyncDirection & SynchronizationDirection.TfsToJira) == 0;
         var jiraIssueKey = TfsService.CreateJiraIssueFromTfs(tfsWorkItem, skipSubtask, out createdPairs);
 
         if(createdPairs == null)
@@ -647,13 +645,13 @@ namespace synchronizer.Services
         }
       }
 
-      if (synchronizationDirection == SynchronizationDirection.JiraToTfs && (SyncProfile.SyncDirection & SynchronizationDirection.JiraToTfs) == SynchronizationDirection.Unknown)
+      if (synchronizationDirection == SynchronizationDirection.JiraToTfs && ((SynchronizationDirection)SyncProfile.SyncDirection & SynchronizationDirection.JiraToTfs) == SynchronizationDirection.Unknown)
       {
         synchronizationDirection = SynchronizationDirection.Unknown;
         Log.Debug(string.Format("JIRA -> TFS direction was chosen for JIRA issue {0} and TFS work item #{1}, but JIRA -> TFS synchronization is not enabled for the profile", jiraIssueKey, tfsWorkItemId));
       }
 
-      if (synchronizationDirection == SynchronizationDirection.TfsToJira && (SyncProfile.SyncDirection & SynchronizationDirection.TfsToJira) == SynchronizationDirection.Unknown)
+      if (synchronizationDirection == SynchronizationDirection.TfsToJira && ((SynchronizationDirection)SyncProfile.SyncDirection & SynchronizationDirection.TfsToJira) == SynchronizationDirection.Unknown)
       {
         synchronizationDirection = SynchronizationDirection.Unknown;
         Log.Debug(string.Format("TFS -> JIRA direction was chosen for JIRA issue {0} and TFS work item #{1}, but TFS -> JIRA synchronization is not enabled for the profile", jiraIssueKey, tfsWorkItemId));
@@ -685,7 +683,7 @@ namespace synchronizer.Services
 
     public IEnumerable<JToken> RemoveIssuesToSkip(TfsTeamProjectCollection collection, IEnumerable<JToken> issues)
     {
-      if ((SyncProfile.SubtaskSyncDirection & SynchronizationDirection.JiraToTfs) == 0)
+      if (((SynchronizationDirection)SyncProfile.SubtaskSyncDirection & SynchronizationDirection.JiraToTfs) == 0)
     	  issues = RemoveSubtasks(issues);
 
       var issuesFiltered = new List<JToken>();

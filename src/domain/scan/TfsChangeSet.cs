@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using synchronizer.Services.Api;
 using System;
 using System.Text.RegularExpressions;
 using System.Linq;

@@ -8,6 +8,7 @@ using System.Web.Mvc;
 using synchronizer.Models;
 using synchronizer.Security;
 using synchronizer.Services;
+using Unity;
 
 namespace synchronizer.Controllers
 {
@@ -15,7 +16,7 @@ namespace synchronizer.Controllers
     {
         private readonly ILogService logService;
 
-        [Microsoft.Practices.Unity.Dependency]
+        [Dependency]
         public IConfigurationExportService ConfigurationExportService { get; set; }
 
         public HomeController(ILogService logService)

@@ -6,6 +6,7 @@ using synchronizer.Domain.Entity;
 using synchronizer.Models;
 using synchronizer.Security;
 using synchronizer.Services;
+using Unity;
 
 namespace synchronizer.Controllers
 {
@@ -68,7 +69,7 @@ namespace synchronizer.Controllers
 
     public class ProfileWizardController : Controller
     {
-        [Microsoft.Practices.Unity.Dependency]
+        [Dependency]
         public ISyncProfileService SyncProfileService { get; set; }
 
         [CustomAuthorize]

@@ -17,7 +17,7 @@ using synchronizer.Exceptions;
 using synchronizer.Helpers;
 using synchronizer.Mapping;
 using synchronizer.Models;
-using Microsoft.Practices.Unity;
+using Unity;
 using synchronizer.Security;
 using synchronizer.Services;
 using synchronizer.Services.Analytics;

@@ -13,8 +13,7 @@ using synchronizer.Domain.scan;
 using synchronizer.Exceptions.CheckinsExceptions;
 using synchronizer.Helpers;
 using synchronizer.Models.Git;
-using Microsoft.Practices.ObjectBuilder2;
-using Microsoft.Practices.Unity;
+using Unity;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -551,7 +550,7 @@ namespace synchronizer.Services
 
             GetGitExternalLinksFromWorkItem(workItem)
                 .Select(GetGitShaFromLink)
-                .ForEach(sha => {
+                .ToList().ForEach(sha => {
                     TfsChangeSet tfsChangeSet = context.ChangeSets.FirstOrDefault(cs => cs.TfsRepository.GitRepo && cs.GitSha == sha);
                     if (tfsChangeSet != null)
                     {
@@ -570,7 +569,7 @@ namespace synchronizer.Services
             GetTfsExternalLinksFromWorkItem(workItem)
                 .Select(GetTfsIdFromLink)
                 .Where(id => id.HasValue)
-                .ForEach(tfsId => {
+                .ToList().ForEach(tfsId => {
                     TfsChangeSet tfsChangeSet = context.ChangeSets.Where(cs => matchingRepoGuids.Contains(cs.TfsRepository.Guid)).FirstOrDefault(cs => cs.TfsId == tfsId.Value);
                     if (tfsChangeSet != null)
                     {

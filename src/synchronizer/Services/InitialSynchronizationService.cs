@@ -12,6 +12,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using Unity;
 
 namespace synchronizer.Services
 {
@@ -30,7 +31,7 @@ namespace synchronizer.Services
         public ILicenseService LicenseService { get; set; }
         public JiraSprintsService JiraSprintsService { get; set; }
 
-        [Microsoft.Practices.Unity.Dependency]
+        [Dependency]
         public IInitialSynchronizationAnalyticsService InitialSynchronizationAnalyticsService { get; set; }
 
         private readonly Dictionary<Guid, List<int>> _initialSyncWorkItemsIds = new Dictionary<Guid, List<int>>();

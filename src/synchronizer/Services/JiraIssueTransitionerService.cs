@@ -10,7 +10,6 @@ using synchronizer.Services;
 using synchronizer.Utils;
 using Microsoft.TeamFoundation.Client;
 using Microsoft.TeamFoundation.WorkItemTracking.Client;
-using synchronizer.Domain.Conf;
 
 
 namespace synchronizer.Services

@@ -17,7 +17,7 @@ using synchronizer.Utils;
 using System.Web;
 using synchronizer.Service;
 using synchronizer.Services.Analytics;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace synchronizer.Services
 {
@@ -503,7 +503,7 @@ namespace synchronizer.Services
             Log.Debug("Comment mappings removed from issue " + issueKey);
         }
 
-        public List<KeyValuePair<string, string>> GetFieldsWithKeyLike(SyncProfile syncProfile, string filter)
+        public List<KeyValuePair<string, string>> GetFieldsWithKeyLike(SyncProfile syncProfile, string filter = null)
         {
             List<KeyValuePair<string, string>> customFields = GetFieldsWithKeyLike(filter,
                                                                                    syncProfile.JiraUrl,
@@ -1439,7 +1439,7 @@ namespace synchronizer.Services
         {
             var utc = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc); //UTC reference
 
-            var instant = new Instant(time.Ticks - utc.Ticks);
+            var instant = Instant.FromUnixTimeTicks(time.Ticks - utc.Ticks);
 
             var offsetOfJiraUserTz = userTimeZone.GetUtcOffset(instant);
             Log.Debug("Local system time zone is " + systemTimeZone);

@@ -1,5 +1,5 @@
 using log4net;
-using Microsoft.Practices.Unity;
+using Unity;
 using synchronizer.Models.Git;
 using synchronizer.Domain.scan;
 using System;

@@ -82,7 +82,7 @@ namespace synchronizer.Mapping
 			return FieldMapper.GetTfsMappedValueFor(syncProfile, collection, fieldMappingForTfsName, item, issue["fields"]["issuetype"], null, false).ToString();
 		}
 
-		public static Optional<JToken> GetJiraFieldValueFromWorkItem(synchronizer.Domain.Entity.SyncProfile syncProfile, Microsoft.TeamFoundation.Client.TfsTeamProjectCollection collection, System.Collections.Generic.List<FieldMapping> fieldMappings, System.Collections.Generic.Dictionary<string, JiraFieldMeta> fieldsMeta, string fieldName, WorkItem wi, JToken currentJiraValue, bool noDefault)
+		public static Optional<JToken> GetJiraFieldValueFromWorkItem(synchronizer.Domain.Entity.SyncProfile syncProfile, Microsoft.TeamFoundation.Client.TfsTeamProjectCollection collection, System.Collections.Generic.List<FieldMapping> fieldMappings, System.Collections.Generic.Dictionary<string, JiraFieldMeta> fieldsMeta, string fieldName, WorkItem wi, JToken currentJiraValue, bool noDefault = false)
 		{
 			FieldMapping fieldMappingForJiraName = FieldMapper.GetFieldMappingForJiraName(fieldMappings, fieldName);
 			if (fieldMappingForJiraName.TfsField.Equals("defaultValue"))
@@ -97,13 +97,13 @@ namespace synchronizer.Mapping
 			return new Optional<JToken>(FieldMapper.GetJiraMappedValueFor(syncProfile, collection, fieldMappingForJiraName, fieldsMeta[fieldName], item.Value, currentJiraValue, noDefault));
 		}
 
-		public static JToken GetJiraFieldValue(synchronizer.Domain.Entity.SyncProfile syncProfile, Microsoft.TeamFoundation.Client.TfsTeamProjectCollection collection, System.Collections.Generic.List<FieldMapping> fieldMappings, System.Collections.Generic.Dictionary<string, JiraFieldMeta> fieldsMeta, string fieldName, object value, JToken currentJiraValue, bool noDefault)
+		public static JToken GetJiraFieldValue(synchronizer.Domain.Entity.SyncProfile syncProfile, Microsoft.TeamFoundation.Client.TfsTeamProjectCollection collection, System.Collections.Generic.List<FieldMapping> fieldMappings, System.Collections.Generic.Dictionary<string, JiraFieldMeta> fieldsMeta, string fieldName, object value, JToken currentJiraValue, bool noDefault = false)
 		{
 			FieldMapping fieldMappingForJiraName = FieldMapper.GetFieldMappingForJiraName(fieldMappings, fieldName);
 			return FieldMapper.GetJiraMappedValueFor(syncProfile, collection, fieldMappingForJiraName, fieldsMeta[fieldName], value, currentJiraValue, noDefault);
 		}
 
-		public static object GetTfsFieldValueFromIssue(synchronizer.Domain.Entity.SyncProfile syncProfile, Microsoft.TeamFoundation.Client.TfsTeamProjectCollection collection, System.Collections.Generic.List<FieldMapping> fieldMappings, System.Collections.Generic.Dictionary<string, JiraFieldMeta> jiraFieldsMeta, string fieldName, JToken issue, object currentTfsValue, bool noDefault)
+		public static object GetTfsFieldValueFromIssue(synchronizer.Domain.Entity.SyncProfile syncProfile, Microsoft.TeamFoundation.Client.TfsTeamProjectCollection collection, System.Collections.Generic.List<FieldMapping> fieldMappings, System.Collections.Generic.Dictionary<string, JiraFieldMeta> jiraFieldsMeta, string fieldName, JToken issue, object currentTfsValue, bool noDefault = false)
 		{
 			FieldMapping fieldMappingForTfsName = FieldMapper.GetFieldMappingForTfsName(fieldMappings, fieldName);
 			string str = FieldMapper.ToJiraRealFieldName(fieldMappingForTfsName.JiraField);
@@ -136,7 +136,7 @@ namespace synchronizer.Mapping
 			return tfsMappedValueFor;
 		}
 
-		public static object GetTfsFieldValue(synchronizer.Domain.Entity.SyncProfile syncProfile, Microsoft.TeamFoundation.Client.TfsTeamProjectCollection collection, System.Collections.Generic.List<FieldMapping> fieldMappings, System.Collections.Generic.Dictionary<string, JiraFieldMeta> jiraFieldsMeta, string fieldName, JToken fieldValue, object currentTfsValue, bool noDefault)
+		public static object GetTfsFieldValue(synchronizer.Domain.Entity.SyncProfile syncProfile, Microsoft.TeamFoundation.Client.TfsTeamProjectCollection collection, System.Collections.Generic.List<FieldMapping> fieldMappings, System.Collections.Generic.Dictionary<string, JiraFieldMeta> jiraFieldsMeta, string fieldName, JToken fieldValue, object currentTfsValue, bool noDefault = false)
 		{
 			FieldMapping fieldMappingForTfsName = FieldMapper.GetFieldMappingForTfsName(fieldMappings, fieldName);
 			if (!jiraFieldsMeta.ContainsKey(fieldMappingForTfsName.JiraField))

@@ -1,4 +1,5 @@
-using Microsoft.Practices.Unity;
+using Unity;
+using Unity.Lifetime;
 using NodaTime;
 using synchronizer.Client;
 using synchronizer.Services;

@@ -2,9 +2,9 @@ using System;
 
 namespace synchronizer.Utils
 {
-    public class ExceptionUtil
+    public static class ExceptionUtil
     {
-        public static Exception GetInnerException(Exception exception)
+        public static Exception GetInnerException(this Exception exception)
         {
             var resultException = exception;
             var innerException = exception;

@@ -1,4 +1,4 @@
-using Microsoft.Practices.Unity;
+using Unity;
 using synchronizer.Domain.Entity;
 using System;
 

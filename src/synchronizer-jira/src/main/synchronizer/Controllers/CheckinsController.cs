@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using log4net;
-using Microsoft.Practices.Unity;
+using Unity;
 using synchronizer.Domain;
 using synchronizer.Domain.Entity;
 using synchronizer.Domain.scan;

@@ -1,0 +1,7 @@
+namespace synchronizer.Domain.Entity
+{
+    public static class SynchronizerDirection
+    {
+        public const int None = (int)SynchronizationDirection.Unknown;
+    }
+}
