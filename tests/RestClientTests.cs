@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
@@ -14,15 +13,6 @@ namespace synchronizer.Tests
 {
     public class RestClientTests
     {
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
         // Serves one request with the given status and body; returns what the server saw.
         private static Task<Tuple<string, string, string>> ServeOnce(string prefix, int status, string body)
         {
@@ -51,7 +41,7 @@ namespace synchronizer.Tests
         [Fact]
         public void PostSendsJsonAndBasicAuthAndReturnsBodyOfExpectedStatus()
         {
-            var prefix = "http://127.0.0.1:" + FreePort() + "/";
+            var prefix = "http://127.0.0.1:" + TestEnvironment.FreePort() + "/";
             var server = ServeOnce(prefix, 201, "{\"key\":\"TJ-7\"}");
 
             var result = JsonService.PostJson(prefix + "rest/api/latest/issue", "alice", "alice-pw",
@@ -71,7 +61,7 @@ namespace synchronizer.Tests
         [InlineData(500, typeof(HttpCommunicationException))]
         public void UnexpectedStatusEndsInItsException(int status, Type expected)
         {
-            var prefix = "http://127.0.0.1:" + FreePort() + "/";
+            var prefix = "http://127.0.0.1:" + TestEnvironment.FreePort() + "/";
             var server = ServeOnce(prefix, status, "{\"errorMessages\":[\"no\"]}");
 
             var client = new RestClient();

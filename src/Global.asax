@@ -1,0 +1,1 @@
+<%@ Application Inherits="synchronizer.MvcApplication" Language="C#" %>
