@@ -559,22 +559,28 @@ namespace synchronizer.Services
 
         public void ClearFieldsMetadataCache(SyncProfile syncProfile)
         {
-            var id = syncProfile.Guid;
-            Log.DebugFormat("Clearing FieldsMetadata cache for profile {0}", id);
-            _fieldsMetadataCache.Remove(id);
-            _jiraUserFieldMetadataCache.Remove(id);
+            lock (_fieldsMetadataCache)
+            {
+                var id = syncProfile.Guid;
+                Log.DebugFormat("Clearing FieldsMetadata cache for profile {0}", id);
+                _fieldsMetadataCache.Remove(id);
+                _jiraUserFieldMetadataCache.Remove(id);
+            }
         }
 
         public Dictionary<string, JiraFieldMeta> GetCachedFieldsMetadata(SyncProfile syncProfile)
         {
-            var id = syncProfile.Guid;
-            if (!_fieldsMetadataCache.ContainsKey(id) || _fieldsMetadataCache[id].GetCacheAgeInSeconds() > MAX_FIELDSMETADATA_CACHE_AGE_IN_SECONDS)
+            lock (_fieldsMetadataCache)
             {
-                Log.Debug("Fetching new FieldsMetadata");
-                var fieldsMetadata = GetFieldsMetadata(syncProfile);
-                _fieldsMetadataCache[id] = new CachedObject<Dictionary<string, JiraFieldMeta>>(fieldsMetadata);
+                var id = syncProfile.Guid;
+                if (!_fieldsMetadataCache.ContainsKey(id) || _fieldsMetadataCache[id].GetCacheAgeInSeconds() > MAX_FIELDSMETADATA_CACHE_AGE_IN_SECONDS)
+                {
+                    Log.Debug("Fetching new FieldsMetadata");
+                    var fieldsMetadata = GetFieldsMetadata(syncProfile);
+                    _fieldsMetadataCache[id] = new CachedObject<Dictionary<string, JiraFieldMeta>>(fieldsMetadata);
+                }
+                return DeepCopyOf(_fieldsMetadataCache[id].Value);
             }
-            return DeepCopyOf(_fieldsMetadataCache[id].Value);
         }
 
         public static Dictionary<string, JiraFieldMeta> DeepCopyOf(Dictionary<string, JiraFieldMeta> source)
@@ -1039,14 +1045,17 @@ namespace synchronizer.Services
 
         private JiraFieldMeta GetCachedUserFieldMetadata(SyncProfile syncProfile)
         {
-            var id = syncProfile.Guid;
-            if (!_jiraUserFieldMetadataCache.ContainsKey(id) || _jiraUserFieldMetadataCache[id].GetCacheAgeInSeconds() > MAX_FIELDSMETADATA_CACHE_AGE_IN_SECONDS)
+            lock (_fieldsMetadataCache)
             {
-                Log.Debug("Fetching new UserFieldMetadata");
-                var userFieldMetadata = GetUserFieldMetadata(syncProfile);
-                _jiraUserFieldMetadataCache[id] = new CachedObject<JiraFieldMeta>(userFieldMetadata);
+                var id = syncProfile.Guid;
+                if (!_jiraUserFieldMetadataCache.ContainsKey(id) || _jiraUserFieldMetadataCache[id].GetCacheAgeInSeconds() > MAX_FIELDSMETADATA_CACHE_AGE_IN_SECONDS)
+                {
+                    Log.Debug("Fetching new UserFieldMetadata");
+                    var userFieldMetadata = GetUserFieldMetadata(syncProfile);
+                    _jiraUserFieldMetadataCache[id] = new CachedObject<JiraFieldMeta>(userFieldMetadata);
+                }
+                return _jiraUserFieldMetadataCache[id].Value;
             }
-            return _jiraUserFieldMetadataCache[id].Value;
         }
 
         private static JiraFieldMeta GetUserFieldMetadata(SyncProfile syncProfile)
