@@ -370,7 +370,8 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
 
         internal static object FromToken(JToken t, FieldType type)
         {
-            return t == null || t.Type == JTokenType.Null ? null : TryConvert(t is JValue ? ((JValue)t).Value : t.ToString(), type);
+            var value = t == null || t.Type == JTokenType.Null ? null : TryConvert(t is JValue ? ((JValue)t).Value : t.ToString(), type);
+            return value is DateTime ? ((DateTime)value).ToLocalTime() : value; // like TFS, dates read in local time
         }
 
         internal static JToken ToToken(object v)
@@ -390,7 +391,7 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
 
         internal static bool Same(object a, object b)
         {
-            return Equals(a, b) || Text(a) == "" && Text(b) == "";
+            return Equals(a is DateTime ? Utc((DateTime)a) : a, b is DateTime ? Utc((DateTime)b) : b) || Text(a) == "" && Text(b) == "";
         }
     }
 
@@ -445,9 +446,10 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
             get { return Definition.Name; }
         }
 
+        // Like TFS, a text field without a value reads as "".
         public object Value
         {
-            get { return RawValue; }
+            get { return RawValue ?? (Definition.SystemType == typeof(string) ? "" : null); }
             set
             {
                 if (item == null)
