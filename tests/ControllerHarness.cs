@@ -70,6 +70,7 @@ namespace synchronizer.Tests
 
             public override NameValueCollection Form { get { return form; } }
             public override NameValueCollection Params { get { return form; } }
+            public override string this[string key] { get { return form[key]; } }
             public override NameValueCollection QueryString { get { return new NameValueCollection(); } }
             public override NameValueCollection Headers { get { return new NameValueCollection(); } }
             public override string HttpMethod { get { return "POST"; } }
