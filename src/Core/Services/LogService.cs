@@ -92,7 +92,7 @@ namespace synchronizer.Services
         {
             var configFile = "config.Release.log4net";
             var dataDir = AppDomain.CurrentDomain.GetData("DataDirectory");
-            return dataDir + "\\" + configFile;
+            return Path.Combine((string)dataDir, configFile);
         }
         private string readMinLogLevel()
         {
