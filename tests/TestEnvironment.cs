@@ -47,6 +47,7 @@ namespace synchronizer.Tests
 
             ServerUrl = "http://127.0.0.1:" + FreePort();
             new StandInServer(ServerUrl + "/", Path.Combine(Root, "stubs", "JiraServer", "jira-seed.json"), StorePath).Start();
+            ConfigurationManager.AppSettings["GoogleAnalyticsUrl"] = ServerUrl + "/collect";
 
             Container = UnityConfigurator.GetContainer();
         }
