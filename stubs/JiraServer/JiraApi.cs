@@ -530,6 +530,12 @@ namespace JiraServer
                     return d.ToString("yyyy-MM-dd", Inv);
                 case "user":
                     var name = Str(v, "name") ?? Str(v, "key");
+                    if (name == null && v is JObject)
+                    {
+                        // {} or {"name":null}: no user, as Jira takes it
+                        HttpError.If(f.Required, 400, f.Name + " is required.");
+                        return null;
+                    }
                     var u = User(name);
                     HttpError.If(u == null, 400, "User '" + name + "' does not exist.");
                     return u["name"];
