@@ -192,7 +192,7 @@ namespace synchronizer.Mapping
                 case "number":
                     return new JValue(ParseNumber(value, mapping));
                 case "date":
-                    return new JValue(DateTimeOffset.Parse(value, CultureInfo.InvariantCulture).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
+                    return new JValue(DateTimeOffset.Parse(value, CultureInfo.InvariantCulture).ToLocalTime().ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
                 case "datetime":
                     var date = DateTimeOffset.Parse(value, CultureInfo.InvariantCulture);
                     return new JValue(date.ToString("yyyy-MM-dd'T'HH:mm:ss.fff", CultureInfo.InvariantCulture) + date.ToString("zzz", CultureInfo.InvariantCulture).Replace(":", ""));
