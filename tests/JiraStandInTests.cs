@@ -43,7 +43,7 @@ namespace synchronizer.Tests
             Assert.True(meta["components"].IsArrayType && meta["components"].HasCompoundValue);
             Assert.True(meta["assignee"].UserNameField);
             Assert.Contains("carol", meta["assignee"].AllowedValues.Select(v => v.Value));
-            Assert.Equal(new[] { "TJ Sprint 1", "TJ Sprint 2", "TJ Sprint 3" }, meta["customfield_10200"].AllowedValues.Select(v => v.Label));
+            Assert.Equal(new[] { "Sprint 1", "Sprint 2", "Sprint 3" }, meta["customfield_10200"].AllowedValues.Select(v => v.Label));
             Assert.Contains(jira.GetFieldsWithKeyLike(profile), f => f.Key == "timetrackingestimated");
             Assert.Equal("TFS Id", jira.GetCustomField(profile, "customfield_10100").Value.Value);
 

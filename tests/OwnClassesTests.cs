@@ -111,10 +111,10 @@ namespace synchronizer.Tests
             var sprints = TestEnvironment.Resolve<IJiraService>().GetIssueForProfile("TJ-1", profile)["fields"]["customfield_10200"];
             var byName = Map("customfield_10200", "Custom.JiraReporter", "String");
             var byId = Map("customfield_10200", "Custom.JiraReporter", "String", MappingMode.ID);
-            Assert.Equal("TJ Sprint 2", ToTfs(byName, sprints));
+            Assert.Equal("Sprint 2", ToTfs(byName, sprints));
             Assert.Equal("2", ToTfs(byId, sprints));
-            var sprint = (JiraSprintsService.JiraSprintFieldValue)ToJira(byName, "TJ Sprint 3");
-            Assert.Equal("TJ Sprint 3", sprint.Value<string>());
+            var sprint = (JiraSprintsService.JiraSprintFieldValue)ToJira(byName, "Sprint 3");
+            Assert.Equal("Sprint 3", sprint.Value<string>());
             Assert.Equal(JiraSprintsService.JiraSprintFieldValue.Type.SprintName, sprint.ValueType);
             Assert.Equal(JiraSprintsService.JiraSprintFieldValue.Type.SprintId, ((JiraSprintsService.JiraSprintFieldValue)ToJira(byId, "3")).ValueType);
         }
@@ -131,14 +131,14 @@ namespace synchronizer.Tests
             Assert.Equal("-skip-", FieldMapper.GetTfsIssueType(collection, profile, meta, JObject.Parse("{\"fields\":{\"issuetype\":{\"name\":\"Task\",\"subtask\":false}}}")));
 
             var priority = new FieldMapping { JiraField = "priority", TfsField = "Microsoft.VSTS.Common.Priority", TfsType = "Integer", MappingMode = FieldMapping.MAPPING_MODE_VALUEMAP };
-            priority.ValueMappings.Add(new ValueMapping { JiraValue = "High", TfsValue = "1" });
+            priority.ValueMappings.Add(new ValueMapping { JiraValue = "Critical", TfsValue = "1" });
             Assert.Throws<MappingException>(() => ToJira(priority, 4));
             priority.TfsDefaultValue = "-empty-";
             priority.JiraDefaultValue = "-empty-";
-            Assert.Equal("{\"name\":\"High\"}", ToJira(priority, 1).ToString(Formatting.None));
+            Assert.Equal("{\"name\":\"Critical\"}", ToJira(priority, 1).ToString(Formatting.None));
             Assert.Equal(JTokenType.Null, ToJira(priority, 4).Type);
-            Assert.Equal("1", ToTfs(priority, JObject.Parse("{\"name\":\"High\"}")));
-            Assert.Null(ToTfs(priority, JObject.Parse("{\"name\":\"Low\"}")));
+            Assert.Equal("1", ToTfs(priority, JObject.Parse("{\"name\":\"Critical\"}")));
+            Assert.Null(ToTfs(priority, JObject.Parse("{\"name\":\"Minor\"}")));
 
             var estimate = Map("timetrackingestimated", "Microsoft.VSTS.Scheduling.OriginalEstimate", "Double");
             Assert.Equal("{\"originalEstimate\":\"90m\"}", ToJira(estimate, 1.5).ToString(Formatting.None));
