@@ -226,7 +226,17 @@ namespace synchronizer.Controllers
 
             if (profile != null)
             {
-                profile.InitializeInitialSyncProfile(jiraToTfs, tfsToJira, startDateTime, endDateTime, mode);
+                try
+                {
+                    profile.InitializeInitialSyncProfile(jiraToTfs, tfsToJira, startDateTime, endDateTime, mode);
+                }
+                catch (ArgumentException ex)
+                {
+                    return Json(new
+                    {
+                        message = ex.Message
+                    });
+                }
                 _initialSynchronizationService.SetJiraReadOnlyStatuses(profile.Guid, jiraProjectStatuses);
                 _syncProfileService.Save(profile);
                 Log.Info("Initial Synchronization for profile '" + profile.Name + "' has started.");
