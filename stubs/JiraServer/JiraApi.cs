@@ -398,6 +398,10 @@ namespace JiraServer
                 Status = (string)Named("statuses", (string)_seed["initialStatus"])["id"], Sprints = parent?.Sprints.ToList() ?? new List<int>()
             };
             i.F["reporter"] = _me;
+            if (FieldsFor(type).Any(f => f.Id == "priority"))
+            {
+                i.F["priority"] = Named("priorities", (string)_seed["defaultPriority"])["id"]; // Jira's default priority
+            }
             Apply(i, fields, null, null, true);
             _nextIssueId++;
             _counters[i.Project] = (_counters.ContainsKey(i.Project) ? _counters[i.Project] : 0) + 1;

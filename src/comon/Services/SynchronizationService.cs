@@ -180,7 +180,7 @@ namespace synchronizer.Services
       foreach(var workItemId in workItemsToPairKeys)
       {
         var issueKey = TfsService.GetJiraIssueKeyFromWorkItem(allWorkItemsByIdMap[workItemId], SyncProfile);
-        var force = forcedIssuesMap.ContainsKey(issueKey ?? "") || forcedWorkitemsMap.ContainsKey(workItemId);
+        var force = forcedIssuesMap.ContainsKey(issueKey) || forcedWorkitemsMap.ContainsKey(workItemId);
         AddPairToSynchronizeForWorkItemIfNecessary(workItemId,
                                                    issueKey,
                                                    allWorkItemsByIdMap,
