@@ -785,7 +785,7 @@ namespace synchronizer.Services
         {
             public int Compare(TfsChangeSet x, TfsChangeSet y)
             {
-                return y.Date.CompareTo(x.Date);
+                return y.Date != x.Date ? y.Date.CompareTo(x.Date) : x.Id.CompareTo(y.Id);
             }
         }
         private static readonly IComparer<TfsChangeSet> comparer = new CompareByDate();
@@ -867,7 +867,7 @@ namespace synchronizer.Services
                 }
 
                 long max = latestInRepo > (repo.LastScannedRevision + repo.ScanSize) ? repo.LastScannedRevision + repo.ScanSize : latestInRepo;
-                IEnumerable<Changeset> changes = vcs.QueryHistory(repo.Folder, VersionSpec.Latest, 0, RecursionType.Full, null, new ChangesetVersionSpec(Math.Max((int)repo.LastScannedRevision, 1)), new ChangesetVersionSpec((int)max), repo.ScanSize, true, false) as IEnumerable<Changeset>;
+                IEnumerable<Changeset> changes = vcs.QueryHistory(repo.Folder, VersionSpec.Latest, 0, RecursionType.Full, null, new ChangesetVersionSpec(Math.Max((int)repo.LastScannedRevision, 1)), new ChangesetVersionSpec((int)max), repo.ScanSize + 1, true, false) as IEnumerable<Changeset>;
                 repo.LastScanUtc = DateTime.Now;
 
                 Log.Debug("Checkins scanner found " + changes.Count() + " changesets.");
