@@ -70,6 +70,7 @@ namespace synchronizer.Tests
 
             public override NameValueCollection Form { get { return form; } }
             public override NameValueCollection Params { get { return form; } }
+            public override string this[string key] { get { return form[key]; } }
             public override NameValueCollection QueryString { get { return new NameValueCollection(); } }
             public override NameValueCollection Headers { get { return new NameValueCollection(); } }
             public override string HttpMethod { get { return "POST"; } }
@@ -84,6 +85,7 @@ namespace synchronizer.Tests
             private readonly HttpCookieCollection cookies = new HttpCookieCollection();
 
             public override int StatusCode { get; set; }
+            public override bool TrySkipIisCustomErrors { get; set; }
             public override HttpCookieCollection Cookies { get { return cookies; } }
             public override string ApplyAppPathModifier(string virtualPath) { return virtualPath; }
         }
