@@ -85,6 +85,7 @@ namespace synchronizer.Tests
             private readonly HttpCookieCollection cookies = new HttpCookieCollection();
 
             public override int StatusCode { get; set; }
+            public override bool TrySkipIisCustomErrors { get; set; }
             public override HttpCookieCollection Cookies { get { return cookies; } }
             public override string ApplyAppPathModifier(string virtualPath) { return virtualPath; }
         }
