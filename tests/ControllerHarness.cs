@@ -62,6 +62,7 @@ namespace synchronizer.Tests
             public override HttpSessionStateBase Session { get { return session; } }
             public override HttpServerUtilityBase Server { get { return server; } }
             public override IDictionary Items { get { return items; } }
+            public override object GetService(Type serviceType) { return null; }
         }
 
         private class FakeRequest : HttpRequestBase
@@ -70,6 +71,7 @@ namespace synchronizer.Tests
 
             public override NameValueCollection Form { get { return form; } }
             public override NameValueCollection Params { get { return form; } }
+            public override string this[string key] { get { return form[key]; } }
             public override NameValueCollection QueryString { get { return new NameValueCollection(); } }
             public override NameValueCollection Headers { get { return new NameValueCollection(); } }
             public override string HttpMethod { get { return "POST"; } }
@@ -84,6 +86,7 @@ namespace synchronizer.Tests
             private readonly HttpCookieCollection cookies = new HttpCookieCollection();
 
             public override int StatusCode { get; set; }
+            public override bool TrySkipIisCustomErrors { get; set; }
             public override HttpCookieCollection Cookies { get { return cookies; } }
             public override string ApplyAppPathModifier(string virtualPath) { return virtualPath; }
         }
