@@ -186,6 +186,19 @@ namespace synchronizer.Tests
         }
 
         [Fact]
+        public void DefaultMappingsOfANewProfileAfterTheSchedulerAddedTheSubtaskMapping()
+        {
+            // AddNewSyncProfile adds the defaults through the profile it created; the scheduler meanwhile adds the
+            // sub-task mapping to every enabled profile.
+            var profile = Saved("defaults profile");
+            Profiles.AddDefaultSubtasksMappingIfAbsent(Profiles.Get(profile.Guid));
+            Profiles.AddDefaultMappings(profile);
+            var fields = Profiles.Get(profile.Guid).FieldMappings.Select(m => m.JiraField).ToList();
+            Assert.Single(fields, SyncProfileService.JiraIssueTypeSubtaskField);
+            Assert.Contains("summary", fields);
+        }
+
+        [Fact]
         public void VerificationNamesTheFirstMissingSetting()
         {
             var profile = TestEnvironment.NewProfile("verified");

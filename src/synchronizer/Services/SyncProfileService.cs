@@ -84,7 +84,7 @@ namespace synchronizer.Services
 
         public void AddDefaultSubtasksMappingIfAbsent(SyncProfile profile)
         {
-            if (profile.FieldMappings.Find(m => m.JiraField.Equals(JiraIssueTypeSubtaskField)) != null)
+            if (Get(profile.Guid).FieldMappings.Find(m => m.JiraField.Equals(JiraIssueTypeSubtaskField)) != null)
                 return;
 
             FieldMapping subtasksMapping    = AddMapping(profile, JiraIssueTypeSubtaskField, TfsWorkItemTypeSubtaskField);
