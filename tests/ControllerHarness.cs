@@ -62,6 +62,7 @@ namespace synchronizer.Tests
             public override HttpSessionStateBase Session { get { return session; } }
             public override HttpServerUtilityBase Server { get { return server; } }
             public override IDictionary Items { get { return items; } }
+            public override object GetService(Type serviceType) { return null; }
         }
 
         private class FakeRequest : HttpRequestBase
