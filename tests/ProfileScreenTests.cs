@@ -91,7 +91,7 @@ namespace synchronizer.Tests
             Ok(Call("SetMappingMode", new { guid, mappingid, mode = "2" }));
             Ok(Call("SetTfsListSeparator", new { guid, mappingid, useCustomSeparator = "true" }));
             Ok(Call("SetFieldDefault", new { guid, mappingid, what = "jira", value = "4" }));
-            Ok(Call("SetFieldDefault", new { guid, mappingid, what = "tfs", value = "Lowest" }));
+            Ok(Call("SetFieldDefault", new { guid, mappingid, what = "tfs", value = "Trivial" }));
             var low = Call("GetMapping", new { guid, mappingid })["data"]["mappedValues"].First(v => (string)v["jira"] == "Low");
             Ok(Call("UnmapValues", new { guid, mappingid, id = (string)low["guid"] }));
 
@@ -101,8 +101,8 @@ namespace synchronizer.Tests
             Assert.Equal(2, (int)details["mode"]);
             Assert.True((bool)details["useCustomSeparator"]);
             Assert.Equal("4", (string)details["defaultJiraValue"]);
-            Assert.Equal("Lowest", (string)details["defaultTfsValue"]);
-            Assert.Contains(details["jiraMeta"]["AllowedValues"], v => (string)v["Value"] == "Highest");
+            Assert.Equal("Trivial", (string)details["defaultTfsValue"]);
+            Assert.Contains(details["jiraMeta"]["AllowedValues"], v => (string)v["Value"] == "Blocker");
 
             Ok(Call("UpdateMappingFields", new { guid, mappingid, jiraField = "priority", tfsField = "System.Reason" }));
             Assert.Contains(Call("GetMappedFields", new { guid })["data"]["fieldMappings"], m => (string)m["tfsField"] == "System.Reason");
