@@ -93,7 +93,7 @@ namespace synchronizer.Tests
             var date = ToTfs(due, "2017-06-05");
             Assert.IsType<DateTime>(date);
             Assert.Equal("2017-06-05", ToJira(due, date).Value<string>());
-            Assert.Equal(new DateTime(2017, 6, 5, 10, 8, 0), ToTfs(Map("duedate", "System.ChangedDate", "DateTime"), "2017-06-05T12:08:00.000+0200"));
+            Assert.Equal(new DateTime(2017, 6, 5, 10, 8, 0), ((DateTime)ToTfs(Map("duedate", "System.ChangedDate", "DateTime"), "2017-06-05T12:08:00.000+0200")).ToUniversalTime());
         }
 
         [Fact]

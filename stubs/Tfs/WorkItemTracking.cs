@@ -712,7 +712,7 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
                 }
                 var now = DateTime.UtcNow;
                 now = now.AddTicks(-(now.Ticks % TimeSpan.TicksPerMillisecond));
-                var previous = revisions.Count > 0 ? FieldValues.FromToken(revisions.Last["System.ChangedDate"], FieldType.DateTime) as DateTime? : null;
+                var previous = revisions.Count > 0 ? (FieldValues.FromToken(revisions.Last["System.ChangedDate"], FieldType.DateTime) as DateTime?)?.ToUniversalTime() : null;
                 if (previous.HasValue && now <= previous.Value)
                 {
                     now = previous.Value.AddMilliseconds(1);
