@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Web.Mvc;
 using Microsoft.TeamFoundation.WorkItemTracking.Client;
 using Newtonsoft.Json.Linq;
@@ -96,6 +97,47 @@ namespace synchronizer.Tests
             Assert.Null(Start(guid, start, end, "false", "true", "resync_update")["message"]);
             Assert.Equal((int)InitialSynchronizationStatus.StoppedManual, WaitForEnd(guid)["status"].Value<int>());
             Assert.Equal(InitialSynchronizationMode.ResyncUpdate, TestEnvironment.Resolve<ISyncProfileService>().Get(profile.Guid).InitialSyncMode);
+        }
+
+        // The phases InitialSynchronize dispatches to once the licence check has passed, run to the end.
+        private static void RunBehindLicence(SyncProfile profile, DateTime start, InitialSynchronizationMode mode)
+        {
+            var service = TestEnvironment.Resolve<IInitialSynchronizationService>();
+            profile.InitializeInitialSyncProfile(false, true, start, DateTime.Now.AddSeconds(1), mode);
+            while (profile.IsInitialSyncInProgress)
+            {
+                var phase = profile.InitialSyncStatus == InitialSynchronizationStatus.RunningRemovePhase ? "RemoveCounterpartsOfTfsWorkItems" : "InitialSynchronizeTfsToJira";
+                service.GetType().GetMethod(phase, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, new object[] { profile });
+            }
+        }
+
+        [Fact]
+        public void ModesKeepUpdateOrReplaceALinkedCounterpart()
+        {
+            var profile = SavedProfile("initial modes");
+            var jira = TestEnvironment.Resolve<IJiraService>();
+            var tfs = TestEnvironment.Resolve<ITfsService>();
+            var start = DateTime.Now.AddSeconds(-1);
+            var id = NewWorkItem(profile, "Linked before the initial synchronization");
+            List<Tuple<string, int>> pairs;
+            var key = TestEnvironment.Resolve<ISynchronizationService>().SynchronizeWorkItem(id.ToString(), out pairs)["key"].Value<string>();
+
+            RunBehindLicence(profile, start, InitialSynchronizationMode.Default);
+            Assert.Equal(key, tfs.GetJiraIssueKeyFromWorkItem(tfs.GetWorkItem(id), profile));
+            Assert.Equal("Linked before the initial synchronization", jira.GetIssue(key)["fields"]["summary"].Value<string>());
+
+            var workItem = tfs.GetWorkItem(id);
+            workItem.Fields["System.Title"].Value = "Linked, renamed";
+            Assert.True(tfs.ValidateAndSaveWorkItem(workItem));
+            RunBehindLicence(profile, start, InitialSynchronizationMode.ResyncUpdate);
+            Assert.Equal(key, tfs.GetJiraIssueKeyFromWorkItem(tfs.GetWorkItem(id), profile));
+            Assert.Equal("Linked, renamed", jira.GetIssue(key)["fields"]["summary"].Value<string>());
+
+            RunBehindLicence(profile, start, InitialSynchronizationMode.ResyncCreate);
+            var newKey = tfs.GetJiraIssueKeyFromWorkItem(tfs.GetWorkItem(id), profile);
+            Assert.NotEqual(key, newKey);
+            Assert.Equal(id.ToString(), jira.GetTfsWorkItemIdFromIssue(jira.GetIssue(newKey), profile));
+            Assert.ThrowsAny<Exception>(() => jira.GetIssue(key));
         }
 
         [Fact]

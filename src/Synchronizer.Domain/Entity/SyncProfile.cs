@@ -391,8 +391,8 @@ namespace synchronizer.Domain.Entity
             }
 
             InitialSyncStatus = mode == InitialSynchronizationMode.ResyncCreate
-                ? InitialSynchronizationStatus.RunningCreatePhase
-                : InitialSynchronizationStatus.RunningRemovePhase;
+                ? InitialSynchronizationStatus.RunningRemovePhase
+                : InitialSynchronizationStatus.RunningCreatePhase;
             InitialSyncErrorsLimitReached = false;
             InitialSyncMode = mode;
 
