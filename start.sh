@@ -7,6 +7,7 @@ port=${PORT:-8080} standin=${STANDIN_PORT:-8090} fastcgi=${FASTCGI_PORT:-9000}
 root="$(cd "$(dirname "$0")" && pwd)"
 run="$root/.run"
 mkdir -p "$run" "$root/src/App_Data/log"
+export GOOGLE_ANALYTICS_URL="http://127.0.0.1:$standin/collect"
 
 [ -f "$root/src/bin/synchronizer.dll" ] || dotnet build "$root/src/synchronizer.csproj"
 [ -f "$root/stubs/JiraServer/bin/JiraServer.exe" ] || dotnet build "$root/stubs/JiraServer/JiraServer.csproj"

@@ -23,7 +23,7 @@ namespace synchronizer.Services
         {
             _httpClient = httpClient;
             _applicationSettingsService = applicationSettingsService;
-            _url = configService.get("GoogleAnalyticsUrl", ApplicationProperties.GoogleAnalyticsUrl);
+            _url = Environment.GetEnvironmentVariable("GOOGLE_ANALYTICS_URL") ?? configService.get("GoogleAnalyticsUrl", ApplicationProperties.GoogleAnalyticsUrl);
         }
 
         public void SendEvent(string category, string action, string label = null, int? value = null)
