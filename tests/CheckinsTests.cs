@@ -171,6 +171,8 @@ namespace synchronizer.Tests
             var git = AddRepo(guid, true, "tfs-repo", gitStartDate: DateTime.Parse("2017-06-02T00:00:00Z").ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss"));
             Func<Guid, string[]> scanned = repo => Service.SyncProfileService.GetContext().ChangeSets.Where(c => c.TfsRepository.Guid == repo)
                 .ToList().Select(c => c.GitSha ?? c.TfsId.ToString()).OrderBy(s => s).ToArray();
+            // a local date bound carries its offset's '+' through the query string
+            Assert.NotEmpty(TestEnvironment.Resolve<TfsGitClient>().FetchPushesList(git, DateTime.Now.AddYears(-20), null));
 
             Scan();
             Assert.Equal(new[] { "2", "3" }, scanned(tfvc.Guid));
@@ -211,6 +213,7 @@ namespace synchronizer.Tests
                 tfsstartrev = "1", tfsscansize = "10", tfsmaxfiles = "10", gitstartdate = ""
             };
             Assert.Equal("Project collection NoSuchCollection not found", (string)Json(Controller(form).TestNewTfsProfile())["exception"]);
+            Assert.Equal("401 ", ControllerHarness.WithoutLogOn<CheckinsController>("TestNewTfsProfile"));
 
             var unknown = Guid.NewGuid();
             Assert.Equal("Repository with GUID " + unknown + " not found", (string)Json(Controller(new { guid, repoGuid = unknown }).ClearTfsProfile())["exception"]);

@@ -38,6 +38,15 @@ namespace synchronizer.Tests
             return controller;
         }
 
+        // The status and body an action answers a visitor who has not logged on, through the filters MVC runs first.
+        public static string WithoutLogOn<T>(string action) where T : Controller
+        {
+            var controller = Create<T>();
+            controller.Session.Remove(AccountController.Tfs4JirasyncIsadmin);
+            new ControllerActionInvoker().InvokeAction(controller.ControllerContext, action);
+            return controller.Response.StatusCode + " " + ((FakeResponse)controller.Response).Body;
+        }
+
         // The JSON an action answers, as the page's script reads it.
         public static JObject Json(ActionResult result)
         {
@@ -63,6 +72,7 @@ namespace synchronizer.Tests
             public override HttpServerUtilityBase Server { get { return server; } }
             public override IDictionary Items { get { return items; } }
             public override object GetService(Type serviceType) { return null; }
+            public override System.Security.Principal.IPrincipal User { get; set; }
         }
 
         private class FakeRequest : HttpRequestBase
@@ -84,8 +94,11 @@ namespace synchronizer.Tests
         private class FakeResponse : HttpResponseBase
         {
             private readonly HttpCookieCollection cookies = new HttpCookieCollection();
+            public readonly System.Text.StringBuilder Body = new System.Text.StringBuilder();
 
             public override int StatusCode { get; set; }
+            public override string ContentType { get; set; }
+            public override void Write(string s) { Body.Append(s); }
             public override bool TrySkipIisCustomErrors { get; set; }
             public override HttpCookieCollection Cookies { get { return cookies; } }
             public override string ApplyAppPathModifier(string virtualPath) { return virtualPath; }

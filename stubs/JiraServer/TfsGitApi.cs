@@ -145,7 +145,7 @@ namespace JiraServer
             return int.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out n) ? n : fallback;
         }
 
-        // ISO dates; a '+' of an offset arrives as a space when the client did not encode it.
+        // ISO dates; a '+' of an offset that the client did not encode arrives as a space, which is refused.
         private static DateTime? Date(string s)
         {
             if (string.IsNullOrWhiteSpace(s))
@@ -153,7 +153,7 @@ namespace JiraServer
                 return null;
             }
             DateTime d;
-            if (!DateTime.TryParse(s.Trim().Replace(' ', '+'), CultureInfo.InvariantCulture,
+            if (!DateTime.TryParse(s.Trim(), CultureInfo.InvariantCulture,
                 DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out d))
             {
                 throw new HttpError(400, "Invalid date: " + s);

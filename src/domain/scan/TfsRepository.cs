@@ -44,7 +44,7 @@ namespace synchronizer.Domain.scan
                 tfsService.GetProjectCollection(syncProfile, syncProfile.TfsCollection);
             Collection = collection.HasValue ? collection.Value.Value : Collection;
 
-            LastScanUtc = System.DateTime.Now.AddMinutes(-1.0);
+            LastScanUtc = System.DateTime.UtcNow.AddMinutes(-1.0);
             GitRepo = isGit;
             IsCloneInProgress = false;
 

@@ -45,6 +45,7 @@ namespace synchronizer.Controllers
             return Json(rez, JsonRequestBehavior.AllowGet);
         }
 
+        [CustomAuthorize]
         public ActionResult ExportSupportPackage()
         {
             var stream = new MemoryStream();
@@ -63,6 +64,7 @@ namespace synchronizer.Controllers
                     var logFile = new FileInfo(logFilePath);
                     var copyLogFile = logFile.CopyTo(Path.GetTempFileName(), true);
                     zip.CreateEntryFromFile(copyLogFile.FullName, $"{fileNamePrefix}/{logFile.Name}", CompressionLevel.Fastest);
+                    copyLogFile.Delete();
                 }
             }
 

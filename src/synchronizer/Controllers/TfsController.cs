@@ -162,7 +162,7 @@ namespace synchronizer.Controllers
                 {
                     success = true,
                     guid = sourceProfile.Guid,
-                    url = Url.Action("Index", "Tfs", new { Guid = sourceProfile.Guid })
+                    url = Url.Action("Index", "Tfs", new { id = sourceProfile.Guid })
                 });
             }
             catch (Exception ex)
@@ -190,7 +190,7 @@ namespace synchronizer.Controllers
             return Json(new
             {
                 message = "Profile with GUID " + guid + " doesn't exist."
-            });
+            }, JsonRequestBehavior.AllowGet);
         }
 
         [CustomAuthorizeForJson]
@@ -350,6 +350,10 @@ namespace synchronizer.Controllers
         public JsonResult CheckInitialSynchronization(string guid)
         {
             var profile = (guid == null ? null : _syncProfileService.Get(new Guid(guid)));
+            if (profile == null)
+            {
+                return Json(new { message = "Profile with GUID " + guid + " doesn't exist." }, JsonRequestBehavior.AllowGet);
+            }
             return Json(new
             {
                 inprogress = profile.IsInitialSyncInProgress,
@@ -1048,6 +1052,7 @@ namespace synchronizer.Controllers
                                                                           });
         }
 
+        [CustomAuthorizeForJson]
         [ValidateInput(false)]
         public JsonResult GetMappedValues()
         {

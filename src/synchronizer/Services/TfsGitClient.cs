@@ -35,7 +35,7 @@ namespace synchronizer.Services
             var toDate = olderThan?.ToString(REST_DATE_FORMAT) ?? "";
 
             string restApiUrl = $"{tfsRepository.Url.TrimEndingSlash()}/{tfsRepository.Collection}/_apis/git"
-                                + $"/repositories/{tfsRepository.GitRepoId}/pushes" + $"?fromdate={fromDate}&todate={toDate}&$top={pushesLimit}";
+                                + $"/repositories/{tfsRepository.GitRepoId}/pushes" + $"?fromdate={Uri.EscapeDataString(fromDate)}&todate={Uri.EscapeDataString(toDate)}&$top={pushesLimit}";
 
             Log.DebugFormat("Fetching pushes fromDate: {0}, toDate: {1}, pushesLimit: {2}", fromDate, toDate, pushesLimit);
 

@@ -45,7 +45,7 @@ namespace synchronizer.Security
             var jsonResult = new JsonResult();
             var reason = "Unauthorized request - Please login and try again";
             jsonResult.Data = new {reason};
-            jsonResult.JsonRequestBehavior = JsonRequestBehavior.DenyGet;
+            jsonResult.JsonRequestBehavior = JsonRequestBehavior.AllowGet;
             filterContext.Result = jsonResult;
             filterContext.HttpContext.Response.StatusCode = 400;
         }

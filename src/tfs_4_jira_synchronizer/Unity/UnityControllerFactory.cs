@@ -11,7 +11,7 @@ namespace synchronizer.Unity
             IController controller = null;
             if (null != controllerType)
                 controller = DependencyResolver.Current.GetService(controllerType) as IController;
-            return controller;
+            return controller ?? base.GetControllerInstance(requestContext, controllerType);
         }
     }
 }

@@ -209,6 +209,7 @@ namespace synchronizer.Controllers
             }
         }
 
+        [CustomAuthorize]
         public JsonResult TestNewTfsProfile()
         {
             try
