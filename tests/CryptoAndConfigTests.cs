@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using synchronizer.Services;
+using synchronizer.Utils;
 using Xunit;
 
 namespace synchronizer.Tests
@@ -27,6 +28,11 @@ namespace synchronizer.Tests
             Assert.Equal(50, config.get("logSize", 100));
             Assert.Equal(7, config.get("noSuchKey", 7));
             Assert.Equal("fallback", config.get("noSuchKey", "fallback"));
+
+            var file = System.IO.Path.GetTempFileName();
+            System.IO.File.WriteAllLines(file, new[] { "a=1", "", "b=x=y", "", "a=2" });
+            Assert.Equal("2", new PropertyFileReader(file).get("a"));
+            Assert.Equal("x=y", new PropertyFileReader(file).get("b"));
         }
     }
 }

@@ -1,3 +1,4 @@
+using System.Data;
 using System.Linq;
 using synchronizer.Domain.Entity;
 using synchronizer.Services;
@@ -33,6 +34,12 @@ namespace synchronizer.Tests
                 Assert.False(context.ValueMappings.Any(v => v.JiraValue == "High" && v.TfsValue == "1"));
                 Assert.False(context.SynchronizationErrors.Any(e => e.JiraIssueKey == "TJ-1" && e.ErrorSummary == "failed"));
             }
+
+            var disposed = profiles.GetContext();
+            var connection = disposed.Database.Connection;
+            connection.Open();
+            disposed.Dispose();
+            Assert.Equal(ConnectionState.Closed, connection.State);
         }
     }
 }

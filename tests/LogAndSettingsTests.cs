@@ -4,9 +4,12 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
 using System.Threading;
 using System.Web.Mvc;
+using log4net.Core;
 using Newtonsoft.Json.Linq;
+using synchronizer.Client;
 using synchronizer.Controllers;
 using synchronizer.Services;
 using Xunit;
@@ -51,6 +54,7 @@ namespace synchronizer.Tests
             File.WriteAllText(Path.Combine(TestEnvironment.AppPath, "App_Data", "log", "synchronizer.log.1"), "a rolled log line");
 
             var result = (FileStreamResult)ControllerHarness.Create<HomeController>().ExportSupportPackage();
+            Assert.Equal("401 ", ControllerHarness.WithoutLogOn<HomeController>("ExportSupportPackage"));
 
             Assert.Equal("application/zip", result.ContentType);
             using (var zip = new ZipArchive(result.FileStream))
@@ -65,6 +69,18 @@ namespace synchronizer.Tests
                 Assert.DoesNotContain("alice-pw", configuration);
                 Assert.DoesNotContain("Password", configuration);
             }
+        }
+
+        [Fact]
+        public void ABatchOfEventsIsWrittenToTheLogOnce()
+        {
+            var file = Path.GetTempFileName();
+            var appender = new LogServiceAppender { File = file, Layout = new log4net.Layout.PatternLayout("%message%newline") };
+            appender.ActivateOptions();
+            appender.DoAppend(new[] { new LoggingEvent(null, null, "test", Level.Info, "first", null), new LoggingEvent(null, null, "test", Level.Info, "second", null) });
+            appender.Close();
+
+            Assert.Equal(new[] { "first", "second" }, File.ReadAllLines(file));
         }
 
         private static List<JObject> Hits()
@@ -110,6 +126,7 @@ namespace synchronizer.Tests
         [Fact]
         public void AnalyticsEventsReachTheCollectorOnlyWhileAnalyticsIsOn()
         {
+            Assert.IsType<HttpRequestException>(Record.Exception(() => new HttpClientWrapper().PostAsync(TestEnvironment.ServerUrl + "/no-collector", "v=1").GetAwaiter().GetResult()));
             SetAnalytics(false);
             Thread.Sleep(300);
             var before = Hits().Count;

@@ -93,6 +93,7 @@ namespace synchronizer.Tests
             Ok(Call("SetFieldDefault", new { guid, mappingid, what = "jira", value = "4" }));
             Ok(Call("SetFieldDefault", new { guid, mappingid, what = "tfs", value = "Trivial" }));
             var low = Call("GetMapping", new { guid, mappingid })["data"]["mappedValues"].First(v => (string)v["jira"] == "Low");
+            Assert.StartsWith("400 {\"reason\":\"Unauthorized", ControllerHarness.WithoutLogOn<TfsController>("GetMappedValues"));
             Ok(Call("UnmapValues", new { guid, mappingid, id = (string)low["guid"] }));
 
             var details = Call("GetMapping", new { guid, mappingid })["data"];
@@ -156,7 +157,9 @@ namespace synchronizer.Tests
         [Fact]
         public void TheDashboardListsClonesDisablesAndDeletesProfiles()
         {
-            var source = Saved("dashboard profile");
+            var source = TestEnvironment.NewProfile("dashboard profile");
+            source.ErrorhandlingMode = 1;
+            Profiles.Add(source);
             var mapping = Profiles.AddMapping(source, "priority", "Microsoft.VSTS.Common.Priority");
             Profiles.AddValueMappingToMapping(source, mapping, "Low", "4", false);
             Profiles.AddSynchronizationFilter(source, new SynchronizationFilter { Type = FilterType.Jira, FieldId = "summary", FieldValue = "a", Operator = FilterOperator.Equals });
@@ -172,6 +175,7 @@ namespace synchronizer.Tests
             var clone = Profiles.Get((Guid)cloned["guid"]);
             Assert.Equal("dashboard clone", clone.Name);
             Assert.Equal(SyncProfileState.Disabled, clone.State);
+            Assert.Equal(1, clone.ErrorhandlingMode);
             var copy = clone.FieldMappings.Single(m => m.JiraField == "priority");
             Assert.Equal("Low=4", copy.ValueMappings.Select(v => v.JiraValue + "=" + v.TfsValue).Single());
             Assert.NotEqual(mapping.FieldMappingId, copy.FieldMappingId);

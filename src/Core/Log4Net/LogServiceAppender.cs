@@ -26,8 +26,6 @@ namespace synchronizer.Services
             {
                 Append(loggingEvent);
             }
-
-            base.Append(loggingEvents);
         }
     }
 }

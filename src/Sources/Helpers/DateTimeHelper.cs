@@ -31,7 +31,7 @@ namespace synchronizer.Helpers
 
         public static string ToFullPrecisionString(this DateTime date)
         {
-            return date.ToString(DateTimeUtils.FullPrecisionDateFormat);
+            return date.ToString(DateTimeUtils.FullPrecisionDateFormat, CultureInfo.InvariantCulture);
         }
 
         public static bool IsSqlCompactDefault(this DateTime date)

@@ -48,7 +48,7 @@ namespace synchronizer.Domain.Entity
 
         public bool IsArrayType
         {
-            get { return Type.Equals("array"); }
+            get { return "array".Equals(Type); }
         }
 
         public JiraFieldMeta Clone()

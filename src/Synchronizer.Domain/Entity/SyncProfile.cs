@@ -270,6 +270,7 @@ namespace synchronizer.Domain.Entity
             JiraFilterMatchingInt = that.JiraFilterMatchingInt;
             TfsFilterMatchingInt = that.TfsFilterMatchingInt;
             InitialSyncDirection = that.InitialSyncDirection;
+            ErrorhandlingMode = that.ErrorhandlingMode;
         }
 
         public void InitInitialSyncFields()
@@ -310,7 +311,7 @@ namespace synchronizer.Domain.Entity
 	        {
 		        return errors;
 	        }
-	        return errors.GetRange(offset, Math.Min(Math.Min(errors.Count, limit), errors.Count - offset));
+	        return errors.Skip(offset).Take(limit).ToList();
         }
 
         public SynchronizationError GetLastSynchronizationErrorFor(string issueKey, string workItemId)

@@ -1,10 +1,11 @@
 using System.Net.Http;
+using System.Threading.Tasks;
 
 namespace synchronizer.Client
 {
     public interface IHttpClientWrapper
     {
-        void PostAsync(string url, string data);
+        Task PostAsync(string url, string data);
     }
 
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Web;
 using log4net;
 using synchronizer.Client;
@@ -58,7 +59,8 @@ namespace synchronizer.Services
                 hit["an"] = "TFS4JIRA Synchronizer";
                 hit["av"] = BuildInfo.Version;
                 _httpClient.PostAsync(_url, string.Join("&", hit.Where(p => p.Value != null)
-                    .Select(p => p.Key + "=" + HttpUtility.UrlEncode(p.Value))));
+                    .Select(p => p.Key + "=" + HttpUtility.UrlEncode(p.Value))))
+                    .ContinueWith(post => Log.Debug("Unable to send analytics hit", post.Exception), TaskContinuationOptions.OnlyOnFaulted);
             }
             catch (Exception e)
             {

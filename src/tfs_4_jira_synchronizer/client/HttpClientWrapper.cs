@@ -1,4 +1,5 @@
 using System.Net.Http;
+using System.Threading.Tasks;
 
 namespace synchronizer.Client
 {
@@ -6,10 +7,10 @@ namespace synchronizer.Client
     {
         private readonly HttpClient _httpClient = new HttpClient();
 
-        public void PostAsync(string url, string data)
+        public async Task PostAsync(string url, string data)
         {
             var postParameters = new StringContent(data);
-            _httpClient.PostAsync(url, postParameters);
+            (await _httpClient.PostAsync(url, postParameters).ConfigureAwait(false)).EnsureSuccessStatusCode();
         }
     }
 }

@@ -41,9 +41,10 @@ namespace synchronizer.Utils
             }
 
             return File.ReadAllLines(fileName)
+                .GroupBy(row => row.Split('=')[0])
                 .ToDictionary(
-                    row => row.Split('=')[0],
-                    row => string.Join("=", row.Split('=').Skip(1).ToArray()));
+                    rows => rows.Key,
+                    rows => string.Join("=", rows.Last().Split('=').Skip(1).ToArray()));
         }
     }
 }

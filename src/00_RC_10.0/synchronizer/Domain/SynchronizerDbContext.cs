@@ -55,7 +55,7 @@ namespace synchronizer.Domain
 
         protected override void Dispose(bool disposing)
         {
-            GC.Collect();
+            Database.Connection.Close();
         }
 
 
