@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using Microsoft.TeamFoundation.Client;
+using Microsoft.TeamFoundation.Framework.Client;
 using Microsoft.TeamFoundation.WorkItemTracking.Client;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -117,6 +118,12 @@ namespace synchronizer.Tests
             Assert.Equal("Sprint 3", sprint.Value<string>());
             Assert.Equal(JiraSprintsService.JiraSprintFieldValue.Type.SprintName, sprint.ValueType);
             Assert.Equal(JiraSprintsService.JiraSprintFieldValue.Type.SprintId, ((JiraSprintsService.JiraSprintFieldValue)ToJira(byId, "3")).ValueType);
+
+            // intermediate values compare by their items; one that holds only an identity compares without failing
+            Assert.Equal(new IntermediateFieldValue(new List<string> { "bob" }).GetHashCode(), new IntermediateFieldValue(new List<string> { "bob" }).GetHashCode());
+            var identityOnly = new IntermediateFieldValue((TeamFoundationIdentity)null);
+            Assert.False(identityOnly.Equals(new IntermediateFieldValue("bob")));
+            Assert.Equal(identityOnly.GetHashCode(), new IntermediateFieldValue((TeamFoundationIdentity)null).GetHashCode());
         }
 
         [Fact]

@@ -45,5 +45,31 @@ namespace synchronizer.Tests
             subtasks.LinkToParent(tfs.GetWorkItem(child.Id), tfs.GetWorkItem(parent.Id));
             Assert.Contains(tfs.GetWorkItem(parent.Id).Links.OfType<RelatedLink>(), link => link.RelatedWorkItemId == child.Id);
         }
+
+        [Fact]
+        public void FailedSavesDeletesAndLookupsAreReported()
+        {
+            var tfs = TestEnvironment.Resolve<ITfsService>();
+            var profile = InitialSyncTests.SavedProfile("tfs service failures");
+            var id = InitialSyncTests.NewWorkItem(profile, "Changed while it is linked");
+            var stale = tfs.GetWorkItem(id);
+            var meanwhile = tfs.GetWorkItem(id);
+            meanwhile.Fields["System.Title"].Value = "Changed meanwhile";
+            Assert.True(tfs.ValidateAndSaveWorkItem(meanwhile));
+
+            List<Tuple<string, int>> subtasks;
+            var error = Assert.ThrowsAny<Exception>(() => tfs.CreateJiraIssueFromTfs(stale, false, out subtasks));
+            Assert.Equal("", tfs.GetWorkItem(id).Fields["Custom.JiraKey"].Value);
+            var key = System.Text.RegularExpressions.Regex.Match(error.Message, "TJ-[0-9]+").Value;
+            Assert.ThrowsAny<Exception>(() => TestEnvironment.Resolve<IJiraService>().GetIssue(key));
+
+            Assert.Throws<DeniedOrNotExistException>(() => tfs.DeleteWorkItem(int.MaxValue));
+            Assert.Null(tfs.GetFieldMetadata(profile, new FieldMapping { JiraField = "summary", TfsField = "Custom.NotInAnyType" }));
+
+            profile.TfsLinkTypeForSubtasks = "Custom.NoSuchLinkType";
+            var child = InitialSyncTests.NewWorkItem(profile, "Child without a link type");
+            TestEnvironment.Resolve<ISubtaskSynchronizationService>().LinkToParent(tfs.GetWorkItem(child), tfs.GetWorkItem(id));
+            Assert.Empty(tfs.GetWorkItem(child).Links.OfType<RelatedLink>());
+        }
     }
 }

@@ -419,7 +419,10 @@ namespace synchronizer.Services
                     meta.AllowedValues = meta.AllowedValues.OrderBy(v => v).ToList();
                 }
 
-                AddEmptyOption(tfsFieldName, meta);
+                if (meta != null)
+                {
+                    AddEmptyOption(tfsFieldName, meta);
+                }
 
                 return meta;
 
@@ -519,6 +522,10 @@ namespace synchronizer.Services
             {
                 fieldMeta.AllowedDefaultValuesWithLabels = new List<ValueWithLabel>();
             }
+            if (fieldMeta.AllowedDefaultValuesWithLabels.Contains("-error-"))
+            {
+                return;
+            }
             fieldMeta.AllowedDefaultValuesWithLabels.Insert(0, new ValueWithLabel {
                 Value = "-error-", Label = "Raise error"
             });
@@ -549,6 +556,10 @@ namespace synchronizer.Services
             if (meta.AllowedDefaultValuesWithLabels == null)
             {
                 meta.AllowedDefaultValuesWithLabels = new List<ValueWithLabel>();
+            }
+            if (meta.AllowedDefaultValuesWithLabels.Contains("-skip-"))
+            {
+                return;
             }
             meta.AllowedDefaultValuesWithLabels.Add(new ValueWithLabel
             {
@@ -750,7 +761,10 @@ namespace synchronizer.Services
 
             try
             {
-                ValidateAndSaveWorkItem(workItem);
+                if (!ValidateAndSaveWorkItem(workItem))
+                {
+                    throw new Exception("TFS work item #" + workItem.Id + " could not be saved");
+                }
 
                 string msg = "Linked TFS work item #" + workItem.Id + " with JIRA issue " + issueKey;
                 if (useTfsHistory)
@@ -1063,7 +1077,10 @@ namespace synchronizer.Services
 
             ClearJiraIssueNumberInWorkItem(workItem, this.SynchronizationService.SyncProfile);
 
-            ValidateAndSaveWorkItem(workItem);
+            if (!ValidateAndSaveWorkItem(workItem))
+            {
+                throw new Exception("TFS work item #" + workItemId + " could not be saved");
+            }
             
             Log.Info(String.Format("Unlinked TFS work item #{0} that was previously linked with JIRA issue {1}", workItemId, issueKey));
         }
@@ -1074,7 +1091,10 @@ namespace synchronizer.Services
 
             Log.Debug("Deleting TFS work item " + workItemId);
 
-            wis.DestroyWorkItems(new[] { workItemId }).Count();
+            if (wis.DestroyWorkItems(new[] { workItemId }).Any())
+            {
+                throw new DeniedOrNotExistException("Could not delete TFS work item #" + workItemId);
+            }
             wis.RefreshCache();
             wis.SyncToCache();
 

@@ -293,7 +293,7 @@ namespace synchronizer.Services
                 s => {
                     var issueStatus = issue["fields"]["status"];
                     var matchingJiraStatus = FieldMapper.GetJiraFieldValue(SynchronizationService.SyncProfile, collection, SynchronizationService.SyncProfile.FieldMappings, jiraFieldsMeta, "###TFS4JIRA###.JIRA.Status", s.Item1, issueStatus);
-                    return string.Equals(issueStatus["name"].Value<string>(), matchingJiraStatus["name"].Value<string>());
+                    return string.Equals(issueStatus["name"].Value<string>(), matchingJiraStatus?["name"].Value<string>());
                 }
             );
         }

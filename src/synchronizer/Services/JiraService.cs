@@ -270,8 +270,8 @@ namespace synchronizer.Services
 
             try
             {
-                var data1 = data.GetSprintField();
-                data.RemoveSprintField();
+                var data1 = data?.GetSprintField();
+                data?.RemoveSprintField();
                 if (!JiraIssueTransitionerService.TransitionAndUpdateIssueIfNeeded(
                     projectCollectionObject,
                     fieldsMetadata,
@@ -552,7 +552,7 @@ namespace synchronizer.Services
 
         public KeyValuePair<string, string>? GetCustomField(SyncProfile syncProfile, string jiraTfsCustomFieldId)
         {
-            var customFields = GetFieldsWithKeyLike(syncProfile.JiraTfsCustomFieldId, syncProfile.JiraUrl, syncProfile.JiraProject, syncProfile.JiraUser, syncProfile.JiraPassword);
+            var customFields = GetFieldsWithKeyLike(jiraTfsCustomFieldId, syncProfile.JiraUrl, syncProfile.JiraProject, syncProfile.JiraUser, syncProfile.JiraPassword);
 
             return customFields.Count > 0 ? customFields[0] : (KeyValuePair<string, string>?)null;
         }
@@ -942,7 +942,9 @@ namespace synchronizer.Services
 
             if (result.Type == "user")
             {
-                return GetCachedUserFieldMetadata(syncProfile);
+                var userFieldMetadata = GetCachedUserFieldMetadata(syncProfile).Clone();
+                userFieldMetadata.Name = result.Name;
+                return userFieldMetadata;
             }
             var type = "array".Equals(result.Type) ? result.ArrayItemsType : result.Type;
             if ("group".Equals(type))

@@ -16,7 +16,7 @@ namespace synchronizer.Services
         }
         public void LinkToParent(WorkItem workItem, WorkItem parentWorkItem, WorkItemLinkType subtaskTfsWorkItemLinkType)
         {
-            LinkToParent(new TfsWorkItem(workItem), new TfsWorkItem(parentWorkItem), new TfsWorkItemLinkType(subtaskTfsWorkItemLinkType));
+            LinkToParent(new TfsWorkItem(workItem), new TfsWorkItem(parentWorkItem), subtaskTfsWorkItemLinkType == null ? null : new TfsWorkItemLinkType(subtaskTfsWorkItemLinkType));
         }
 
         public void LinkToParent(TfsWorkItem workItem, TfsWorkItem parentWorkItem, TfsWorkItemLinkType subtaskTfsWorkItemLinkType)

@@ -110,14 +110,13 @@ namespace synchronizer.Services
             List<Tuple<string, string>> resolutions;
             List<Tuple<string, string>> issueStatuses = GetIssueStatusesFromHistory(issue, out resolutions);
 
-            // skip if issue only has creation data and has not changed its status to date
+            // no history to follow if issue only has creation data and has not changed its status to date
             // or if first status of the issue (creation) still can not be mapped
             if (!issueStatuses.Any())
             {
-                Log.Debug(String.Format(
-                    "JIRA issue #{0} is in its first status -- skipping TFS work item #{1} transition",
+                throw new Exception(String.Format(
+                    "JIRA issue #{0} is in its first status -- no status history to follow for TFS work item #{1}",
                     issue["key"].Value<string>(), workItem.Id));
-                return false;
             }
 
             // First we need to find out whether something in issue status history matches current work item state

@@ -79,7 +79,7 @@ namespace synchronizer.Mapping
 			bool flag = Newtonsoft.Json.Linq.Extensions.Value<bool>(issue["fields"]["issuetype"]["subtask"]);
 			FieldMapping fieldMappingForTfsName = FieldMapper.GetFieldMappingForTfsName(syncProfile.FieldMappings, (flag ? "###TFS4JIRA###.JIRA.subtask.System.WorkItemType" : syncProfile.TfsWorkItemTypeField));
 			JiraFieldMeta item = jiraFieldsMeta[(flag ? "###TFS4JIRA###.JIRA.subtask.issuetype" : "issuetype")];
-			return FieldMapper.GetTfsMappedValueFor(syncProfile, collection, fieldMappingForTfsName, item, issue["fields"]["issuetype"], null, false).ToString();
+			return FieldMapper.GetTfsMappedValueFor(syncProfile, collection, fieldMappingForTfsName, item, issue["fields"]["issuetype"], null, false)?.ToString();
 		}
 
 		public static Optional<JToken> GetJiraFieldValueFromWorkItem(synchronizer.Domain.Entity.SyncProfile syncProfile, Microsoft.TeamFoundation.Client.TfsTeamProjectCollection collection, System.Collections.Generic.List<FieldMapping> fieldMappings, System.Collections.Generic.Dictionary<string, JiraFieldMeta> fieldsMeta, string fieldName, WorkItem wi, JToken currentJiraValue, bool noDefault = false)

@@ -70,13 +70,13 @@ namespace synchronizer.Mapping
             {
                 string otherRawValue = other.RawValue != null ? other.RawValue : "";
 
-                return Value.SequenceEqual(other.Value) && RawValue.Equals(otherRawValue);
+                return Value != null && Value.SequenceEqual(other.Value) && (RawValue ?? "").Equals(otherRawValue);
             }
         }
 
         public override int GetHashCode()
         {
-            return Value.GetHashCode() ^ RawValue.GetHashCode();
+            return Value == null ? (TfsUserIdentity?.GetHashCode() ?? 0) : Value.Aggregate((RawValue ?? "").GetHashCode(), (hash, item) => hash * 31 + (item ?? "").GetHashCode());
         }
     }
 }

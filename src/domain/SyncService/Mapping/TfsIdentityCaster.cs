@@ -313,7 +313,10 @@ namespace synchronizer.Mapping
             var domain = new PrincipalContext(ContextType.Domain, profile.CustomAdHost, profile.CustomAdLogin,
                 profile.CustomAdPassword);
             if (profile.CustomAdLogin != null && domain.ValidateCredentials(profile.CustomAdLogin, profile.CustomAdPassword) == false)
+            {
+                domain.Dispose();
                 throw new ArgumentException("Invalid user credentials");
+            }
             return domain;
         }
     }
