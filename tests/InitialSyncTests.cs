@@ -141,6 +141,27 @@ namespace synchronizer.Tests
         }
 
         [Fact]
+        public void ASubTaskCreatedWithItsParentIsCountedAndNotTakenAgain()
+        {
+            var profile = SavedProfile("initial sub-tasks");
+            profile.SubtaskSyncDirection = SyncProfile.SYNC_DIRECTION_BOTH;
+            var tfs = TestEnvironment.Resolve<ITfsService>();
+            var logs = TestEnvironment.Resolve<IInitialSyncLogService>();
+            var start = DateTime.Now.AddSeconds(-1);
+            var parent = NewWorkItem(profile, "Initial parent");
+            var child = new WorkItem(tfs.GetProjectCollectionObject(profile, profile.TfsCollection).GetService<WorkItemStore>().Projects["TfsProject"].WorkItemTypes["Task"]);
+            child.Fields["System.Title"].Value = "Initial child";
+            Assert.True(tfs.ValidateAndSaveWorkItem(child));
+            TestEnvironment.Resolve<ISubtaskSynchronizationService>().LinkToParent(tfs.GetWorkItem(child.Id), tfs.GetWorkItem(parent));
+            logs.GetLogsAndClearLogList(profile);
+
+            RunBehindLicence(profile, start, InitialSynchronizationMode.Default);
+
+            Assert.False(string.IsNullOrEmpty(tfs.GetJiraIssueKeyFromWorkItem(tfs.GetWorkItem(child.Id), profile)));
+            Assert.DoesNotContain(logs.GetLogsAndClearLogList(profile), log => log.Message.StartsWith("Work item #" + child.Id + " was skipped"));
+        }
+
+        [Fact]
         public void JiraToTfsEngineCreatesUpdatesAndRemovesCounterparts()
         {
             var profile = SavedProfile("initial jira to tfs");

@@ -118,6 +118,7 @@ namespace synchronizer.Tests
             var issue = jira.GetIssue(key);
             Assert.False(string.IsNullOrEmpty((string)issue["fields"]["customfield_10100"]), Errors(profile));
             var workItem = tfs.GetWorkItem(int.Parse((string)issue["fields"]["customfield_10100"]));
+            Assert.Contains(profiles.Get(profile.Guid).Synchronizations, s => s.IssueKey == key && s.WorkItemId == workItem.Id.ToString());
             Assert.Equal(key, workItem.Fields["Custom.JiraKey"].Value);
             Assert.Equal(token + " login fails", workItem.Fields["System.Title"].Value);
             Assert.Equal("Bug", workItem.Type.Name);
@@ -187,6 +188,68 @@ namespace synchronizer.Tests
 
             Assert.Equal((string)issue["fields"]["updated"], (string)jira.GetIssue(good)["fields"]["updated"]);
             Assert.Equal(workItem.Revision, tfs.GetWorkItem(workItem.Id).Revision);
+
+            // with the fields mapped for creation only, a work item change leaves nothing to write to the issue
+            foreach (var mapping in profile.FieldMappings.Where(m => !m.IsStatusMapping && !m.IsIssueTypeMapping).ToList())
+            {
+                profiles.SetMappingDirection(profile, mapping, FieldMapping.MAPPING_DIRECTION_ONCE_BOTH);
+            }
+            profile = profiles.Get(profile.Guid);
+            profile.LastSuccessfulScan = DateTime.Now.AddMinutes(-2);
+            workItem = tfs.GetWorkItem(workItem.Id);
+            workItem.Fields["Microsoft.VSTS.Common.Priority"].Value = 1;
+            Assert.True(tfs.ValidateAndSaveWorkItem(workItem));
+            synchronization.Synchronize(profile);
+            Assert.Equal(new[] { bad }, profiles.Get(profile.Guid).SynchronizationErrors.Select(e => e.JiraIssueKey));
+        }
+
+        [Fact]
+        public void AStatusThatNeverChangedIsSetOnTheWorkItemDirectly()
+        {
+            var profile = Profile();
+            var key = (string)Jira("POST", "issue", NewIssue(token + " never moved", "Major"))["key"];
+            synchronization.Synchronize(profile);
+            var workItem = tfs.GetWorkItem(int.Parse((string)jira.GetIssue(key)["fields"]["customfield_10100"]));
+            workItem.Fields["System.State"].Value = "Active";
+            Assert.True(tfs.ValidateAndSaveWorkItem(workItem));
+            System.Threading.Thread.Sleep(1100);
+            Jira("PUT", "issue/" + key, new { fields = new { summary = token + " never moved, renamed" } });
+
+            synchronization.Synchronize(profile);
+
+            Assert.True(Errors(profile) == "", Errors(profile));
+            Assert.Equal("New", tfs.GetWorkItem(workItem.Id).State);
+        }
+
+        [Fact]
+        public void AWorkItemCompletesTheIssuesPairBesideAWorkItemOnlyPair()
+        {
+            var issueOnly = new PairToSynchronize("TJ-1", null, false);
+            var workItemOnly = new PairToSynchronize(null, "7", false);
+            var pairs = new System.Collections.Generic.List<PairToSynchronize> { issueOnly, workItemOnly };
+            var byIssueKey = new System.Collections.Generic.Dictionary<string, PairToSynchronize> { { "TJ-1", issueOnly } };
+            var byWorkItemId = new System.Collections.Generic.Dictionary<string, PairToSynchronize> { { "7", workItemOnly } };
+
+            Assert.True(SynchronizationService.maybeAddNewPairForWorkItemId("8", pairs, issueOnly, "TJ-1", byIssueKey, byWorkItemId, null, false));
+
+            Assert.Equal(new[] { " 7", "TJ-1 8" }, pairs.Select(p => p.IssueKey + " " + p.WorkItemId));
+        }
+
+        [Fact]
+        public void AOneWayProfileDoesNotWriteTheOtherWayWhenTheIssueLeavesTheFilter()
+        {
+            var profile = Profile();
+            var key = (string)Jira("POST", "issue", NewIssue(token + " one way", "Major"))["key"];
+            synchronization.Synchronize(profile);
+            var workItemId = (string)jira.GetIssue(key)["fields"]["customfield_10100"];
+            profile.SyncDirection = (int)SynchronizationDirection.JiraToTfs;
+            System.Threading.Thread.Sleep(1100);
+            Jira("PUT", "issue/" + key, new { fields = new { summary = "no longer " + token } });
+
+            synchronization.SynchronizePair(key, workItemId, false, SynchronizationDirection.Unknown);
+
+            Assert.Equal("no longer " + token, (string)jira.GetIssue(key)["fields"]["summary"]);
+            Assert.Equal(token + " one way", tfs.GetWorkItem(int.Parse(workItemId)).Fields["System.Title"].Value);
         }
 
         [Fact]

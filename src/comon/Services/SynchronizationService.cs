@@ -90,8 +90,8 @@ namespace synchronizer.Services
       }
       finally
       {
-        _issuesMarkedForForcedSynchronizationKeys.Clear();
-        _workItemsMarkedForForcedSynchronizationIds.Clear();
+        _issuesMarkedForForcedSynchronizationKeys.Remove(syncProfile.Guid);
+        _workItemsMarkedForForcedSynchronizationIds.Remove(syncProfile.Guid);
       }
     }
 
@@ -129,7 +129,7 @@ namespace synchronizer.Services
     {
       var forcedWorkItemIds = new HashSet<string>(_workItemsMarkedForForcedSynchronizationIds.GetOrInsertNew(SyncProfile.Guid));
       forcedWorkItemIds.UnionWith(new HashSet<string>(_alreadyChangedWorkItemIds.GetOrInsertNew(SyncProfile.Guid)));
-      _alreadyChangedWorkItemIds.Clear();
+      _alreadyChangedWorkItemIds.Remove(SyncProfile.Guid);
       return forcedWorkItemIds.Select(workItemId => TfsService.GetWorkItem(int.Parse(workItemId))).Where(workItem => workItem != null).ToList();
     }
 
@@ -297,14 +297,14 @@ namespace synchronizer.Services
       {
         if(string.IsNullOrEmpty(pairToAdd.WorkItemId))
         {
-          pairs.RemoveAll(p => p.IssueKey.Equals(pair.IssueKey));
+          pairs.RemoveAll(p => pair.IssueKey.Equals(p.IssueKey));
 
           pairToAdd = new PairToSynchronize(pair.IssueKey, workItemId, force);
           update = true;
         }
         else if(string.IsNullOrEmpty(pairToAdd.IssueKey))
         {
-          pairs.RemoveAll(p => p.WorkItemId.Equals(pairToAdd.WorkItemId));
+          pairs.RemoveAll(p => pairToAdd.WorkItemId.Equals(p.WorkItemId));
 
           pairToAdd = new PairToSynchronize(jiraIssueKey, pairToAdd.WorkItemId, force);
           update = true;
@@ -413,7 +413,7 @@ namespace synchronizer.Services
       }
       catch(Exception ex)
       {
-        Log.Debug("There was some problem during saving synchronization or error", ex);
+        Log.Error("There was some problem during saving synchronization or error", ex);
       }
     }
 
@@ -670,12 +670,12 @@ namespace synchronizer.Services
           return
             FilterService.FilterIssues(SyncProfile, allFieldsMetadata, new List<JToken> { issue }).Any() ? 
             SynchronizationDirection.JiraToTfs : 
-            SynchronizationDirection.TfsToJira;
+            SynchronizationDirection.TfsToJira & (SynchronizationDirection)SyncProfile.SyncDirection;
         case SynchronizationDirection.TfsToJira:
           return
             FilterService.FilterWorkItems(SyncProfile, new[] { workitem }.ToList()).Any() ?
             SynchronizationDirection.TfsToJira : 
-            SynchronizationDirection.JiraToTfs;
+            SynchronizationDirection.JiraToTfs & (SynchronizationDirection)SyncProfile.SyncDirection;
         default:
           return direction;
       }

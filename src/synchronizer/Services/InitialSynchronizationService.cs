@@ -254,7 +254,7 @@ namespace synchronizer.Services
 
             var alreadyProcessedIssueKeys = new HashSet<string>();
 
-            foreach (JToken issue in jiraIssuesFiltered.Where(issue => !alreadyProcessedIssueKeys.Contains(issue["key"].Value<string>())))
+            foreach (JToken issue in jiraIssuesFiltered)
             {
                 if (syncProfile.InitialSyncIssuesProcessed >= syncProfile.InitialSyncIssuesTotal)
                 {
@@ -262,6 +262,11 @@ namespace synchronizer.Services
                     return;
                 }
                 var issueKey = issue["key"].Value<string>();
+                if (alreadyProcessedIssueKeys.Contains(issueKey))
+                {
+                    syncProfile.InitialSyncIssuesProcessed++;
+                    continue;
+                }
                 var issueStatus = issue["fields"]["status"]["name"].Value<string>();
                 var linkedWorkItemId = JiraService.GetTfsWorkItemIdFromIssue(issue, syncProfile);
                 Log.DebugFormat("Initial synchronization: processing JIRA issue {0} (linked work item id={1}, status={2})", issueKey, linkedWorkItemId, issueStatus);
@@ -430,7 +435,7 @@ namespace synchronizer.Services
 
             var alreadyProcessedWorkItemIds = new HashSet<int>();
 
-            foreach (WorkItem workItem in workItemsFiltered.Where(workItem => !alreadyProcessedWorkItemIds.Contains(workItem.Id)))
+            foreach (WorkItem workItem in workItemsFiltered)
             {
                 if (syncProfile.InitialSyncWorkItemsProcessed >= syncProfile.InitialSyncWorkItemsTotal)
                 {
@@ -438,6 +443,11 @@ namespace synchronizer.Services
                     return;
                 }
                 var workItemId = workItem.Id;
+                if (alreadyProcessedWorkItemIds.Contains(workItemId))
+                {
+                    syncProfile.InitialSyncWorkItemsProcessed++;
+                    continue;
+                }
                 var linkedIssueKey = TfsService.GetJiraIssueKeyFromWorkItem(workItem, syncProfile);
                 Log.DebugFormat("Initial synchronization: processing TFS work item #{0} (linked work issue key={1})", workItemId, linkedIssueKey);
                 try

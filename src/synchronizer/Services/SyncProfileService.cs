@@ -795,7 +795,7 @@ namespace synchronizer.Services
             {
                 var prof = GetProfileOrThrowAe(context, profile);
 
-                var synchronizationErrors = prof.SynchronizationErrors.Where(e => e.JiraIssueKey == issueKey || e.TfsWorkItemId == workItemId).ToList();
+                var synchronizationErrors = prof.SynchronizationErrors.Where(e => (issueKey != null && e.JiraIssueKey == issueKey) || (workItemId != null && e.TfsWorkItemId == workItemId)).ToList();
                 foreach (var sync in synchronizationErrors)
                 {
                     context.SynchronizationErrors.Remove(sync);
@@ -917,7 +917,7 @@ namespace synchronizer.Services
                 if (issue != null)
                 {
                     JToken customField = issue["fields"][profile.JiraTfsCustomFieldId];
-                    if (customField != null && customField.HasValues)
+                    if (customField != null && !string.IsNullOrEmpty(customField.ToString()))
                     {
                         workItemId = customField.Value<int>();
                     }
