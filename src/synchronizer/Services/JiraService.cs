@@ -470,7 +470,7 @@ namespace synchronizer.Services
                     }
                 }
             }
-            catch (WebException)
+            catch (WebException e) when ((e.Response as HttpWebResponse)?.StatusCode == HttpStatusCode.NotFound)
             {
                 Log.Debug("Comment mappings do not exist for issue " + issueKey);
                 SaveCommentMappingFor(issueKey, mappings);

@@ -200,7 +200,7 @@ namespace synchronizer.Services
                 JToken jTokenFieldValue = FieldMapper.GetJiraFieldValue(
                     syncProfile, teamProjectCollection, fieldMappings, fieldsMeta, fieldName,
                     currentWorkitemValue, issueStatusFromHistory);
-                return string.Equals(issueStatusFromHistory, jTokenFieldValue["name"].Value<string>());
+                return string.Equals(issueStatusFromHistory, jTokenFieldValue?["name"].Value<string>());
             });
         }
 
