@@ -35,11 +35,11 @@ namespace synchronizer.Tests
                 new { fields = new { project = new { key = "TJ" }, issuetype = new { name = "Bug" }, summary } }, HttpStatusCode.Created)["key"].Value<string>();
         }
 
-        internal static int NewWorkItem(SyncProfile profile, string title)
+        internal static int NewWorkItem(SyncProfile profile, string title, string type = "Bug")
         {
             var tfs = TestEnvironment.Resolve<ITfsService>();
             var project = tfs.GetProjectCollectionObject(profile, profile.TfsCollection).GetService<WorkItemStore>().Projects["TfsProject"];
-            var workItem = new WorkItem(project.WorkItemTypes["Bug"]);
+            var workItem = new WorkItem(project.WorkItemTypes[type]);
             workItem.Fields["System.Title"].Value = title;
             Assert.True(tfs.ValidateAndSaveWorkItem(workItem));
             return workItem.Id;
@@ -149,16 +149,14 @@ namespace synchronizer.Tests
             var logs = TestEnvironment.Resolve<IInitialSyncLogService>();
             var start = DateTime.Now.AddSeconds(-1);
             var parent = NewWorkItem(profile, "Initial parent");
-            var child = new WorkItem(tfs.GetProjectCollectionObject(profile, profile.TfsCollection).GetService<WorkItemStore>().Projects["TfsProject"].WorkItemTypes["Task"]);
-            child.Fields["System.Title"].Value = "Initial child";
-            Assert.True(tfs.ValidateAndSaveWorkItem(child));
-            TestEnvironment.Resolve<ISubtaskSynchronizationService>().LinkToParent(tfs.GetWorkItem(child.Id), tfs.GetWorkItem(parent));
+            var child = NewWorkItem(profile, "Initial child", "Task");
+            TestEnvironment.Resolve<ISubtaskSynchronizationService>().LinkToParent(tfs.GetWorkItem(child), tfs.GetWorkItem(parent));
             logs.GetLogsAndClearLogList(profile);
 
             RunBehindLicence(profile, start, InitialSynchronizationMode.Default);
 
-            Assert.False(string.IsNullOrEmpty(tfs.GetJiraIssueKeyFromWorkItem(tfs.GetWorkItem(child.Id), profile)));
-            Assert.DoesNotContain(logs.GetLogsAndClearLogList(profile), log => log.Message.StartsWith("Work item #" + child.Id + " was skipped"));
+            Assert.False(string.IsNullOrEmpty(tfs.GetJiraIssueKeyFromWorkItem(tfs.GetWorkItem(child), profile)));
+            Assert.DoesNotContain(logs.GetLogsAndClearLogList(profile), log => log.Message.StartsWith("Work item #" + child + " was skipped"));
         }
 
         [Fact]
