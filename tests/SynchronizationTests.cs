@@ -132,7 +132,7 @@ namespace synchronizer.Tests
             Jira("POST", "issue/" + key + "/comment", new { body = "Reproduced on *staging*" });
             var file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), token + ".log");
             System.IO.File.WriteAllText(file, "log lines");
-            synchronizer.Service.FormUpload.multipartFormDataPost(TestEnvironment.ServerUrl + "/jira/rest/api/latest/issue/" + key + "/attachments",
+            FormUpload.multipartFormDataPost(TestEnvironment.ServerUrl + "/jira/rest/api/latest/issue/" + key + "/attachments",
                 r => { BasicAuth.Create("alice", "alice-pw").SetAuthentication(r); r.Headers["X-Atlassian-Token"] = "nocheck"; },
                 new System.Collections.Generic.Dictionary<string, string> { { "file", "file://" + file } }).Close();
             var subtaskKey = (string)Jira("POST", "issue", new { fields = new { project = new { key = "TJ" }, issuetype = new { name = "Sub-task" }, parent = new { key }, summary = token + " sub-task" } })["key"];

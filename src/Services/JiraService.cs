@@ -15,7 +15,6 @@ using synchronizer.Mapping;
 using synchronizer.Models;
 using synchronizer.Utils;
 using System.Web;
-using synchronizer.Service;
 using synchronizer.Services.Analytics;
 using Unity;
 

@@ -4,7 +4,7 @@ using System.IO;
 using System.Net;
 using System.Text;
 
-namespace synchronizer.Service
+namespace synchronizer.Services
 {
     public static class FormUpload
     {
