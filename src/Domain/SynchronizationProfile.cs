@@ -31,7 +31,7 @@ namespace synchronizer.Domain
 
         private static void VerifyMappingModeIsSetToMapValues(FieldMapping fieldMappingForSubtasks)
         {
-            if (fieldMappingForSubtasks.MappingMode != 2)
+            if (fieldMappingForSubtasks.MappingMode != FieldMapping.MAPPING_MODE_VALUEMAP)
                 throw new MappingException("Subtask mapping mode is set to \"Copy value\", please change it to \"Map values\"", fieldMappingForSubtasks);
         }
 

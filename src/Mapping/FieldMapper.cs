@@ -21,7 +21,7 @@ namespace synchronizer.Mapping
 
 		public static bool ShouldBeUsedForJiraIssue(FieldMapping fieldMapping, bool forCreate)
 		{
-			if ((fieldMapping.MappingDirection & 1) == 0)
+			if ((fieldMapping.MappingDirection & FieldMapping.MAPPING_DIRECTION_TO_JIRA) == 0)
 			{
 				return false;
 			}
@@ -29,7 +29,7 @@ namespace synchronizer.Mapping
 			{
 				return true;
 			}
-			if ((fieldMapping.MappingDirection & 4) != 0)
+			if ((fieldMapping.MappingDirection & FieldMapping.MAPPING_DIRECTION_FOR_CREATE_ONLY) != 0)
 			{
 				return false;
 			}
@@ -51,11 +51,11 @@ namespace synchronizer.Mapping
 
 		public static bool ShouldBeUsedForTFSWorkItem(FieldMapping fieldMapping, bool forCreate)
 		{
-			if (!forCreate && (fieldMapping.MappingDirection & 4) != 0)
+			if (!forCreate && (fieldMapping.MappingDirection & FieldMapping.MAPPING_DIRECTION_FOR_CREATE_ONLY) != 0)
 			{
 				return false;
 			}
-			if ((fieldMapping.MappingDirection & 2) != 0)
+			if ((fieldMapping.MappingDirection & FieldMapping.MAPPING_DIRECTION_TO_TFS) != 0)
 			{
 				return true;
 			}
@@ -189,11 +189,11 @@ namespace synchronizer.Mapping
 		private static JToken GetJiraMappedValueFor(synchronizer.Domain.Entity.SyncProfile syncProfile, Microsoft.TeamFoundation.Client.TfsTeamProjectCollection collection, FieldMapping mapping, JiraFieldMeta jiraFieldMeta, object tfsValue, JToken currentJiraValue, bool noDefault = false)
 		{
 			int mappingMode = mapping.MappingMode;
-			if (mappingMode == 2)
+			if (mappingMode == FieldMapping.MAPPING_MODE_VALUEMAP)
 			{
 				return FieldMapper.GetJiraMappedValueForTfsFieldFromValueMap(syncProfile, collection, mapping, jiraFieldMeta, tfsValue, currentJiraValue, noDefault);
 			}
-			if (mappingMode == 1 || mappingMode == 4 || mappingMode == 8)
+			if (mappingMode == FieldMapping.MAPPING_MODE_CONVERT_TYPES || mappingMode == FieldMapping.MAPPING_MODE_COPY_LAST_PATH_PART || mappingMode == FieldMapping.MAPPING_MODE_WITHOUT_CONVERSION)
 			{
 				IntermediateFieldValue str = ValueCaster.TfsValueToIntermediateValue(syncProfile, collection, tfsValue, mapping, jiraFieldMeta);
 				return ValueCaster.IntermediateValueToJiraValue(syncProfile, str, mapping, jiraFieldMeta);
@@ -204,11 +204,11 @@ namespace synchronizer.Mapping
 		private static object GetTfsMappedValueFor(synchronizer.Domain.Entity.SyncProfile syncProfile, Microsoft.TeamFoundation.Client.TfsTeamProjectCollection collection, FieldMapping mapping, JiraFieldMeta jiraFieldMeta, JToken jiraValue, object currentTfsValue, bool noDefault = false)
 		{
 			int mappingMode = mapping.MappingMode;
-			if (mappingMode == 2)
+			if (mappingMode == FieldMapping.MAPPING_MODE_VALUEMAP)
 			{
 				return FieldMapper.GetTfsMappedValueForJiraFieldFromValueMap(syncProfile, collection, mapping, jiraFieldMeta, jiraValue, currentTfsValue, noDefault);
 			}
-			if (mappingMode == 1 || mappingMode == 4 || mappingMode == 8)
+			if (mappingMode == FieldMapping.MAPPING_MODE_CONVERT_TYPES || mappingMode == FieldMapping.MAPPING_MODE_COPY_LAST_PATH_PART || mappingMode == FieldMapping.MAPPING_MODE_WITHOUT_CONVERSION)
 			{
 				IntermediateFieldValue str = ValueCaster.JiraValueToIntermediateValue(syncProfile, collection, jiraValue, mapping, jiraFieldMeta);
 				return ValueCaster.IntermediateValueToTfsValue(syncProfile, str, collection, mapping, jiraFieldMeta);

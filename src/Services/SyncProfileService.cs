@@ -265,22 +265,22 @@ namespace synchronizer.Services
                     if (jiraFieldMetadata.AllowedValues != null)
                     {
                         if (!jiraFieldMetadata.UserNameField || !tfsFieldMetadata.UserNameField)
-                            mapping.MappingMode = 2;
+                            mapping.MappingMode = FieldMapping.MAPPING_MODE_VALUEMAP;
                     }
 
                     if (!mapping.IsMappableToTfs())
                     {
-                        mapping.MappingDirection = 1;
+                        mapping.MappingDirection = FieldMapping.MAPPING_DIRECTION_TO_JIRA;
                     }
 
                     if (!mapping.IsMappableToJira(jiraFieldMetadata))
                     {
-                        mapping.MappingDirection = 2;
+                        mapping.MappingDirection = FieldMapping.MAPPING_DIRECTION_TO_TFS;
                     }
 
                     if (mapping.IsMappableOnlyOnCreate(jiraFieldMetadata))
                     {
-                        mapping.MappingDirection |= 4;
+                        mapping.MappingDirection |= FieldMapping.MAPPING_DIRECTION_FOR_CREATE_ONLY;
                     }
 
                     prof.FieldMappings.Add(mapping);
@@ -340,12 +340,12 @@ namespace synchronizer.Services
                     }
 
                     mapping.TfsType = tfsFieldMetadata == null ? TfsStringFieldType : tfsFieldMetadata.Type;
-                    mapping.MappingMode = 2;
+                    mapping.MappingMode = FieldMapping.MAPPING_MODE_VALUEMAP;
 
                     if (tfsField.Equals("defaultValue"))
-                        mapping.MappingDirection = 1;
+                        mapping.MappingDirection = FieldMapping.MAPPING_DIRECTION_TO_JIRA;
                     else
-                        mapping.MappingDirection = 2;
+                        mapping.MappingDirection = FieldMapping.MAPPING_DIRECTION_TO_TFS;
 
                     prof.FieldMappings.Add(mapping);
                     context.SaveChanges();

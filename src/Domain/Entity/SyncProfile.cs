@@ -14,8 +14,8 @@ namespace synchronizer.Domain.Entity
     {
         public const bool isRelease = true;
 
-        public const int SYNC_DIRECTION_FROM_TFS = 1;
-        public const int SYNC_DIRECTION_FROM_JIRA = 2;
+        public const int SYNC_DIRECTION_FROM_JIRA = 1;
+        public const int SYNC_DIRECTION_FROM_TFS = 2;
         public const int SYNC_DIRECTION_BOTH = SYNC_DIRECTION_FROM_TFS | SYNC_DIRECTION_FROM_JIRA;
 
         [Key]
