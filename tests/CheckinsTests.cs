@@ -13,7 +13,7 @@ using Xunit;
 
 namespace synchronizer.Tests
 {
-    // Check-ins scanning: configurations and repositories (job 13), the scan and the queries of the Jira add-on (job 14).
+    // Check-ins scanning: configurations and repositories, the scan and the queries of the Jira add-on.
     // The seed's TFVC changesets 2 and 3 and Git commits Sha1 and Sha2 name TJ-1; changeset 3 and Sha2 name TJ-2.
     public class CheckinsTests
     {

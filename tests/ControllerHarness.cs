@@ -42,7 +42,7 @@ namespace synchronizer.Tests
         public static string WithoutLogOn<T>(string action) where T : Controller
         {
             var controller = Create<T>();
-            controller.Session.Remove(AccountController.Tfs4JirasyncIsadmin);
+            controller.Session.Remove(AccountController.IsAdminSessionKey);
             new ControllerActionInvoker().InvokeAction(controller.ControllerContext, action);
             return controller.Response.StatusCode + " " + ((FakeResponse)controller.Response).Body;
         }
@@ -63,7 +63,7 @@ namespace synchronizer.Tests
 
             public FakeHttpContext()
             {
-                session[AccountController.Tfs4JirasyncIsadmin] = true;
+                session[AccountController.IsAdminSessionKey] = true;
             }
 
             public override HttpRequestBase Request { get { return FakeRequest; } }

@@ -56,7 +56,7 @@ namespace synchronizer.Tests
             var jira = TestEnvironment.Resolve<IJiraService>();
             var tfs = TestEnvironment.Resolve<ITfsService>();
             var profile = TestEnvironment.NewProfile("jira service");
-            profile.AttachmentMappingMode = AttachmentMappingModes.TfsToJiraAttachments;
+            profile.AttachmentMappingMode = AttachmentMappingMode.TfsToJira;
             profile.FieldMappings.Add(new FieldMapping { JiraField = "summary", TfsField = "System.Title", TfsType = "String" });
             profile.FieldMappings.Add(new FieldMapping { JiraField = "assignee", TfsField = "System.AssignedTo", TfsType = "String" });
             profile.FieldMappings.Add(ValueMap("issuetype", "System.WorkItemType", "Bug", "Bug"));

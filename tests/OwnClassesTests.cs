@@ -111,7 +111,7 @@ namespace synchronizer.Tests
 
             var sprints = TestEnvironment.Resolve<IJiraService>().GetIssueForProfile("TJ-1", profile)["fields"]["customfield_10200"];
             var byName = Map("customfield_10200", "Custom.JiraReporter", "String");
-            var byId = Map("customfield_10200", "Custom.JiraReporter", "String", MappingMode.ID);
+            var byId = Map("customfield_10200", "Custom.JiraReporter", "String", FieldMapping.MAPPING_MODE_WITHOUT_CONVERSION);
             Assert.Equal("Sprint 2", ToTfs(byName, sprints));
             Assert.Equal("2", ToTfs(byId, sprints));
             var sprint = (JiraSprintsService.JiraSprintFieldValue)ToJira(byName, "Sprint 3");

@@ -9,7 +9,7 @@ namespace synchronizer.Controllers
 {
     public class AccountController : Controller
     {
-        public const string Tfs4JirasyncIsadmin = "tfs4jirasync.isadmin";
+        public const string IsAdminSessionKey = "tfs4jirasync.isadmin";
 
         public ActionResult LogOn()
         {
@@ -32,7 +32,7 @@ namespace synchronizer.Controllers
                     adapter.validateUserAndCheckIfAdmin(model.UserName, model.Domain, model.Password, out isAdmin);
 
                 if (HttpContext.Session != null)
-                    HttpContext.Session.Add(Tfs4JirasyncIsadmin, isAdmin);
+                    HttpContext.Session.Add(IsAdminSessionKey, isAdmin);
 
                 if (membershipIsValid)
                 {
@@ -67,7 +67,7 @@ namespace synchronizer.Controllers
 
         public ActionResult LogOff()
         {
-            HttpContext.Session.Remove(Tfs4JirasyncIsadmin);
+            HttpContext.Session.Remove(IsAdminSessionKey);
             FormsAuthentication.SignOut();
             Session.Abandon();
             // clear authentication cookie

@@ -307,7 +307,7 @@ namespace synchronizer.Controllers
 
             try
             {
-                dateTime = DateTime.ParseExact(date, "yyyy-MM-ddTHH:mmK", CultureInfo.InvariantCulture).ToLocalTime();
+                dateTime = DateTime.ParseExact(date, DateTimeUtils.InitialSyncDateFormat, CultureInfo.InvariantCulture).ToLocalTime();
             }
             catch (Exception)
             {
@@ -369,15 +369,15 @@ namespace synchronizer.Controllers
                 jiratotfsissuesprocessed = profile.InitialSyncIssuesProcessed,
                 jiratotfsissuessynchronized = profile.InitialSyncIssuesSynchronized,
                 jiratotfsissueserrors = profile.InitialSyncIssuesErrors,
-                jiraToTfsStartTime = profile.InitialSyncJiraToTfsStartTime.GetDateAsString("yyyy-MM-ddTHH:mmK"),
-                jiraToTfsFinishTime = profile.InitialSyncJiraToTfsFinishTime.GetDateAsString("yyyy-MM-ddTHH:mmK"),
+                jiraToTfsStartTime = profile.InitialSyncJiraToTfsStartTime.GetDateAsString(DateTimeUtils.InitialSyncDateFormat),
+                jiraToTfsFinishTime = profile.InitialSyncJiraToTfsFinishTime.GetDateAsString(DateTimeUtils.InitialSyncDateFormat),
 
                 tfstojiraissuestotal = profile.InitialSyncWorkItemsTotal,
                 tfstojiraissuesprocessed = profile.InitialSyncWorkItemsProcessed,
                 tfstojiraissuessynchronized = profile.InitialSyncWorkItemsSynchronized,
                 tfstojiraissueserrors = profile.InitialSyncWorkItemsErrors,
-                tfstojiraStartTime = profile.InitialSyncTfsToJiraStartTime.GetDateAsString("yyyy-MM-ddTHH:mmK"),
-                tfstojiraFinishTime = profile.InitialSyncTfsToJiraFinishTime.GetDateAsString("yyyy-MM-ddTHH:mmK"),
+                tfstojiraStartTime = profile.InitialSyncTfsToJiraStartTime.GetDateAsString(DateTimeUtils.InitialSyncDateFormat),
+                tfstojiraFinishTime = profile.InitialSyncTfsToJiraFinishTime.GetDateAsString(DateTimeUtils.InitialSyncDateFormat),
 
                 log = _initialSyncLogService.GetLogsAndClearLogList(profile)
 
@@ -605,12 +605,12 @@ namespace synchronizer.Controllers
         private void WizardStepChanged(int stepIndex)
         {
             
-            if (HttpContext.Session["laststepchange"] is DateTime)
+            if (HttpContext.Session[WizardStep.LastStepChangeKey] is DateTime)
             {
-                var startTime = (DateTime)HttpContext.Session["laststepchange"];
+                var startTime = (DateTime)HttpContext.Session[WizardStep.LastStepChangeKey];
                 var currentTime = DateTime.UtcNow;
                 var selectionTime = currentTime - startTime;
-                HttpContext.Session["laststepchange"] = DateTime.UtcNow;
+                HttpContext.Session[WizardStep.LastStepChangeKey] = DateTime.UtcNow;
                 var stepName = WizardStep.Steps.Select(step => step.Id).ElementAtOrDefault(stepIndex - 1);
                 ProfileConfigurationAnalyticsService.StepFinished(stepName ?? "unknown", selectionTime);
             }
@@ -1440,7 +1440,7 @@ namespace synchronizer.Controllers
                     tfsField = dbField.TfsField,
                     guid = dbField.FieldMappingId,
                     direction = dbField.MappingDirection,
-                    enumerated = dbField.MappingMode == (int)FieldMappingMode.Values && dbField.ValueMappings.Count == 0,
+                    enumerated = dbField.MappingMode == FieldMapping.MAPPING_MODE_VALUEMAP && dbField.ValueMappings.Count == 0,
                 });
             }
             return mapping;

@@ -15,7 +15,7 @@ namespace synchronizer.Mapping
             {
                 var highestPrioritySprint = GetFirstNotClosedSprintOrLastClosed((JArray)jiraValue);
                 if (highestPrioritySprint != null)
-                    return new IntermediateFieldValue(mapping.MappingMode == MappingMode.ID ? highestPrioritySprint.Id.ToString() : highestPrioritySprint.Name);
+                    return new IntermediateFieldValue(mapping.MappingMode == FieldMapping.MAPPING_MODE_WITHOUT_CONVERSION ? highestPrioritySprint.Id.ToString() : highestPrioritySprint.Name);
             }
 
             return new IntermediateFieldValue();

@@ -59,7 +59,7 @@ namespace synchronizer.Mapping
             if (fieldMeta.IsSprintField)
             {
                 return new JiraSprintsService.JiraSprintFieldValue(values.FirstOrDefault() ?? "",
-                    mapping.MappingMode == MappingMode.ID ? JiraSprintsService.JiraSprintFieldValue.Type.SprintId : JiraSprintsService.JiraSprintFieldValue.Type.SprintName);
+                    mapping.MappingMode == FieldMapping.MAPPING_MODE_WITHOUT_CONVERSION ? JiraSprintsService.JiraSprintFieldValue.Type.SprintId : JiraSprintsService.JiraSprintFieldValue.Type.SprintName);
             }
             if (fieldMeta.IsTimeTracking)
             {

@@ -1,6 +1,7 @@
 using System.Web;
 using System.Web.Mvc;
 using log4net;
+using synchronizer.Controllers;
 
 namespace synchronizer.Security
 {
@@ -19,7 +20,7 @@ namespace synchronizer.Security
 
         public static bool HasAccess(HttpContextBase httpContext)
         {
-            dynamic isInAdminRole = httpContext.Session["tfs4jirasync.isadmin"];
+            dynamic isInAdminRole = httpContext.Session[AccountController.IsAdminSessionKey];
 
             if (isInAdminRole == null)
             {

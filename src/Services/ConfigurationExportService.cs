@@ -43,7 +43,7 @@ namespace synchronizer.Services
         {
             protected override List<MemberInfo> GetSerializableMembers(Type objectType)
             {
-                var exportAs = (ExportAs)Attribute.GetCustomAttribute(objectType, typeof(ExportAs));
+                var exportAs = (ExportAsAttribute)Attribute.GetCustomAttribute(objectType, typeof(ExportAsAttribute));
                 return exportAs == null
                     ? base.GetSerializableMembers(objectType)
                     : exportAs.ExportedType.GetProperties().Cast<MemberInfo>().ToList();

@@ -204,7 +204,7 @@ namespace synchronizer.Services
 
             try
             {
-                if (SynchronizationService.SyncProfile.CommentSyncDirection != SynchronizerDirection.None)
+                if (SynchronizationService.SyncProfile.CommentSyncDirection != (int)SynchronizationDirection.Unknown)
                 {
                     SaveCommentMappingFor(localKey, new List<KeyValuePair<int, int>>());
                 }
@@ -704,7 +704,7 @@ namespace synchronizer.Services
         private int SyncAttachments(ITfsService tfsService, JToken issue, WorkItem wi)
         {
             // Return 0 when attachments synchronization is disabled
-            if ((SynchronizationService.SyncProfile.AttachmentMappingMode & AttachmentMappingModes.TfsToJiraAttachments) == AttachmentMappingModes.None)
+            if ((SynchronizationService.SyncProfile.AttachmentMappingMode & AttachmentMappingMode.TfsToJira) == AttachmentMappingMode.None)
             {
                 return 0;
             }

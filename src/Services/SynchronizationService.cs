@@ -7,7 +7,6 @@ using System.Reflection;
 using log4net;
 using Unity;
 using Microsoft.TeamFoundation.Client;
-using Microsoft.TeamFoundation.Common;
 using Microsoft.TeamFoundation.WorkItemTracking.Client;
 using Newtonsoft.Json.Linq;
 using synchronizer.Domain.Entity;

@@ -3,11 +3,11 @@ using System;
 namespace synchronizer.Models.Export
 {
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = false)]
-    public class ExportAs : Attribute
+    public class ExportAsAttribute : Attribute
     {
         public readonly Type ExportedType;
 
-        public ExportAs(Type type)
+        public ExportAsAttribute(Type type)
         {
             ExportedType = type;
         }

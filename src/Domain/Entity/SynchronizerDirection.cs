@@ -1,7 +1,0 @@
-namespace synchronizer.Domain.Entity
-{
-    public static class SynchronizerDirection
-    {
-        public const int None = (int)SynchronizationDirection.Unknown;
-    }
-}
