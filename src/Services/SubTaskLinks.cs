@@ -21,17 +21,17 @@ namespace synchronizer.Services
 
         public void LinkToParent(TfsWorkItem workItem, TfsWorkItem parentWorkItem, TfsWorkItemLinkType subtaskTfsWorkItemLinkType)
         {
-            if (SubtaskItemTypeNotDefined(subtaskTfsWorkItemLinkType)) return;
+            if (SubtaskLinkTypeNotDefined(subtaskTfsWorkItemLinkType)) return;
 
-            var removedLink = RemoveAllLinksExceptToParent(workItem , subtaskTfsWorkItemLinkType.ReferenceName, parentWorkItem);
-            var isAdded = !workItem.Links.Cast<RelatedLink>().Where(tfs.OnlyWithReferneceNames(subtaskTfsWorkItemLinkType.ReferenceName)).Any(link => link.RelatedWorkItemId.Equals(parentWorkItem.Id));
+            var linksRemoved = RemoveAllLinksExceptToParent(workItem , subtaskTfsWorkItemLinkType.ReferenceName, parentWorkItem);
+            var isAdded = !workItem.Links.Cast<RelatedLink>().Where(tfs.OnlyWithReferenceName(subtaskTfsWorkItemLinkType.ReferenceName)).Any(link => link.RelatedWorkItemId.Equals(parentWorkItem.Id));
             if (isAdded) // only add link to parent if it's not added already
                 tfs.AddLinkToParent(workItem, parentWorkItem, subtaskTfsWorkItemLinkType);
-            if (removedLink || isAdded)
+            if (linksRemoved || isAdded)
                 workItem.Save();
         }
 
-        private static bool SubtaskItemTypeNotDefined(TfsWorkItemLinkType subtaskTfsWorkItemLinkType)
+        private static bool SubtaskLinkTypeNotDefined(TfsWorkItemLinkType subtaskTfsWorkItemLinkType)
         {
             return subtaskTfsWorkItemLinkType == null;
         }
@@ -46,14 +46,14 @@ namespace synchronizer.Services
             workItem.Links.Add(link);
         }
 
-        bool RemoveAllLinksExceptToParent(TfsWorkItem workItem, string referenceName, TfsWorkItem partentTask)
+        bool RemoveAllLinksExceptToParent(TfsWorkItem workItem, string referenceName, TfsWorkItem parentWorkItem)
         {
             // for some reason Remove(link) marks workItem as dirty
             // and after saving it the action is undone (link restores)
             // so I Removed it employing list freezing with ToList()
             var links = workItem.Links.Cast<RelatedLink>()
-                .Where(tfs.OnlyWithReferneceNames(referenceName))
-                .Where(link => !link.RelatedWorkItemId.Equals(partentTask.Id))
+                .Where(tfs.OnlyWithReferenceName(referenceName))
+                .Where(link => !link.RelatedWorkItemId.Equals(parentWorkItem.Id))
                 .ToList();
             foreach (var link in links)
                 workItem.Links.Remove(link);

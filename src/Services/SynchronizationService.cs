@@ -51,7 +51,7 @@ namespace synchronizer.Services
 
       try
       {
-        var dt = DateTime.UtcNow;
+        var startTime = DateTime.UtcNow;
         RealtimeSynchronizationAnalyticsService.SendSynchronizationStartedEvent();
 
         TfsIdentityCaster.Cache.prune(syncProfile.TfsCollection, howOld: TimeSpan.FromHours(1)); // no point in keeping TFS identity casting cache info very long since identities may be deleted or changed
@@ -84,7 +84,7 @@ namespace synchronizer.Services
         var pairs = PairIssuesAndWorkItems(syncProfile, jiraIssues, issuesToForceSynchronize, workItems, workItemsToForceSynchronize);
         SynchronizePairs(pairs);
 
-        var totalTime = DateTime.UtcNow - dt;
+        var totalTime = DateTime.UtcNow - startTime;
         RealtimeSynchronizationAnalyticsService.SendSynchronizationStoppedEvent(totalTime);
       }
       finally
@@ -232,14 +232,14 @@ namespace synchronizer.Services
       }
 
       var savedWorkItemId = JiraService.GetTfsWorkItemIdFromIssue(issue, SyncProfile);
-      PairToSynchronize newPair = null;
+      PairToSynchronize pairOfTheWorkItem = null;
       if(savedWorkItemId != null)
       {
-        pairsByWorkItemIdMap.TryGetValue(savedWorkItemId, out newPair);
+        pairsByWorkItemIdMap.TryGetValue(savedWorkItemId, out pairOfTheWorkItem);
       }
 
-      if(!maybeAddNewPairForWorkItemId(savedWorkItemId, pairs, newPair, issueKey, pairsByIssueKeyMap, pairsByWorkItemIdMap, workItemsToPairKeys, force))
-        Log.Warn(String.Format("Duplicate link detected: JIRA issues {0} and {1} are linked to the same TFS work item #{2} - ignoring the latter", newPair.IssueKey, issueKey, savedWorkItemId));
+      if(!maybeAddNewPairForWorkItemId(savedWorkItemId, pairs, pairOfTheWorkItem, issueKey, pairsByIssueKeyMap, pairsByWorkItemIdMap, workItemsToPairKeys, force))
+        Log.Warn(String.Format("Duplicate link detected: JIRA issues {0} and {1} are linked to the same TFS work item #{2} - ignoring the latter", pairOfTheWorkItem.IssueKey, issueKey, savedWorkItemId));
     }
 
     private void AddPairToSynchronizeForWorkItemIfNecessary(string workItemId,
@@ -342,8 +342,8 @@ namespace synchronizer.Services
         {
           if(pair.IssueKey != null && pair.WorkItemId != null) // synchronize two related objects
           {
-            var list = SynchronizePair(pair.IssueKey, pair.WorkItemId, pair.IsMarkedForForcedSynchronization);
-            AddToProcessed(processedIssues, processedWis, list);
+            var relatedPairs = SynchronizePair(pair.IssueKey, pair.WorkItemId, pair.IsMarkedForForcedSynchronization);
+            AddToProcessed(processedIssues, processedWis, relatedPairs);
           }
           else if(pair.IssueKey == null) // sync not related work item
           {
@@ -437,13 +437,13 @@ namespace synchronizer.Services
 
         if (isSubtask)
         {
-          var parentJira = SubtasksSynchronizer.GetParentIfMappedAsSubtask(issueObject);
-          var isParentMapped = !TfsService.GetIssueMappedType(SyncProfile, parentJira).Equals("-skip-");
+          var parentIssue = SubtasksSynchronizer.GetParentIfMappedAsSubtask(issueObject);
+          var isParentMapped = !TfsService.GetIssueMappedType(SyncProfile, parentIssue).Equals("-skip-");
 
           if (!isParentMapped)
           {
             var logMessage = string.Format("Issue {0} was skipped because this issue's parent {1} is of type {2} that is not mapped.",
-              issueKey, parentJira["key"], parentJira["fields"]["issuetype"]["name"]);
+              issueKey, parentIssue["key"], parentIssue["fields"]["issuetype"]["name"]);
             Log.Info(logMessage);
             InitialSyncLogService.AddLog(SyncProfile, synchronizer.Services.InitialSyncLogService.InitialSyncLogType.Skipped, logMessage);
             return null;
@@ -689,7 +689,7 @@ namespace synchronizer.Services
 
       var skippedIssuesCount = 0;
       
-      var issueTypesMap = JiraService.GetCachedFieldsMetadata(SyncProfile);
+      var allFieldsMetadata = JiraService.GetCachedFieldsMetadata(SyncProfile);
 
       foreach (var issue in issues)
       {
@@ -697,7 +697,7 @@ namespace synchronizer.Services
       	{
       		var tfsIssueType = FieldMapper.GetTfsIssueType(collection,
                                                           SyncProfile,
-                                                          issueTypesMap,
+                                                          allFieldsMetadata,
       													                             issue);
 
       		if (tfsIssueType != null && tfsIssueType.Contains("-skip-"))
@@ -753,7 +753,7 @@ namespace synchronizer.Services
 
       var skippedWorkItemsCount = 0;
       
-      var issueTypesMap = JiraService.GetCachedFieldsMetadata(SyncProfile);
+      var allFieldsMetadata = JiraService.GetCachedFieldsMetadata(SyncProfile);
 
       foreach (var workitem in workitems)
       {
@@ -765,7 +765,7 @@ namespace synchronizer.Services
       		var jiraIssueType = FieldMapper.GetJiraIssueType(collection,
                                                              isSubtask,
                                                              SyncProfile,
-                                                             issueTypesMap,
+                                                             allFieldsMetadata,
                                                              workitem,
                                                              true);
 

@@ -11,7 +11,7 @@ namespace synchronizer.Services
             var link = new WorkItemLink(subtaskTfsWorkItemLinkType.ReverseEnd, workItem.Id, parentWorkItem.Id);
             workItem.Links.Add(link);
         }
-        public virtual Func<RelatedLink, bool> OnlyWithReferneceNames(string referenceName)
+        public virtual Func<RelatedLink, bool> OnlyWithReferenceName(string referenceName)
         {
             return link => link.LinkTypeEnd.LinkType.ReferenceName.Equals(referenceName) && !link.LinkTypeEnd.IsForwardLink;
         }

@@ -67,16 +67,16 @@ namespace synchronizer.Services
 
         public IEnumerable<WorkItem> GetWorkItemsToSync(DateTime newerThan)
         {
-            DateTime checkPeriodMinusFiveSeconds = newerThan == DateTime.MinValue ? newerThan : newerThan.Subtract(new TimeSpan(0, 0, 30));
+            DateTime changedSince = newerThan == DateTime.MinValue ? newerThan : newerThan.Subtract(new TimeSpan(0, 0, 30));
 
             KeyValuePair<string, string>? tfsProject = GetTfsProject(
                 SynchronizationService.SyncProfile,
                 SynchronizationService.SyncProfile.TfsCollection, SynchronizationService.SyncProfile.TfsProject);
 
-            var wiql = checkPeriodMinusFiveSeconds == DateTime.MinValue
+            var wiql = changedSince == DateTime.MinValue
                 ? "Select [System.Id], [System.Title] From WorkItems Where [System.TeamProject] = '" + tfsProject.Value.Value.Replace("'", "''") + "' Order By [System.ChangedDate] Desc"
                 : "Select [System.Id], [System.Title] From WorkItems Where [System.TeamProject] = '" + tfsProject.Value.Value.Replace("'", "''") + "' and [System.ChangedDate] >= '" +
-                  checkPeriodMinusFiveSeconds.ToString("yyyy-MM-ddTHH:mm:ssK", CultureInfo.InvariantCulture) + "' Order By [System.ChangedDate] Desc";
+                  changedSince.ToString("yyyy-MM-ddTHH:mm:ssK", CultureInfo.InvariantCulture) + "' Order By [System.ChangedDate] Desc";
 
             WorkItemCollection workItemCollection = Query(wiql);
 
@@ -280,9 +280,7 @@ namespace synchronizer.Services
             TfsTeamProjectCollection teamProjectColl = GetConfigurationServer(syncProfile).GetTeamProjectCollection(new Guid(syncProfile.TfsCollection));
             WorkItemStore workItemStore = teamProjectColl.GetService<WorkItemStore>();
 
-            var lt = workItemStore.WorkItemLinkTypes;
-
-            var activeLinks = lt.Where(type => type.IsActive);
+            var activeLinks = workItemStore.WorkItemLinkTypes.Where(type => type.IsActive);
             var noncircularLinks = from type in activeLinks
                                    where type.IsNonCircular
                                    select type;
@@ -320,8 +318,7 @@ namespace synchronizer.Services
         /// <param name="all">If false, returns only custom fields. If true, returns all fields.</param>
         public List<KeyValuePair<string, string>> GetFieldNames(bool hostedTfs, string url, string user, string domain, string pwd, string collection, string proj, bool all)
         {
-            IEnumerable<KeyValuePair<string, string>> fields = GetFields(hostedTfs, url, user, domain, pwd, collection, proj, all);
-            return fields.Select(field => new KeyValuePair<string, string>(field.Key, field.Value)).ToList();
+            return GetFields(hostedTfs, url, user, domain, pwd, collection, proj, all).ToList();
         }
 
         /// <summary>
@@ -363,11 +360,11 @@ namespace synchronizer.Services
                 }
 
                 TfsFieldMeta meta = null;
-                var fieldObj = project.WorkItemTypes.Cast<WorkItemType>()
+                var fieldDefinitions = project.WorkItemTypes.Cast<WorkItemType>()
                     .SelectMany(type => type.FieldDefinitions.Cast<FieldDefinition>(), (type, fd) => new {type, fd})
                     .Where(c => c.fd.ReferenceName.Equals(tfsFieldName))
                     .Select(c => c.fd);
-                foreach (FieldDefinition field in fieldObj)
+                foreach (FieldDefinition field in fieldDefinitions)
                 {
                     if (meta == null)
                     {
@@ -390,7 +387,7 @@ namespace synchronizer.Services
                     // Work Item Type field: show all TFS work item types as options
                     if ("System.WorkItemType".Equals(tfsFieldName))
                     {
-                        return GetWorkItemTypesFormProject(meta, project);
+                        return GetWorkItemTypesFromProject(meta, project);
                     }
 
                     if (syncProfile.TfsWorkItemTypeField.Equals(tfsFieldName))
@@ -464,9 +461,7 @@ namespace synchronizer.Services
         {
 
             var wis = (WorkItemStore) (projectCollection.GetService(typeof(WorkItemStore)));
-            var wip = wis.Projects;
-
-            var project = wip.Cast<Project>().FirstOrDefault(p => p.Uri.AbsolutePath.ToLowerInvariant().EndsWith("/" + syncProfile.TfsProject.ToLowerInvariant()));
+            var project = wis.Projects.Cast<Project>().FirstOrDefault(p => p.Uri.AbsolutePath.ToLowerInvariant().EndsWith("/" + syncProfile.TfsProject.ToLowerInvariant()));
 
             if (project == null)
             {
@@ -531,7 +526,7 @@ namespace synchronizer.Services
             });
         }
 
-        private static TfsFieldMeta GetWorkItemTypesFormProject(TfsFieldMeta meta, Project project)
+        private static TfsFieldMeta GetWorkItemTypesFromProject(TfsFieldMeta meta, Project project)
         {
             if (meta != null)
             {
@@ -749,9 +744,9 @@ namespace synchronizer.Services
         /// <summary>
         /// Creates a new JIRA issue
         /// </summary>
-        public string CreateJiraIssueFromTfs(WorkItem workItem, bool noSubtaskSync, out List<Tuple<string, int>> createdSubs)
+        public string CreateJiraIssueFromTfs(WorkItem workItem, bool noSubtaskSync, out List<Tuple<string, int>> createdSubPairs)
         {
-            JObject jiraRsp = (JObject)JiraService.CreateIssue(workItem, noSubtaskSync, false, out createdSubs);
+            JObject jiraRsp = (JObject)JiraService.CreateIssue(workItem, noSubtaskSync, false, out createdSubPairs);
 
             string issueKey = jiraRsp["key"].Value<string>();
 
@@ -822,7 +817,7 @@ namespace synchronizer.Services
 
         private void SaveJiraIssueKeyInWorkItemIfItNotExist(string issueKey, WorkItem workItem, SyncProfile syncProfile)
         {
-            string issueKeyOld = GetJiraIssueNumberFromHistory(workItem);
+            string issueKeyOld = GetJiraIssueKeyFromHistory(workItem);
 
             if (!syncProfile.UseTfsHistory || (syncProfile.UseTfsHistory && !issueKeyOld.Equals(issueKey)))
             {
@@ -922,8 +917,8 @@ namespace synchronizer.Services
 
                 if (newWorkItem.Fields.Contains(field))
                 {
-                    object valueNew = FieldMapper.GetTfsFieldValueFromIssue(this.SynchronizationService.SyncProfile, tpc, this.SynchronizationService.SyncProfile.FieldMappings, jiraFieldsMeta, field, issue, null, false);
-                    newWorkItem.Fields[field].Value = valueNew ?? newWorkItem.Fields[field].ValueWithServerDefault;
+                    object newValue = FieldMapper.GetTfsFieldValueFromIssue(this.SynchronizationService.SyncProfile, tpc, this.SynchronizationService.SyncProfile.FieldMappings, jiraFieldsMeta, field, issue, null, false);
+                    newWorkItem.Fields[field].Value = newValue ?? newWorkItem.Fields[field].ValueWithServerDefault;
                 }
             }
 
@@ -946,9 +941,9 @@ namespace synchronizer.Services
 
             if (syncProfile.TfsJiraReporter != null)
             {
-                JToken cReporter = issue["fields"]["reporter"];
+                JToken jiraReporter = issue["fields"]["reporter"];
 
-                newWorkItem.Fields[syncProfile.TfsJiraReporter].Value = cReporter != null && cReporter.HasValues ? (cReporter["name"].Value<string>()) : "";
+                newWorkItem.Fields[syncProfile.TfsJiraReporter].Value = jiraReporter != null && jiraReporter.HasValues ? (jiraReporter["name"].Value<string>()) : "";
             }
 
             if (!newWorkItem.IsValid())
@@ -1075,7 +1070,7 @@ namespace synchronizer.Services
 
             string issueKey = GetJiraIssueKeyFromWorkItem(workItem, this.SynchronizationService.SyncProfile);
 
-            ClearJiraIssueNumberInWorkItem(workItem, this.SynchronizationService.SyncProfile);
+            ClearJiraIssueKeyInWorkItem(workItem, this.SynchronizationService.SyncProfile);
 
             if (!ValidateAndSaveWorkItem(workItem))
             {
@@ -1106,7 +1101,7 @@ namespace synchronizer.Services
             if (syncProfile.UseTfsHistory)
             {
                 Log.Debug("    Getting JIRA issue from work item's #" + workItem.Id + " history");
-                return GetJiraIssueNumberFromHistory(workItem);
+                return GetJiraIssueKeyFromHistory(workItem);
             }
 
             if (!workItem.Fields.Contains(syncProfile.TfsJiraCustomFieldName))
@@ -1125,7 +1120,7 @@ namespace synchronizer.Services
         /// <summary>
         /// Clears the stored JIRA issue key in work item.
         /// </summary>
-        private void ClearJiraIssueNumberInWorkItem(WorkItem workItem, SyncProfile syncProfile)
+        private void ClearJiraIssueKeyInWorkItem(WorkItem workItem, SyncProfile syncProfile)
         {
             SaveJiraIssueKeyInWorkItem("", workItem, syncProfile);
         }
@@ -1134,19 +1129,19 @@ namespace synchronizer.Services
         /// Tries to get JIRA issue key from work item history field.
         /// </summary>
         /// <returns>Issue key from history field. Or empty string marked by TfsHistoryNoIssueKeySpecialValue.</returns>
-        private string GetJiraIssueNumberFromHistory(WorkItem workItem)
+        private string GetJiraIssueKeyFromHistory(WorkItem workItem)
         {
             Log.Debug("Scanning history of all revisions.");  
 
             string issueKey = "";
-            foreach (Revision revision in workItem.Revisions.Cast<object>())
+            foreach (Revision revision in workItem.Revisions)
             {
-                var item = ((Revision) revision).Fields.Cast<Field>().Where((Field field) => field.ReferenceName.Equals(CoreFieldReferenceNames.History));
+                var historyFields = revision.Fields.Cast<Field>().Where((Field field) => field.ReferenceName.Equals(CoreFieldReferenceNames.History));
 
                 // go through history values and find latest issue key
-                foreach (Field field in item)
+                foreach (Field field in historyFields)
                 {
-                    string newIssueKey = GetIssueNumberFromHistoryFieldValue(field);
+                    string newIssueKey = GetIssueKeyFromHistoryFieldValue(field);
                     if (newIssueKey != null)
                     {
                         issueKey = newIssueKey;
@@ -1161,7 +1156,7 @@ namespace synchronizer.Services
         /// Extracts issue number from history value.
         /// </summary>
         /// <param name="field">value retrieved from TFS</param>
-        private static string GetIssueNumberFromHistoryFieldValue(Field field)
+        private static string GetIssueKeyFromHistoryFieldValue(Field field)
         {
             string fieldValue = StringExtensions.StripHtmlTags(field.Value.ToString());
 
@@ -1178,13 +1173,13 @@ namespace synchronizer.Services
                 return "";
             }
 
-            int n = fieldValue.IndexOf(" ");
-            if (n <= TfsHistoryPrefix.Length)
+            int spaceIndex = fieldValue.IndexOf(" ");
+            if (spaceIndex <= TfsHistoryPrefix.Length)
             {
                 return null;
             }
 
-            string issueKey = fieldValue.Substring(TfsHistoryPrefix.Length, n - TfsHistoryPrefix.Length);
+            string issueKey = fieldValue.Substring(TfsHistoryPrefix.Length, spaceIndex - TfsHistoryPrefix.Length);
 
             Log.Debug("            found TfsHistoryPrefix and JIRA issue " + issueKey);
 
@@ -1289,14 +1284,14 @@ namespace synchronizer.Services
                     && !"System.State".Equals(field) 
                     && !"Microsoft.VSTS.Common.ResolvedReason".Equals(field))
                 {
-                    object wifVal = workItem.Fields[field].Value;
-                    object valNew = FieldMapper.GetTfsFieldValueFromIssue(this.SynchronizationService.SyncProfile, collection, this.SynchronizationService.SyncProfile.FieldMappings, jiraFieldsMeta, field, issue, wifVal, false);
+                    object currentValue = workItem.Fields[field].Value;
+                    object newValue = FieldMapper.GetTfsFieldValueFromIssue(this.SynchronizationService.SyncProfile, collection, this.SynchronizationService.SyncProfile.FieldMappings, jiraFieldsMeta, field, issue, currentValue, false);
                     
-                    if (!Object.Equals(wifVal, valNew)) 
+                    if (!Object.Equals(currentValue, newValue)) 
                     {
-                        workItem.Fields[field].Value = valNew; 
+                        workItem.Fields[field].Value = newValue; 
 
-                        workItemChangesLog.Add(new KeyValuePair<string, object>(field, valNew));
+                        workItemChangesLog.Add(new KeyValuePair<string, object>(field, newValue));
                         ++workItemChanges;
                     }
                 }
@@ -1309,14 +1304,14 @@ namespace synchronizer.Services
             //force reporter:
             if (this.SynchronizationService.SyncProfile.TfsJiraReporter != null)
             {
-                JToken cReporter = issue["fields"]["reporter"];
+                JToken jiraReporter = issue["fields"]["reporter"];
 
-                string nReporter = cReporter != null && cReporter.HasValues ? cReporter["name"].Value<string>() : "";
+                string reporterName = jiraReporter != null && jiraReporter.HasValues ? jiraReporter["name"].Value<string>() : "";
 
                 // update only when there are changes for reporter:
 
-                if (!nReporter.Equals(workItem.Fields[this.SynchronizationService.SyncProfile.TfsJiraReporter].Value)) {
-                    workItem.Fields[this.SynchronizationService.SyncProfile.TfsJiraReporter].Value = nReporter;
+                if (!reporterName.Equals(workItem.Fields[this.SynchronizationService.SyncProfile.TfsJiraReporter].Value)) {
+                    workItem.Fields[this.SynchronizationService.SyncProfile.TfsJiraReporter].Value = reporterName;
                 }
             }
 
@@ -1396,9 +1391,9 @@ namespace synchronizer.Services
             IEnumerable<JiraService.JiraAttachment> jiraAttachments = synchronizer.Services.JiraService.GetJiraAttachments(issue);
 
             Log.Debug("    attachments found in JIRA issue:");
-            foreach (JiraService.JiraAttachment test in jiraAttachments)
+            foreach (JiraService.JiraAttachment jiraAttachment in jiraAttachments)
             {
-                Log.Debug("        " + test.Name + " (" + test.Size + ")");   
+                Log.Debug("        " + jiraAttachment.Name + " (" + jiraAttachment.Size + ")");   
             }
 
             var notFoundAttachments = jiraAttachments
