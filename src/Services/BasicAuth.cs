@@ -8,9 +8,9 @@ namespace synchronizer.Services
     {
         private readonly string _header;
 
-        private BasicAuth(string user)
+        private BasicAuth(string credentials)
         {
-            _header = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(user));
+            _header = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(credentials));
         }
 
         public static IAuthentication Create(string user, string password)

@@ -45,7 +45,7 @@ namespace synchronizer.Services
         IEnumerable<string> GetAllIssuesToSyncKeys(DateTime newerThan, DateTime olderThan);
         IEnumerable<JToken> GetAllIssuesToSync(DateTime newerThan);
         IEnumerable<JToken> GetAllIssuesToSync(DateTime newerThan, DateTime olderThan);
-        List<JToken> GetIssuesToSync(DateTime newerThen, DateTime olderThan, int startAt, int maxResults, out int total);
+        List<JToken> GetIssuesToSync(DateTime newerThan, DateTime olderThan, int startAt, int maxResults, out int total);
         string GetTfsWorkItemIdFromIssue(JToken issue, SyncProfile syncProfile);
         License CheckLicenseForBtfJira(string jiraUrl, string jiraUser, string jiraPassword, out bool error, out string errorMessage);
         License CheckLicenseForOnDemandJira(string jiraUrl, out bool error, out string errorMessage);

@@ -76,19 +76,19 @@ namespace synchronizer.Services
 
         private bool ShouldTransition(TfsTeamProjectCollection collection, Dictionary<string, JiraFieldMeta> jiraFieldsMeta, IEnumerable<string> jiraMappedFields, JToken issue, WorkItem workItem)
         {
-            foreach (var tfsFieldReferenceName in jiraMappedFields)
+            foreach (var jiraFieldName in jiraMappedFields)
             {
-                if ("###TFS4JIRA###.JIRA.Status".Equals(tfsFieldReferenceName))
+                if ("###TFS4JIRA###.JIRA.Status".Equals(jiraFieldName))
                 {
                     var issueFields = issue["fields"];
-                    var issueTransition = issueFields["status"];
-                    string issueTransitionName = issueTransition["name"].Value<string>();
+                    var issueStatus = issueFields["status"];
+                    string issueStatusName = issueStatus["name"].Value<string>();
 
-                    var optionalJiraStatus = FieldMapper.GetJiraFieldValueFromWorkItem(SynchronizationService.SyncProfile, collection, SynchronizationService.SyncProfile.FieldMappings, jiraFieldsMeta, tfsFieldReferenceName, workItem, issueTransition);
+                    var optionalJiraStatus = FieldMapper.GetJiraFieldValueFromWorkItem(SynchronizationService.SyncProfile, collection, SynchronizationService.SyncProfile.FieldMappings, jiraFieldsMeta, jiraFieldName, workItem, issueStatus);
                     if (optionalJiraStatus.HasValue)
                     {
                         string jiraStatusName = optionalJiraStatus.Get()["name"].Value<string>();
-                        if (!issueTransitionName.Equals(jiraStatusName))
+                        if (!issueStatusName.Equals(jiraStatusName))
                         {
                             return true;
                         }
@@ -105,17 +105,17 @@ namespace synchronizer.Services
             {
                 TransitionAndUpdateIssueByFollowingWorkItemHistory(collection, jiraFieldsMeta, workItem, issue, issueUpdateData);
             }
-            catch (Exception exception)
+            catch (Exception historyException)
             {
-                Log.Debug($"Failed to transition JIRA issue {issue["key"]} from TFS work item #{workItem.Id} of type {workItem.Type.Name} which is in {workItem.State} state using work item history because: {exception.Message}");
+                Log.Debug($"Failed to transition JIRA issue {issue["key"]} from TFS work item #{workItem.Id} of type {workItem.Type.Name} which is in {workItem.State} state using work item history because: {historyException.Message}");
                 try
                 {
                     TransitionAndUpdateIssueByForcefullySettingStatus(collection, jiraFieldsMeta, workItem, issue, issueUpdateData);
                 }
-                catch(Exception exception2) 
+                catch(Exception forceException) 
                 {
-                    Log.Debug($"Failed to transition JIRA issue {issue["key"]} from TFS work item #{workItem.Id} by forcefully setting status: {exception2.Message}");
-                    throw new Exception($"Could not transition JIRA issue {issue["key"]} with data from TFS work item #{workItem.Id} of type {workItem.Type.Name} which is in {workItem.State} state", exception);
+                    Log.Debug($"Failed to transition JIRA issue {issue["key"]} from TFS work item #{workItem.Id} by forcefully setting status: {forceException.Message}");
+                    throw new Exception($"Could not transition JIRA issue {issue["key"]} with data from TFS work item #{workItem.Id} of type {workItem.Type.Name} which is in {workItem.State} state", historyException);
                 }
             }
         }
@@ -165,8 +165,8 @@ namespace synchronizer.Services
             }
 
             string desiredTargetIssueStatus;
-            var updateWasSuccessful = IsIssueInDesiredTargetStatus(collection, jiraFieldsMeta, workItem, currentIssueStatusSet, out desiredTargetIssueStatus, currentIssueStatusSetJToken);
-            if (!updateWasSuccessful)
+            var isInDesiredStatus = IsIssueInDesiredTargetStatus(collection, jiraFieldsMeta, workItem, currentIssueStatusSet, out desiredTargetIssueStatus, currentIssueStatusSetJToken);
+            if (!isInDesiredStatus)
             {
                 throw new Exception($"resulting JIRA issue status ({currentIssueStatusSet}) differs from desired target value ({desiredTargetIssueStatus})");
             }
@@ -195,16 +195,16 @@ namespace synchronizer.Services
             JToken currentIssueStatusSetJToken = null;
             var workItemStatusHistory = GetWorkItemStateHistory(workItem);
             var lastStatus = workItemStatusHistory.Last();
-            var updateSuccessful = TransitionAndUpdateIssueToStatus(collection, jiraFieldsMeta, issueKey, lastStatus, issueUpdateData, out currentIssueStatusSet, ref currentIssueStatusSetJToken);
+            var issueFieldsUpdated = TransitionAndUpdateIssueToStatus(collection, jiraFieldsMeta, issueKey, lastStatus, issueUpdateData, out currentIssueStatusSet, ref currentIssueStatusSetJToken);
 
             string desiredTargetIssueStatus;
-            var updateWasSuccessful = IsIssueInDesiredTargetStatus(collection, jiraFieldsMeta, workItem, currentIssueStatusSet, out desiredTargetIssueStatus, currentIssueStatusSetJToken);
-            if (!updateWasSuccessful)
+            var isInDesiredStatus = IsIssueInDesiredTargetStatus(collection, jiraFieldsMeta, workItem, currentIssueStatusSet, out desiredTargetIssueStatus, currentIssueStatusSetJToken);
+            if (!isInDesiredStatus)
             {
                 throw new Exception($"resulting JIRA issue status ({currentIssueStatusSet}) differs from desired target value ({desiredTargetIssueStatus})");
             }
 
-            if (updateSuccessful)
+            if (issueFieldsUpdated)
             {
                 Log.Info("Transitioned and updated JIRA issue " + issue["key"] + " with data from TFS work item #" + workItem.Id);
             }
@@ -219,19 +219,19 @@ namespace synchronizer.Services
             out string issueStatusSet, ref JToken currentIssueStatusSetJToken)
         {
             issueStatusSet = null;
-            var jiraTransitionToSet = FieldMapper.GetJiraFieldValue(SynchronizationService.SyncProfile, collection, SynchronizationService.SyncProfile.FieldMappings, jiraFieldsMeta, "###TFS4JIRA###.JIRA.Status", workItemStateAndResolution.Item1, currentIssueStatusSetJToken);
-            if (jiraTransitionToSet == null)
+            var targetJiraStatus = FieldMapper.GetJiraFieldValue(SynchronizationService.SyncProfile, collection, SynchronizationService.SyncProfile.FieldMappings, jiraFieldsMeta, "###TFS4JIRA###.JIRA.Status", workItemStateAndResolution.Item1, currentIssueStatusSetJToken);
+            if (targetJiraStatus == null)
             {
                 throw new ArgumentException("Could not get JIRA status from Work Item state \"" + workItemStateAndResolution.Item1 + "\" to trantition issue \"" + issueKey + "\" to it");
             }
 
             // first check if we really need this transition
             var issueCurrentStatus = currentIssueStatusSetJToken != null ? currentIssueStatusSetJToken["name"].Value<string>() : null;
-            var issueTargetStatus = jiraTransitionToSet["name"].Value<string>();
+            var issueTargetStatus = targetJiraStatus["name"].Value<string>();
             var issueCurrentStatusNotEqualsTargetStatus = !string.Equals(issueCurrentStatus, issueTargetStatus);
 
             issueStatusSet = issueTargetStatus;
-            currentIssueStatusSetJToken = jiraTransitionToSet;
+            currentIssueStatusSetJToken = targetJiraStatus;
 
             if (!issueCurrentStatusNotEqualsTargetStatus)
             {
@@ -304,7 +304,7 @@ namespace synchronizer.Services
         /// </summary>
         private JToken GetTransitionToState(string issueKey, string issueStatus)
         {
-            return ((JToken)JsonService.GetJson(SynchronizationService.SyncProfile.JiraUrl + "/rest/api/latest/issue/" + issueKey + "/transitions?expand=transitions.fields&_=" + DateTime.Now.Ticks, SynchronizationService.SyncProfile.JiraUser, SynchronizationService.SyncProfile.JiraPassword))["transitions"].FirstOrDefault(t => t["to"]["name"].Value<string>().Equals(issueStatus));
+            return JsonService.GetJson(SynchronizationService.SyncProfile.JiraUrl + "/rest/api/latest/issue/" + issueKey + "/transitions?expand=transitions.fields&_=" + DateTime.Now.Ticks, SynchronizationService.SyncProfile.JiraUser, SynchronizationService.SyncProfile.JiraPassword)["transitions"].FirstOrDefault(t => t["to"]["name"].Value<string>().Equals(issueStatus));
         }
 
         private static object GetTransitionIssuePostData(IssueUpdateData issueData, JToken resolution, JToken transition, out IssueUpdateData dataToUpdateBeyondTransition)

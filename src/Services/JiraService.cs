@@ -95,7 +95,7 @@ namespace synchronizer.Services
 
             total = int.Parse(queryResult["total"].ToString());
 
-            var issues = queryResult["issues"].Select(foo => foo.Value<JToken>());
+            var issues = queryResult["issues"].Select(issue => issue.Value<JToken>());
             result.AddRange(issues);
 
             return result;
@@ -103,33 +103,31 @@ namespace synchronizer.Services
 
         public string GetTfsWorkItemIdFromIssue(JToken issue, SyncProfile syncProfile)
         {
-            var tfsCustomJiraIdValue = issue["fields"][syncProfile.JiraTfsCustomFieldId];
-            string tfsCustomJiraId = null;
-            if (tfsCustomJiraIdValue == null)
+            var workItemIdToken = issue["fields"][syncProfile.JiraTfsCustomFieldId];
+            string workItemIdText = null;
+            if (workItemIdToken == null)
             {
                 Log.Debug("Custom field " + syncProfile.JiraTfsCustomFieldId + " not found in JIRA in issue " + issue["key"].Value<string>());
             }
             else
             {
-                tfsCustomJiraId = tfsCustomJiraIdValue.Value<string>();
-                if (string.IsNullOrEmpty(tfsCustomJiraId)) return null;;
+                workItemIdText = workItemIdToken.Value<string>();
+                if (string.IsNullOrEmpty(workItemIdText)) return null;;
                 int workItemId;
-                if (!int.TryParse(tfsCustomJiraId, out workItemId))
+                if (!int.TryParse(workItemIdText, out workItemId))
                 {
-                    Log.Warn("Custom field " + syncProfile.JiraTfsCustomFieldId + " in issue " + issue["key"].Value<string>() + " contains invalid (non-number) value: \"" + tfsCustomJiraId + "\"");
+                    Log.Warn("Custom field " + syncProfile.JiraTfsCustomFieldId + " in issue " + issue["key"].Value<string>() + " contains invalid (non-number) value: \"" + workItemIdText + "\"");
                     return null;
                 }
             }
 
-            return tfsCustomJiraIdValue == null ? null : tfsCustomJiraId;
+            return workItemIdToken == null ? null : workItemIdText;
         }
 
         public JToken GetServerInfo(SyncProfile profile)
         {
             string url = profile.JiraUrl + Api + "serverInfo?_=" + DateTime.Now.Ticks;
-            var json = JsonService.GetJson(url, profile.JiraUser, profile.JiraPassword);
-
-            return json;
+            return JsonService.GetJson(url, profile.JiraUser, profile.JiraPassword);
         }
 
         public JToken GetIssue(string issueKey)
@@ -139,18 +137,14 @@ namespace synchronizer.Services
             string url = profile.JiraUrl + Api + "issue/" + issueKey +
                          "?expand=renderedFields,changelog&_=" + DateTime.Now.Ticks;
 
-            var json = JsonService.GetJson(url, profile.JiraUser, profile.JiraPassword);
-
-            return json;
+            return JsonService.GetJson(url, profile.JiraUser, profile.JiraPassword);
         }
 
         public virtual JToken GetIssueForProfile(string issueKey, SyncProfile profile)
         {
             string url = profile.JiraUrl + Api + "issue/" + issueKey +
                          "?expand=renderedFields,changelog&_=" + DateTime.Now.Ticks;
-            var json = JsonService.GetJson(url, profile.JiraUser, profile.JiraPassword);
-
-            return json;
+            return JsonService.GetJson(url, profile.JiraUser, profile.JiraPassword);
         }
 
         public JContainer CreateIssue(WorkItem workItem, bool noSubtaskSync, bool syncAttachments, out List<Tuple<string, int>> createdSubs)
@@ -269,7 +263,7 @@ namespace synchronizer.Services
 
             try
             {
-                var data1 = data?.GetSprintField();
+                var sprintField = data?.GetSprintField();
                 data?.RemoveSprintField();
                 if (!JiraIssueTransitionerService.TransitionAndUpdateIssueIfNeeded(
                     projectCollectionObject,
@@ -283,7 +277,7 @@ namespace synchronizer.Services
                     }
                 }
 
-                TryAddIssueToSprint(data1, issueKey);
+                TryAddIssueToSprint(sprintField, issueKey);
 
                 Log.Info("Updated JIRA issue " + issueKey + " with data from TFS work item #" + workItem.Id);
             }
@@ -417,14 +411,14 @@ namespace synchronizer.Services
             JsonService.DeleteJson(url + "/rest/api/latest/issue/" + key + "?deleteSubtasks=true&_=" + DateTime.Now.Ticks, user, password, null, HttpStatusCode.NoContent);
         }
 
-        public void TestConnection(string url, string u, string p)
+        public void TestConnection(string url, string user, string password)
         {
-            GetProjects(url, u, p);
+            GetProjects(url, user, password);
         }
 
-        public JContainer GetProjects(string url, string u, string p)
+        public JContainer GetProjects(string url, string user, string password)
         {
-            JContainer json = JsonService.GetJson(url + "/rest/api/latest/project/" + "?_=" + DateTime.Now.Ticks, u, p);
+            JContainer json = JsonService.GetJson(url + "/rest/api/latest/project/" + "?_=" + DateTime.Now.Ticks, user, password);
 
             if (json == null || !json.HasValues)
             {
@@ -485,12 +479,12 @@ namespace synchronizer.Services
 
         public void SaveCommentMappingFor(string issueKey, List<KeyValuePair<int, int>> mappings)
         {
-            var expectedCode = new List<HttpStatusCode>();
-            expectedCode.Add(HttpStatusCode.Created);
-            expectedCode.Add(HttpStatusCode.OK);
+            var expectedCodes = new List<HttpStatusCode>();
+            expectedCodes.Add(HttpStatusCode.Created);
+            expectedCodes.Add(HttpStatusCode.OK);
 
             var url = SynchronizationService.SyncProfile.JiraUrl + "/rest/api/latest/issue/" + issueKey + "/properties/" + CommentsProperty +"?_=" + DateTime.Now.Ticks;
-            JsonService.PutJson(url, SynchronizationService.SyncProfile.JiraUser, SynchronizationService.SyncProfile.JiraPassword, mappings, expectedCode);
+            JsonService.PutJson(url, SynchronizationService.SyncProfile.JiraUser, SynchronizationService.SyncProfile.JiraPassword, mappings, expectedCodes);
             Log.Debug("Comment mappings added for issue " + issueKey);
         }
 
@@ -885,7 +879,7 @@ namespace synchronizer.Services
 
         private static JiraFieldMeta GetResolutionFieldMetadata(SyncProfile syncProfile)
         {
-            var issueTypes = JsonService.GetJson(syncProfile.JiraUrl + Api + "resolution" + "?_=" + DateTime.Now.Ticks, syncProfile.JiraUser, syncProfile.JiraPassword);
+            var resolutions = JsonService.GetJson(syncProfile.JiraUrl + Api + "resolution" + "?_=" + DateTime.Now.Ticks, syncProfile.JiraUser, syncProfile.JiraPassword);
 
             var result = new JiraFieldMeta
                          {
@@ -896,9 +890,9 @@ namespace synchronizer.Services
                              CompoundValueAttributeName = "name"
                          };
 
-            foreach (var issueType in issueTypes)
+            foreach (var resolution in resolutions)
             {
-                result.AllowedValues.Add(issueType["name"].Value<string>());
+                result.AllowedValues.Add(resolution["name"].Value<string>());
             }
 
             result.AllowedValues = result.AllowedValues.OrderBy(v => v).ToList();
@@ -993,12 +987,12 @@ namespace synchronizer.Services
             isCompoundValue = false;
             compoundValueAttributeName = "";
 
-            var jToken = field["allowedValues"];
-            if (jToken == null) return null;
+            var allowedValues = field["allowedValues"];
+            if (allowedValues == null) return null;
 
-            if (jToken.HasValues && jToken.First is JArray)
+            if (allowedValues.HasValues && allowedValues.First is JArray)
             {
-                jToken = jToken.First;
+                allowedValues = allowedValues.First;
             }
 
             var result = new List<ValueWithLabel>();
@@ -1006,7 +1000,7 @@ namespace synchronizer.Services
             var resultIsCompoundValue = false;
             var resultCompoundValueAttributeName = "value";
 
-            foreach (var value in jToken)
+            foreach (var value in allowedValues)
             {
                 string val = null;
 
@@ -1134,15 +1128,15 @@ namespace synchronizer.Services
             };
         }
 
-        private JContainer Query(int @from, int count, DateTime newerThan, DateTime olderThan)
+        private JContainer Query(int startAt, int maxResults, DateTime newerThan, DateTime olderThan)
         {
             var jql = PrepareJql(newerThan, olderThan);
 
             var data = new
             {
                 jql,
-                startAt = @from,
-                maxResults = count
+                startAt,
+                maxResults
             };
 
             var url = SynchronizationService.SyncProfile.JiraUrl + "/rest/api/latest/search" + "?_=" + DateTime.Now.Ticks;
@@ -1447,9 +1441,9 @@ namespace synchronizer.Services
 
         public static DateTime CalculateTimeWithOffset(DateTime time, TimeSpan timeDiff, DateTimeZone userTimeZone, DateTimeZone systemTimeZone, string jiraUrl)
         {
-            var utc = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc); //UTC reference
+            var unixEpoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc); //UTC reference
 
-            var instant = Instant.FromUnixTimeTicks(time.Ticks - utc.Ticks);
+            var instant = Instant.FromUnixTimeTicks(time.Ticks - unixEpoch.Ticks);
 
             var offsetOfJiraUserTz = userTimeZone.GetUtcOffset(instant);
             Log.Debug("Local system time zone is " + systemTimeZone);

@@ -68,10 +68,10 @@ namespace synchronizer.Services
                         if (requestResult == null || requestResult["values"] == null) {
                             throw new Exceptions.HttpCommunicationException("Getting sprints from JIRA ended with an empty result");
                         }
-                        var boards = requestResult["values"].Select(item => JiraGhSprint.FromJToken(item)).ToList();
-                        if(boards.Count == 0)
+                        var sprints = requestResult["values"].Select(item => JiraGhSprint.FromJToken(item)).ToList();
+                        if(sprints.Count == 0)
                             break;
-                        sprintsList.AddRange(boards);
+                        sprintsList.AddRange(sprints);
                         isLastRequest = requestResult["isLast"] == null || requestResult["isLast"].Value<bool>();
                         startAt = requestResult["maxResults"].Value<long>() + requestResult["startAt"].Value<long>();
                     }
@@ -89,8 +89,7 @@ namespace synchronizer.Services
                     throw new Exceptions.HttpCommunicationException("Getting sprints from JIRA ended with an empty result");
                 }
 
-                var ghSprints = responseJList["sprints"].Select(item => JiraGhSprint.FromJToken(item)).ToList();
-                return ghSprints;
+                return responseJList["sprints"].Select(item => JiraGhSprint.FromJToken(item)).ToList();
             }
             catch (Exception)
             {
@@ -265,9 +264,9 @@ namespace synchronizer.Services
             var useJira7Api = syncProfile.OnDemandJira;
             Log.Debug("Retrieving sprints from JIRA using " + (useJira7Api ? "JIRA7 API" : "legacy API"));
 
-            var starTime = DateTime.Now;
+            var startTime = DateTime.Now;
             _ghSprintsCache[syncProfile.Guid] = new CachedSprints(RetrieveAllGhSprints(syncProfile, useJira7Api));
-            var duration = DateTime.Now - starTime;
+            var duration = DateTime.Now - startTime;
             Log.Debug("Retrieving sprints took: " + duration.TotalSeconds+"s");
             return _ghSprintsCache[syncProfile.Guid].Sprints;
         }

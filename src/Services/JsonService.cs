@@ -51,12 +51,12 @@ namespace synchronizer.Services
         private static JContainer JsonOp(RestClient.HttpMethod operation, String url, object json, List<HttpStatusCode> expectedCodes, string user, string password)
         {
             var stream = RestClient.Request(operation, url, json, expectedCodes, BasicAuth.Create(user, password));
-            var settings = new JsonSerializer {DateParseHandling = DateParseHandling.None};
+            var serializer = new JsonSerializer {DateParseHandling = DateParseHandling.None};
             using (var sr = new StreamReader(stream))
             {
                 using (var jtr = new JsonTextReader(sr))
                 {
-                    return settings.Deserialize(jtr) as JContainer;
+                    return serializer.Deserialize(jtr) as JContainer;
                 }
             }
         }
@@ -81,11 +81,11 @@ namespace synchronizer.Services
             {
                 using (var jtr = new JsonTextReader(sr))
                 {
-                    var settings = new JsonSerializer
+                    var serializer = new JsonSerializer
                                        {
                                            ContractResolver = new CamelCasePropertyNamesContractResolver()
                                        };
-                    return settings.Deserialize<T>(jtr);
+                    return serializer.Deserialize<T>(jtr);
                 }
             }
         }
@@ -96,11 +96,11 @@ namespace synchronizer.Services
             {
                 using (var jtr = new JsonTextReader(sr))
                 {
-                    var settings = new JsonSerializer
+                    var serializer = new JsonSerializer
                     {
                         ContractResolver = new CamelCasePropertyNamesContractResolver()
                     };
-                    settings.Populate(jtr, obj);
+                    serializer.Populate(jtr, obj);
                 }
             }
         }

@@ -35,11 +35,11 @@ namespace synchronizer.Services
 
         public ITfsService TfsService { get; set; }
 
-        #region IService
+        #region IConfigured
 
         public void configured() { }
 
-        #endregion IService
+        #endregion IConfigured
 
         public void TransitionWorkItemIfNeeded(TfsTeamProjectCollection collection,
             Dictionary<string, JiraFieldMeta> jiraFieldsMeta, IEnumerable<string> tfsMappedFields,
@@ -59,11 +59,11 @@ namespace synchronizer.Services
             {
                 if ("System.State".Equals(fieldName) && workItem.Fields.Contains(fieldName))
                 {
-                    object currentWorkItemTargetState = workItem.Fields[fieldName].Value;
-                    object desiredWorkItemTargetState = FieldMapper.GetTfsFieldValueFromIssue(
+                    object currentWorkItemState = workItem.Fields[fieldName].Value;
+                    object desiredWorkItemState = FieldMapper.GetTfsFieldValueFromIssue(
                         SynchronizationService.SyncProfile, collection, SynchronizationService.SyncProfile.FieldMappings,
-                        jiraFieldsMeta, fieldName, issue, currentWorkItemTargetState);
-                    return (!currentWorkItemTargetState.Equals(desiredWorkItemTargetState));
+                        jiraFieldsMeta, fieldName, issue, currentWorkItemState);
+                    return (!currentWorkItemState.Equals(desiredWorkItemState));
                 }
             }
             return false;
@@ -78,22 +78,22 @@ namespace synchronizer.Services
                 TransitionWorkItemByFollowingIssueHistory(
                     collection, jiraFieldsMeta, tfsMappedFields, workItem, issue);
             }
-            catch (Exception ex)
+            catch (Exception historyException)
             {
                 Log.Debug(string.Format("Failed to transition TFS work item #{0} from JIRA issue {1} using history following method: {2}",
-                    workItem.Id, issue["key"], ex.Message));
+                    workItem.Id, issue["key"], historyException.Message));
                 try
                 {
                     TransitionWorkItemByForcefullySettingState(
                         collection, jiraFieldsMeta, tfsMappedFields, workItem, issue);
                 }
-                catch (Exception ex2)
+                catch (Exception forceException)
                 {
                     Log.Debug(string.Format(
                         "Failed to transition TFS work item #{0} from JIRA issue {1} by forcefully setting state: {2}",
-                        workItem.Id, issue["key"], ex2.Message));
+                        workItem.Id, issue["key"], forceException.Message));
                     throw new Exception(string.Format("Could not transition work item #{0} with data from JIRA issue {1}",
-                        workItem.Id, issue["key"]), ex2);
+                        workItem.Id, issue["key"]), forceException);
                 }
             }
         }
@@ -175,12 +175,12 @@ namespace synchronizer.Services
                 TfsService.ValidateAndSaveWorkItem(workItem);
             }
 
-            object desiredTargetWorkItemTargetState;
-            if (!IsWorkItemInDesiredTargetState(collection, jiraFieldsMeta, issue, workItem, out desiredTargetWorkItemTargetState))
+            object desiredWorkItemState;
+            if (!IsWorkItemInDesiredTargetState(collection, jiraFieldsMeta, issue, workItem, out desiredWorkItemState))
             {
                 throw new Exception(String.Format(
                     "resulting TFS work item state ({0}) differs from desired target value ({1})",
-                    workItem.Fields["System.State"].Value, desiredTargetWorkItemTargetState));
+                    workItem.Fields["System.State"].Value, desiredWorkItemState));
             }
             Log.Info(String.Format("Transitioned TFS work item #{0} with data from JIRA issue {1}", workItem.Id, issue["key"]));
             return true;
@@ -213,11 +213,11 @@ namespace synchronizer.Services
                 workItem.Id, issue["key"], issue["fields"]["status"]["name"]));
 
             // Get desired target value of work item state, according to current description of the issue in JIRA
-            object desiredTargetWorkItemTargetState = GetWorkItemTargetState(collection, jiraFieldsMeta, issue,
+            object desiredWorkItemState = GetWorkItemTargetState(collection, jiraFieldsMeta, issue,
                 workItem.Fields["System.State"].Value);
 
             TfsService.GetWorkItemUpdateData(collection, jiraFieldsMeta, tfsMappedFields, workItem, issue);
-            workItem.Fields["System.State"].Value = desiredTargetWorkItemTargetState;
+            workItem.Fields["System.State"].Value = desiredWorkItemState;
 
             // also set the work item reason field value, if it should be mapped from JIRA
             if (issue["fields"]["resolution"].HasValues)
@@ -228,7 +228,7 @@ namespace synchronizer.Services
 
 
             Log.Debug(String.Format("Transitioning work item #{0} to state {1}",
-                workItem.Id, desiredTargetWorkItemTargetState));
+                workItem.Id, desiredWorkItemState));
             TfsService.ValidateAndSaveWorkItem(workItem);
 
             object finalTargetTfsValue;
@@ -270,11 +270,11 @@ namespace synchronizer.Services
         /// Checks whether current result value of work item State field is the same as desired target value
         /// </summary>
         private bool IsWorkItemInDesiredTargetState(TfsTeamProjectCollection collection,
-            Dictionary<string, JiraFieldMeta> jiraFieldsMeta, JToken issue, WorkItem workItem, out object desiredTargetWorkItemTargetState)
+            Dictionary<string, JiraFieldMeta> jiraFieldsMeta, JToken issue, WorkItem workItem, out object desiredWorkItemState)
         {
-            desiredTargetWorkItemTargetState = GetWorkItemTargetState(collection, jiraFieldsMeta,
+            desiredWorkItemState = GetWorkItemTargetState(collection, jiraFieldsMeta,
                 issue, workItem.Fields["System.State"].Value);
-            return (desiredTargetWorkItemTargetState.Equals(workItem.Fields["System.State"].Value));
+            return (desiredWorkItemState.Equals(workItem.Fields["System.State"].Value));
         }
 
         /// <summary>
@@ -286,7 +286,7 @@ namespace synchronizer.Services
         /// <returns></returns>
         private static List<Tuple<string, string>> GetIssueStatusesFromHistory(JToken issue, out List<Tuple<string, string>> resolutions)
         {
-            IEnumerable<JToken> histories = issue["changelog"]["histories"].AsEnumerable();
+            IEnumerable<JToken> histories = issue["changelog"]["histories"];
             List<Tuple<string, string>> issueStatusHistory = new List<Tuple<string, string>>(); // status change tuple with previous and new values
             resolutions = new List<Tuple<string, string>>();  //The resolution associated with the status change.
 
@@ -294,7 +294,7 @@ namespace synchronizer.Services
             {
                 Tuple<string, string> statusHistoryItem = null;
                 Tuple<string, string> resolutionHistoryItem = null;
-                IEnumerable<JToken> historyItems = history["items"].AsEnumerable();
+                IEnumerable<JToken> historyItems = history["items"];
                 foreach (JToken historyItem in historyItems)
                 {
                     if ("status".Equals(historyItem["field"].Value<string>()))
