@@ -22,7 +22,7 @@ using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using System.Timers;
 using System.Web;
-using commit = synchronizer.Models.Git.Commit;
+using GitCommit = synchronizer.Models.Git.Commit;
 
 namespace synchronizer.Services
 {
@@ -52,7 +52,7 @@ namespace synchronizer.Services
         {
             using (SynchronizerDbContext context = SyncProfileService.GetContext())
             {
-                return context.Configs.Select(p => p).ToList();
+                return context.Configs.ToList();
             }
         }
 
@@ -368,8 +368,8 @@ namespace synchronizer.Services
             {
                 throw ConfigNotFound(jiraUrl);
             }
-            TfsChangeSet c = RescanRevision(repoGuid, changeset, false, false);
-            List<string> issues = (c != null && c.IssueHits != null) ? c.IssueHits.Select(hit => hit.IssueKey).ToList() : null;
+            TfsChangeSet changeSet = RescanRevision(repoGuid, changeset, false, false);
+            List<string> issues = (changeSet != null && changeSet.IssueHits != null) ? changeSet.IssueHits.Select(hit => hit.IssueKey).ToList() : null;
             return new { success = true, data = issues };
         }
 
@@ -408,11 +408,11 @@ namespace synchronizer.Services
         {
             var decoded = DecodeRequest(request, cryptoService);
             var jsonData = JsonConvert.DeserializeObject(decoded.Key) as JContainer;
-            string repoGuid = jsonData["repoGuid"].Value<string>();
-            var repoGuidGuid = new Guid(repoGuid);
+            string repoGuidText = jsonData["repoGuid"].Value<string>();
+            var repoGuid = new Guid(repoGuidText);
             var changeset = jsonData["changeset"].Value<string>();
 
-            RescanRevision(repoGuidGuid, changeset, true, true);
+            RescanRevision(repoGuid, changeset, true, true);
 
             return EncodeResponse(decoded.Value, new { success = true }, cryptoService);
         }
@@ -449,15 +449,15 @@ namespace synchronizer.Services
 
         private IEnumerable<TfsChangeSet> LoadChangesetsForIssue(string key, JiraCheckinsScanConfig config, bool onlyAssociatedThroughSyncedWorkItem)
         {
-            var theGuid = config.Guid;
+            var configGuid = config.Guid;
             Log.Debug("Loading changesets for issue " + key + " " + (onlyAssociatedThroughSyncedWorkItem ? "associated to work item" : "that contains issue key"));
             using (var context = SyncProfileService.GetContext())
             {
                 var configs = new List<JiraCheckinsScanConfig>(context.Configs);
-                config = configs.FirstOrDefault(jiraCheckinsScanConfig => jiraCheckinsScanConfig.Guid.Equals(theGuid));
+                config = configs.FirstOrDefault(jiraCheckinsScanConfig => jiraCheckinsScanConfig.Guid.Equals(configGuid));
                 if (config == null)
                 {
-                    throw new ArgumentException("Invalid config: " + theGuid);
+                    throw new ArgumentException("Invalid config: " + configGuid);
                 }
 
                 var changeSets = new Dictionary<long, TfsChangeSet>();
@@ -491,7 +491,7 @@ namespace synchronizer.Services
         {
             string projectKey = null;
 
-            var match = Regex.Match(issueKey, "([a-zA-Z][a-zA-Z\\\\_0-9]+)");
+            var match = Regex.Match(issueKey, TfsChangeSet.PROJECT_REGEX);
             if (match.Success)
             {
                 projectKey = match.Groups[1].Value;
@@ -617,17 +617,17 @@ namespace synchronizer.Services
 
             var orderedResults = maxResults == null ? (from repo in config.RepoConfigs from set in loader(repo) orderby set.Date descending select set) :
                 (from repo in config.RepoConfigs from set in loader(repo) orderby set.Date descending select set).Take(maxResults.Value);
-            foreach (var s in orderedResults)
+            foreach (var changeSet in orderedResults)
             {
-                if (s.TfsRepository.GitRepo)
+                if (changeSet.TfsRepository.GitRepo)
                 {
-                    Log.Debug("Added changeset " + s.GitSha.Substring(0, 7) + " with comment: " + s.Comment);
+                    Log.Debug("Added changeset " + changeSet.GitSha.Substring(0, 7) + " with comment: " + changeSet.Comment);
                 }
                 else
                 {
-                    Log.Debug("Added changeset " + s.TfsId + " with comment: " + s.Comment);
+                    Log.Debug("Added changeset " + changeSet.TfsId + " with comment: " + changeSet.Comment);
                 }
-                changeSets.Add(s);
+                changeSets.Add(changeSet);
             }
             
             Log.Debug("Load changesets finished");
@@ -948,7 +948,7 @@ namespace synchronizer.Services
                     return;
                 }
 
-                commit commit = TfsGitClient.FetchCommitDetails(repo, commitIndexItem.CommitId);
+                GitCommit commit = TfsGitClient.FetchCommitDetails(repo, commitIndexItem.CommitId);
                 HandleChangeset(context, repo, commit);
 
                 commitIndexItem.CommitDetailsFetched = true;
@@ -1060,7 +1060,7 @@ namespace synchronizer.Services
             return ret;
         }
 
-        private TfsChangeSet HandleChangeset(IRepositoryScanningContext context, TfsRepository repo, commit commit)
+        private TfsChangeSet HandleChangeset(IRepositoryScanningContext context, TfsRepository repo, GitCommit commit)
         {
             return HandleChangeset(context, repo, new ChangesetWrapper(commit), true, false);
         }
@@ -1100,37 +1100,37 @@ namespace synchronizer.Services
         private string GetGitShaFromLink(ExternalLink link)
         {
             string path = new Uri(link.LinkedArtifactUri).AbsolutePath;
-            int toSkip = path.LastIndexOf("/Git/Commit/", StringComparison.Ordinal);
-            if (toSkip < 0)
+            int markerIndex = path.LastIndexOf("/Git/Commit/", StringComparison.Ordinal);
+            if (markerIndex < 0)
             {
                 return null;
             }
 
-            string workingPart = HttpUtility.UrlDecode(path.Substring(toSkip + "/Git/Commit/".Length));
-            int toSkipAlso = workingPart.LastIndexOf("/", StringComparison.Ordinal);
-            if (toSkipAlso < 0 || toSkipAlso > workingPart.Length - 2)
+            string workingPart = HttpUtility.UrlDecode(path.Substring(markerIndex + "/Git/Commit/".Length));
+            int lastSlashIndex = workingPart.LastIndexOf("/", StringComparison.Ordinal);
+            if (lastSlashIndex < 0 || lastSlashIndex > workingPart.Length - 2)
             {
                 return null;
             }
             
-            return workingPart.Substring(toSkipAlso + 1);
+            return workingPart.Substring(lastSlashIndex + 1);
         }
 
         private long? GetTfsIdFromLink(ExternalLink link)
         {
             string path = new Uri(link.LinkedArtifactUri).AbsolutePath;
-            int toSkip = path.LastIndexOf("/VersionControl/Changeset/", StringComparison.Ordinal);
-            if (toSkip < 0)
+            int markerIndex = path.LastIndexOf("/VersionControl/Changeset/", StringComparison.Ordinal);
+            if (markerIndex < 0)
             {
                 return null;
             }
 
-            long ret;
-            if (!long.TryParse(path.Substring(toSkip + "/VersionControl/Changeset/".Length), out ret))
+            long changesetId;
+            if (!long.TryParse(path.Substring(markerIndex + "/VersionControl/Changeset/".Length), out changesetId))
             {
                 return null;
             }
-            return ret;
+            return changesetId;
         }
 
         private static IEnumerable<ExternalLink> GetTfsExternalLinksFromWorkItem(WorkItem workItem)

@@ -48,12 +48,12 @@ namespace synchronizer.Services
             return ScanPushes(tfsRepository, tfsGitPushes.ToList());
         }
 
-        public TfsGitScanResult ScanCommitsDownFromDate(TfsRepository tfsRepository, DateTime olderThan, DateTime? limit)
+        public TfsGitScanResult ScanCommitsDownFromDate(TfsRepository tfsRepository, DateTime olderThan, DateTime? newerThan)
         {
             Log.Debug("Scan repository " + tfsRepository.Url + " : " + tfsRepository.GitRepoId + " down from date: " + olderThan.ToString("O"));
 
             var nextDay = NextDay(olderThan);
-            var tfsGitPushes = TfsGitClient.FetchPushesList(tfsRepository, limit, nextDay)
+            var tfsGitPushes = TfsGitClient.FetchPushesList(tfsRepository, newerThan, nextDay)
                 .Where(push => push.Date < olderThan);
 
             Log.Debug("Found " + tfsGitPushes.Count() + " pushes older than given date");

@@ -4,10 +4,10 @@ namespace synchronizer.Domain.scan
 {
     public class IssueHit
     {
-        public IssueHit(string issueKey, Guid guid)
+        public IssueHit(string issueKey, Guid repositoryGuid)
         {
             IssueKey = issueKey;
-            RepositoryGuid = guid;
+            RepositoryGuid = repositoryGuid;
         }
 
         public IssueHit() {}

@@ -4,10 +4,10 @@ namespace synchronizer.Domain.scan
 {
     public class ProjectHit
     {
-        public ProjectHit(string key, Guid guid)
+        public ProjectHit(string projectKey, Guid repositoryGuid)
         {
-            ProjectKey = key;
-            RepositoryGuid = guid;
+            ProjectKey = projectKey;
+            RepositoryGuid = repositoryGuid;
         }
 
         public ProjectHit() { }

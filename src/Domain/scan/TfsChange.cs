@@ -82,7 +82,7 @@ namespace synchronizer.Domain.scan
         {
             var viewerUrl = TfsChangeSet.TfsRepository.GetViewerUrl();
             if (viewerUrl == null || viewerUrl.Trim().Length == 0) return null;
-            if ("2010".Equals(TfsChangeSet.TfsRepository.Version))
+            if (TfsRepository.TFS_2010.Equals(TfsChangeSet.TfsRepository.Version))
             {
                 return viewerUrl + "/view.aspx?item=" + ItemId;
             }
@@ -96,7 +96,7 @@ namespace synchronizer.Domain.scan
         {
             var viewerUrl = TfsChangeSet.TfsRepository.GetViewerUrl();
             if (viewerUrl == null) return null;
-            if ("2010".Equals(TfsChangeSet.TfsRepository.Version))
+            if (TfsRepository.TFS_2010.Equals(TfsChangeSet.TfsRepository.Version))
             {
                 return viewerUrl + "/diff.aspx?" + "oitem=" + ItemId + "&ocs=P" + TfsChangeSet.TfsId + "&mitem=" + ItemId + "&mcs=" +
                        TfsChangeSet.TfsId;
@@ -111,7 +111,7 @@ namespace synchronizer.Domain.scan
         {
             var viewerUrl = TfsChangeSet.TfsRepository.GetViewerUrl();
             if (viewerUrl == null) return null;
-            if ("2010".Equals(TfsChangeSet.TfsRepository.Version))
+            if (TfsRepository.TFS_2010.Equals(TfsChangeSet.TfsRepository.Version))
             {
                 return viewerUrl + "/history.aspx?item=" + ItemId;
             }

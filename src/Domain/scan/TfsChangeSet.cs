@@ -16,8 +16,6 @@ namespace synchronizer.Domain.scan
 
         public TfsChangeSet(TfsRepository repo, ChangesetWrapper changeset)
         {
-            var tfsRepository = repo;
-
             var issueKeys = new HashSet<string>();
 
             if (changeset.IsGit)
@@ -30,7 +28,7 @@ namespace synchronizer.Domain.scan
             }
             Author = changeset.Committer;
 
-            TfsRepository = tfsRepository;
+            TfsRepository = repo;
 
             Comment = (changeset.Comment != null)
                 ? (changeset.Comment.Length > 4000 ? changeset.Comment.Substring(0, 3997) + "..." : changeset.Comment)
@@ -39,7 +37,7 @@ namespace synchronizer.Domain.scan
             Date = changeset.CreationDate.ToUniversalTime();
 
             // scan comment for issue hits
-            IEnumerable<string> matches = GetIssues(changeset.Comment);
+            IEnumerable<string> matches = GetIssueKeys(changeset.Comment);
             var revText = changeset.IsGit ? GitSha.Substring(0, 7) : ("#" + changeset.ChangesetId);
             if (matches != null)
             {
@@ -63,7 +61,7 @@ namespace synchronizer.Domain.scan
                 var note = new TfsCheckinNote(cnote);
                 CheckinNotes.Add(note);
 
-                matches = GetIssues(cnote.Value);
+                matches = GetIssueKeys(cnote.Value);
                 if (matches != null)
                 {
                     foreach (string issueKey in matches)
@@ -79,13 +77,13 @@ namespace synchronizer.Domain.scan
             {
                 Changes = new List<TfsChange>();
             }
-            if (tfsRepository.GitRepo)
+            if (repo.GitRepo)
             {
-                addGitChanges(tfsRepository, changeset);
+                addGitChanges(repo, changeset);
             }
             else
             {
-                addTfsChanges(tfsRepository, changeset);
+                addTfsChanges(repo, changeset);
             }
 
             // create project keys
@@ -165,7 +163,7 @@ namespace synchronizer.Domain.scan
         }
         
         //Extract Jira issue keys from String
-        private static IEnumerable<string> GetIssues(string text)
+        private static IEnumerable<string> GetIssueKeys(string text)
         {
             if (text == null)
             {

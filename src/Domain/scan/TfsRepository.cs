@@ -248,8 +248,7 @@ namespace synchronizer.Domain.scan
          */
         public void SetGitLatestKnownHashesFromList(Dictionary<string, string> hashes)
         {
-            var list = hashes.Select(hash => hash.Key + ":" + hash.Value);
-            var ls = list.ToList();
+            var ls = hashes.Select(hash => hash.Key + ":" + hash.Value).ToList();
             ls.RemoveAll(string.IsNullOrEmpty);
             GitLatestKnownHashes = string.Join(",", ls);
         }
