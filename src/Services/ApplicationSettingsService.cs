@@ -28,15 +28,15 @@ namespace synchronizer.Services
             {
                 using (var context = SyncProfileService.GetContext())
                 {
-                    var v = value ? "true" : "false";
+                    var settingValue = value ? "true" : "false";
                     var entity = context.ApplicationSettings.Find(AnalyticsOnSettingKey);
                     if(entity != null)
                     {
-                        entity.Value = v;
+                        entity.Value = settingValue;
                     }
                     else
                     {
-                        context.ApplicationSettings.Add(new ApplicationSetting(AnalyticsOnSettingKey, v));
+                        context.ApplicationSettings.Add(new ApplicationSetting(AnalyticsOnSettingKey, settingValue));
                     }
                     context.SaveChanges();
                 }

@@ -36,12 +36,9 @@ namespace synchronizer.Services
                 return issues;
             }
 
-            IEnumerable<JToken> filteredIssues =
-                issues.Where(
+            return issues.Where(
                     issue =>
                     CheckIfIssueMatchesFilters(profile, new IssueModel(issue, jiraFieldsMeta), filters)).ToList();
-
-            return filteredIssues;
         }
 
         public IEnumerable<WorkItem> FilterWorkItems(SyncProfile profile, IEnumerable<WorkItem> workItems)
@@ -52,11 +49,9 @@ namespace synchronizer.Services
                 return workItems;
             }
 
-            IEnumerable<WorkItem> filteredIssues =
-                workItems.Where(
+            return workItems.Where(
                     workItem =>
                     CheckIfWorkItemMatchesFilters(profile, workItem, filters)).ToList();
-            return filteredIssues;
         }
 
         private bool CheckIfIssueMatchesFilters(SyncProfile profile, IssueModel issue, IEnumerable<SynchronizationFilter> filters)
@@ -147,8 +142,7 @@ namespace synchronizer.Services
             IEnumerable<string> targetValues;
             if(!workItem.Fields.Contains(filter.FieldId))
             {
-                IEnumerable<string> defaultValues = new List<string> {""};
-                targetValues = defaultValues;
+                targetValues = new List<string> {""};
             } 
             else
             {

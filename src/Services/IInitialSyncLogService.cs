@@ -9,6 +9,6 @@ namespace synchronizer.Services
         void AddLog(SyncProfile syncProfile, InitialSyncLogService.InitialSyncLogType type, string message);
         void AddGenericErrorForIssue(SyncProfile syncProfile, string issueKey);
         void AddGenericErrorForWorkItem(SyncProfile syncProfile, string workItemId);
-        List<InitialSyncLog> GetLogsAndClearLogList(SyncProfile syncProfileGuid);
+        List<InitialSyncLog> GetLogsAndClearLogList(SyncProfile syncProfile);
     }
 }

@@ -36,7 +36,7 @@ namespace synchronizer.Services
         void RemoveAllMappings(SyncProfile profile);
         ValueMapping AddValueMappingToMapping(SyncProfile profile, FieldMapping fieldMapping, string jiraValue, string tfsValue, bool allowDuplicates);
         FieldMapping RemoveValueMappingFromMapping(SyncProfile profile, FieldMapping fieldMapping, int[] ids);
-        FieldMapping SetDefaultValueMapping(SyncProfile profile, FieldMapping mapping, int defaultMappingId);
+        FieldMapping SetDefaultValueMapping(SyncProfile profile, FieldMapping fieldMapping, int valueMappingId);
         void SetMappingMode(SyncProfile profile, FieldMapping fieldMapping, int mode);
         void SetMappingJiraDefault(SyncProfile profile, FieldMapping fieldMapping, string value);
         void SetMappingTfsDefault(SyncProfile profile, FieldMapping fieldMapping, string value);

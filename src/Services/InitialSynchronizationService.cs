@@ -483,19 +483,19 @@ namespace synchronizer.Services
                 //initial sync has just started -- query and store work item ids
                 var workItems = TfsService.GetAllWorkItemIds(syncProfile.InitialSyncTfsToJiraStartTime,
                     syncProfile.InitialSyncTfsToJiraFinishTime);
-                _initialSyncWorkItemsIds[syncProfile.Guid] = workItems.Cast<WorkItem>().Select(item => item.Id).ToList();
+                _initialSyncWorkItemsIds[syncProfile.Guid] = workItems.Select(item => item.Id).ToList();
 
                 syncProfile.InitialSyncWorkItemsTotal = _initialSyncWorkItemsIds[syncProfile.Guid].Count;
             }
 
             //get next 10 work item ids that haven't yet been processed
             int numWorkItemsToProcess = Math.Min(syncProfile.InitialSyncWorkItemsTotal - syncProfile.InitialSyncWorkItemsProcessed, 10);
-            var subsetOfWorkItems = new int[0];
+            var subsetOfWorkItemIds = new int[0];
             try
             {
                 int firstToGet = Math.Min(syncProfile.InitialSyncWorkItemsProcessed, _initialSyncWorkItemsIds[syncProfile.Guid].Count);
                 int subsetCount =Math.Min(numWorkItemsToProcess, _initialSyncWorkItemsIds[syncProfile.Guid].Count - firstToGet);
-                subsetOfWorkItems = _initialSyncWorkItemsIds[syncProfile.Guid].GetRange(
+                subsetOfWorkItemIds = _initialSyncWorkItemsIds[syncProfile.Guid].GetRange(
                     firstToGet,
                     subsetCount).ToArray();
             }
@@ -504,8 +504,7 @@ namespace synchronizer.Services
                 Log.Debug("Problem determining the workitems to sync (" + syncProfile.InitialSyncWorkItemsProcessed + ", " + numWorkItemsToProcess + ", " + _initialSyncWorkItemsIds[syncProfile.Guid].Count + "): " + ae.Message);
             }
 
-            var workitemSubset = TfsService.GetWorkItemsForIds(subsetOfWorkItems);
-            return workitemSubset;
+            return TfsService.GetWorkItemsForIds(subsetOfWorkItemIds);
         }
 
         private ISet<int> ProcessUnlinkedWorkItem(SyncProfile syncProfile, int workItemId)

@@ -131,9 +131,9 @@ namespace synchronizer.Services
                     }
                     else
                     {
-                        var a = document.CreateAttribute("value");
-                        a.Value = level.Name;
-                        node.Attributes.Append(a);
+                        var valueAttribute = document.CreateAttribute("value");
+                        valueAttribute.Value = level.Name;
+                        node.Attributes.Append(valueAttribute);
                     }
                     break;
                 }

@@ -114,11 +114,11 @@ namespace synchronizer.Services
                 var profiles = _syncProfileService.GetAll();
 
                 // get copy of the list
-                var profileInstaces = new List<SyncProfile>();
-                profileInstaces.AddRange(profiles);
+                var profileInstances = new List<SyncProfile>();
+                profileInstances.AddRange(profiles);
 
                 // iterate thru them all and run sync
-                var regularProfiles = profileInstaces.Where(
+                var regularProfiles = profileInstances.Where(
                     syncProfile => syncProfile.State.Equals(SyncProfileState.Enabled) &&
                                    !syncProfile.IsInitialSyncInProgress);
                 foreach (var regularProfile in regularProfiles)
@@ -127,12 +127,12 @@ namespace synchronizer.Services
                 }
 
                 // iterate thru them all and run initial
-                profileInstaces = new List<SyncProfile>();
-                profileInstaces.AddRange(profiles);
-                var initialProfiles = profileInstaces.Where(syncProfile => syncProfile.IsInitialSyncInProgress);
+                profileInstances = new List<SyncProfile>();
+                profileInstances.AddRange(profiles);
+                var initialProfiles = profileInstances.Where(syncProfile => syncProfile.IsInitialSyncInProgress);
                 foreach (var initialSyncProfile in initialProfiles)
                 {
-                    MaybeRunInitialSyncProfile(initialSyncProfile);
+                    RunInitialSyncProfile(initialSyncProfile);
                 }
             }
             catch (Exception e)
@@ -173,12 +173,12 @@ namespace synchronizer.Services
             return timer;
         }
 
-        private static string WrapedLogEntry(string txt)
+        private static string WrappedLogEntry(string txt)
         {
             return "\n=======================================\n\n" + txt + "\n\n=======================================\n";
         }
 
-        private void MaybeRunInitialSyncProfile(SyncProfile syncProfile)
+        private void RunInitialSyncProfile(SyncProfile syncProfile)
         {
             _initialSynchronizationService.InitialSynchronize(syncProfile);
         }
@@ -210,7 +210,7 @@ namespace synchronizer.Services
                 }
                 else
                 {
-                    Log.Warn(WrapedLogEntry(
+                    Log.Warn(WrappedLogEntry(
                         syncProfile.OnDemandJira
                         ? "Invalid license for TFS4JIRA plugin on JIRA Cloud server " + syncProfile.JiraUrl
                         : "Synchronizing with JIRA server " + syncProfile.JiraUrl +

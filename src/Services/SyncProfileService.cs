@@ -117,17 +117,17 @@ namespace synchronizer.Services
 
         private void AddStatusesDefaultMappings(SyncProfile profile)
         {
-            var mapping          = AddMapping(profile, JiraStatusField, TfsStatusField);
-            var jiraAllowedTypes = JiraService.GetFieldMetadata(profile, mapping).AllowedValues;
-            var tfsAllowedTypes  = TfsService.GetFieldMetadata(profile, mapping).AllowedValues;
+            var mapping           = AddMapping(profile, JiraStatusField, TfsStatusField);
+            var jiraAllowedValues = JiraService.GetFieldMetadata(profile, mapping).AllowedValues;
+            var tfsAllowedValues  = TfsService.GetFieldMetadata(profile, mapping).AllowedValues;
 
-            AddValueMappingToMappingIfValuesExist(profile, mapping, "Open", tfsAllowedTypes.Contains((ValueWithLabel)"New") ? "New" : "Active", jiraAllowedTypes, tfsAllowedTypes);
-            AddValueMappingToMappingIfValuesExist(profile, mapping, "Closed", tfsAllowedTypes.Contains((ValueWithLabel)"Done") ? "Done" : "Closed", jiraAllowedTypes, tfsAllowedTypes);
-            AddValueMappingToMappingIfValuesExist(profile, mapping, "In Progress", "In Progress", jiraAllowedTypes, tfsAllowedTypes);
-            AddValueMappingToMappingIfValuesExist(profile, mapping, "Resolved", "Resolved", jiraAllowedTypes, tfsAllowedTypes);
+            AddValueMappingToMappingIfValuesExist(profile, mapping, "Open", tfsAllowedValues.Contains("New") ? "New" : "Active", jiraAllowedValues, tfsAllowedValues);
+            AddValueMappingToMappingIfValuesExist(profile, mapping, "Closed", tfsAllowedValues.Contains("Done") ? "Done" : "Closed", jiraAllowedValues, tfsAllowedValues);
+            AddValueMappingToMappingIfValuesExist(profile, mapping, "In Progress", "In Progress", jiraAllowedValues, tfsAllowedValues);
+            AddValueMappingToMappingIfValuesExist(profile, mapping, "Resolved", "Resolved", jiraAllowedValues, tfsAllowedValues);
 
-            SetMappingJiraDefaultIfValueExists(profile, mapping, tfsAllowedTypes.Contains((ValueWithLabel)"New") ? "New" : "Active", tfsAllowedTypes);
-            SetMappingTfsDefaultIfValueExists(profile, mapping, "Open", jiraAllowedTypes);
+            SetMappingJiraDefaultIfValueExists(profile, mapping, tfsAllowedValues.Contains("New") ? "New" : "Active", tfsAllowedValues);
+            SetMappingTfsDefaultIfValueExists(profile, mapping, "Open", jiraAllowedValues);
         }
 
         private void AddPrioritiesDefaultMappings(SyncProfile profile)
@@ -135,13 +135,13 @@ namespace synchronizer.Services
             try
             {
                 var mapping = AddMapping(profile, JiraPriorityField, "Microsoft.VSTS.Common.Severity");
-                var jiraAllowedTypes = JiraService.GetFieldMetadata(profile, mapping).AllowedValues;
-                var tfsAllowedTypes = TfsService.GetFieldMetadata(profile, mapping).AllowedValues;
+                var jiraAllowedValues = JiraService.GetFieldMetadata(profile, mapping).AllowedValues;
+                var tfsAllowedValues = TfsService.GetFieldMetadata(profile, mapping).AllowedValues;
 
-                AddValueMappingToMappingIfValuesExist(profile, mapping, "Blocker", "1 - Critical", jiraAllowedTypes, tfsAllowedTypes);
-                AddValueMappingToMappingIfValuesExist(profile, mapping, "Critical", "2 - High", jiraAllowedTypes, tfsAllowedTypes);
-                AddValueMappingToMappingIfValuesExist(profile, mapping, "Major", "3 - Medium", jiraAllowedTypes, tfsAllowedTypes);
-                AddValueMappingToMappingIfValuesExist(profile, mapping, "Minor", "4 - Low", jiraAllowedTypes, tfsAllowedTypes);
+                AddValueMappingToMappingIfValuesExist(profile, mapping, "Blocker", "1 - Critical", jiraAllowedValues, tfsAllowedValues);
+                AddValueMappingToMappingIfValuesExist(profile, mapping, "Critical", "2 - High", jiraAllowedValues, tfsAllowedValues);
+                AddValueMappingToMappingIfValuesExist(profile, mapping, "Major", "3 - Medium", jiraAllowedValues, tfsAllowedValues);
+                AddValueMappingToMappingIfValuesExist(profile, mapping, "Minor", "4 - Low", jiraAllowedValues, tfsAllowedValues);
             }
             catch
             {
@@ -494,7 +494,7 @@ namespace synchronizer.Services
 
         private ValueMapping AddValueMappingToMappingIfValuesExist(SyncProfile profile, FieldMapping fieldMapping, string jiraValue, string tfsValue, List<ValueWithLabel> jiraAllowedValues, List<ValueWithLabel> tfsAllowedValues)
         {
-            if (jiraAllowedValues.Contains((ValueWithLabel)jiraValue) && tfsAllowedValues.Contains((ValueWithLabel)tfsValue))
+            if (jiraAllowedValues.Contains(jiraValue) && tfsAllowedValues.Contains(tfsValue))
             {
                 return AddValueMappingToMapping(profile, fieldMapping, jiraValue, tfsValue);
             }
@@ -588,7 +588,7 @@ namespace synchronizer.Services
 
         private void SetMappingJiraDefaultIfValueExists(SyncProfile profile, FieldMapping fieldMapping, string value, ICollection<ValueWithLabel> allowedValues)
         {
-            if (allowedValues.Contains((ValueWithLabel)value))
+            if (allowedValues.Contains(value))
             {
                 SetMappingJiraDefault(profile, fieldMapping, value);
             }
@@ -606,7 +606,7 @@ namespace synchronizer.Services
 
         private void SetMappingTfsDefaultIfValueExists(SyncProfile profile, FieldMapping fieldMapping, string value, ICollection<ValueWithLabel> allowedValues)
         {
-            if (allowedValues.Contains((ValueWithLabel)value))
+            if (allowedValues.Contains(value))
             {
                 SetMappingTfsDefault(profile, fieldMapping, value);
             }
@@ -698,10 +698,10 @@ namespace synchronizer.Services
                     newSyncProf.FieldMappings.Add(newMapping);
                 }
 
-                foreach (var f in prof.SynchronizationFilters)
+                foreach (var sourceFilter in prof.SynchronizationFilters)
                 {
                     var filter = new SynchronizationFilter();
-                    filter.Merge(f);
+                    filter.Merge(sourceFilter);
                     newSyncProf.SynchronizationFilters.Add(filter);
                 }
 
@@ -796,9 +796,9 @@ namespace synchronizer.Services
                 var prof = GetProfileOrThrowAe(context, profile);
 
                 var synchronizationErrors = prof.SynchronizationErrors.Where(e => (issueKey != null && e.JiraIssueKey == issueKey) || (workItemId != null && e.TfsWorkItemId == workItemId)).ToList();
-                foreach (var sync in synchronizationErrors)
+                foreach (var error in synchronizationErrors)
                 {
-                    context.SynchronizationErrors.Remove(sync);
+                    context.SynchronizationErrors.Remove(error);
                 }
                 context.SaveChanges();
             }
@@ -811,9 +811,9 @@ namespace synchronizer.Services
                 var prof = GetProfileOrThrowAe(context, profile);
 
                 var synchronizationErrors = prof.SynchronizationErrors.ToList();
-                foreach (var sync in synchronizationErrors)
+                foreach (var error in synchronizationErrors)
                 {
-                    context.SynchronizationErrors.Remove(sync);
+                    context.SynchronizationErrors.Remove(error);
                 }
                 context.SaveChanges();
             }

@@ -19,7 +19,7 @@ namespace synchronizer.Services.Analytics
         public const string BadGateway = ActionName + "bad gateway";
         public const string FieldInTfsDoesNotExist = ActionName + "custom field in tfs does not exist";
         public const string TreePathMappingValueNotAllowed = ActionName + "tree path mapping value not allowed";
-        public const string BadRequest = AnalyticsEventCategory.SynchronisationError + " : bad request";
+        public const string BadRequest = ActionName + "bad request";
         public const string FieldValuesNotValid = ActionName + "field values not valid";
         public const string FieldValueIsNotAmongstAllowedValues = ActionName + "field value is not amongst allowed values";
 
