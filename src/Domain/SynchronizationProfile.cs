@@ -20,7 +20,7 @@ namespace synchronizer.Domain
             if (fieldMappingForSubtasks == null)
                 return false;
             VerifyMappingModeIsSetToMapValues(fieldMappingForSubtasks);
-            if (IsWorkItemTypeAsDefaulValueSet(fieldMappingForSubtasks)) return true;
+            if (IsWorkItemTypeAsDefaultValueSet(fieldMappingForSubtasks)) return true;
             return fieldMappingForSubtasks.ValueMappings.Find(valueMapping => tfsWorkItem.TypeName.Equals(valueMapping.TfsValue)) != null;
         }
 
@@ -35,7 +35,7 @@ namespace synchronizer.Domain
                 throw new MappingException("Subtask mapping mode is set to \"Copy value\", please change it to \"Map values\"", fieldMappingForSubtasks);
         }
 
-        private bool IsWorkItemTypeAsDefaulValueSet(FieldMapping fieldMappingForSubtasks)
+        private bool IsWorkItemTypeAsDefaultValueSet(FieldMapping fieldMappingForSubtasks)
         {
             return !string.IsNullOrEmpty(fieldMappingForSubtasks.TfsDefaultValue) && !"-skip-".Equals(fieldMappingForSubtasks.TfsDefaultValue);
         }

@@ -8,9 +8,9 @@ namespace synchronizer.Helpers
         public static U GetOrInsertNew<T, U>(this Dictionary<T, U> dictionary, T key) where U : new()
         {
             if (dictionary.ContainsKey(key)) return dictionary[key];
-            var obj = new U();
-            dictionary[key] = obj;
-            return obj;
+            var newValue = new U();
+            dictionary[key] = newValue;
+            return newValue;
         }
 
         public static Dictionary<T, U> Merge<T, U>(this Dictionary<T, U> dictionary,

@@ -65,21 +65,21 @@ namespace synchronizer.Mapping
 		public static JToken GetJiraIssueType(Microsoft.TeamFoundation.Client.TfsTeamProjectCollection collection, bool subtaskType, synchronizer.Domain.Entity.SyncProfile syncProfile, System.Collections.Generic.Dictionary<string, JiraFieldMeta> fieldsMeta, WorkItem wi, bool allowSpecialValues = false)
 		{
 			FieldMapping fieldMappingForJiraName = FieldMapper.GetFieldMappingForJiraName(syncProfile.FieldMappings, (subtaskType ? "###TFS4JIRA###.JIRA.subtask.issuetype" : "issuetype"));
-			JiraFieldMeta item = fieldsMeta[(subtaskType ? "###TFS4JIRA###.JIRA.subtask.issuetype" : "issuetype")];
+			JiraFieldMeta issueTypeMeta = fieldsMeta[(subtaskType ? "###TFS4JIRA###.JIRA.subtask.issuetype" : "issuetype")];
 			if (allowSpecialValues)
 			{
-				item.AllowedValues.Add("-skip-");
+				issueTypeMeta.AllowedValues.Add("-skip-");
 			}
-			string str = wi.Fields[syncProfile.TfsWorkItemTypeField].Value.ToString();
-			return FieldMapper.GetJiraMappedValueFor(syncProfile, collection, fieldMappingForJiraName, item, str, null, false);
+			string workItemType = wi.Fields[syncProfile.TfsWorkItemTypeField].Value.ToString();
+			return FieldMapper.GetJiraMappedValueFor(syncProfile, collection, fieldMappingForJiraName, issueTypeMeta, workItemType, null, false);
 		}
 
 		public static string GetTfsIssueType(Microsoft.TeamFoundation.Client.TfsTeamProjectCollection collection, synchronizer.Domain.Entity.SyncProfile syncProfile, System.Collections.Generic.Dictionary<string, JiraFieldMeta> jiraFieldsMeta, JToken issue)
 		{
-			bool flag = Newtonsoft.Json.Linq.Extensions.Value<bool>(issue["fields"]["issuetype"]["subtask"]);
-			FieldMapping fieldMappingForTfsName = FieldMapper.GetFieldMappingForTfsName(syncProfile.FieldMappings, (flag ? "###TFS4JIRA###.JIRA.subtask.System.WorkItemType" : syncProfile.TfsWorkItemTypeField));
-			JiraFieldMeta item = jiraFieldsMeta[(flag ? "###TFS4JIRA###.JIRA.subtask.issuetype" : "issuetype")];
-			return FieldMapper.GetTfsMappedValueFor(syncProfile, collection, fieldMappingForTfsName, item, issue["fields"]["issuetype"], null, false)?.ToString();
+			bool isSubtask = Newtonsoft.Json.Linq.Extensions.Value<bool>(issue["fields"]["issuetype"]["subtask"]);
+			FieldMapping fieldMappingForTfsName = FieldMapper.GetFieldMappingForTfsName(syncProfile.FieldMappings, (isSubtask ? "###TFS4JIRA###.JIRA.subtask.System.WorkItemType" : syncProfile.TfsWorkItemTypeField));
+			JiraFieldMeta issueTypeMeta = jiraFieldsMeta[(isSubtask ? "###TFS4JIRA###.JIRA.subtask.issuetype" : "issuetype")];
+			return FieldMapper.GetTfsMappedValueFor(syncProfile, collection, fieldMappingForTfsName, issueTypeMeta, issue["fields"]["issuetype"], null, false)?.ToString();
 		}
 
 		public static Optional<JToken> GetJiraFieldValueFromWorkItem(synchronizer.Domain.Entity.SyncProfile syncProfile, Microsoft.TeamFoundation.Client.TfsTeamProjectCollection collection, System.Collections.Generic.List<FieldMapping> fieldMappings, System.Collections.Generic.Dictionary<string, JiraFieldMeta> fieldsMeta, string fieldName, WorkItem wi, JToken currentJiraValue, bool noDefault = false)
@@ -93,8 +93,8 @@ namespace synchronizer.Mapping
 			{
 				return new Optional<JToken>();
 			}
-			Microsoft.TeamFoundation.WorkItemTracking.Client.Field item = wi.Fields[fieldMappingForJiraName.TfsField];
-			return new Optional<JToken>(FieldMapper.GetJiraMappedValueFor(syncProfile, collection, fieldMappingForJiraName, fieldsMeta[fieldName], item.Value, currentJiraValue, noDefault));
+			Microsoft.TeamFoundation.WorkItemTracking.Client.Field tfsField = wi.Fields[fieldMappingForJiraName.TfsField];
+			return new Optional<JToken>(FieldMapper.GetJiraMappedValueFor(syncProfile, collection, fieldMappingForJiraName, fieldsMeta[fieldName], tfsField.Value, currentJiraValue, noDefault));
 		}
 
 		public static JToken GetJiraFieldValue(synchronizer.Domain.Entity.SyncProfile syncProfile, Microsoft.TeamFoundation.Client.TfsTeamProjectCollection collection, System.Collections.Generic.List<FieldMapping> fieldMappings, System.Collections.Generic.Dictionary<string, JiraFieldMeta> fieldsMeta, string fieldName, object value, JToken currentJiraValue, bool noDefault = false)
@@ -106,12 +106,12 @@ namespace synchronizer.Mapping
 		public static object GetTfsFieldValueFromIssue(synchronizer.Domain.Entity.SyncProfile syncProfile, Microsoft.TeamFoundation.Client.TfsTeamProjectCollection collection, System.Collections.Generic.List<FieldMapping> fieldMappings, System.Collections.Generic.Dictionary<string, JiraFieldMeta> jiraFieldsMeta, string fieldName, JToken issue, object currentTfsValue, bool noDefault = false)
 		{
 			FieldMapping fieldMappingForTfsName = FieldMapper.GetFieldMappingForTfsName(fieldMappings, fieldName);
-			string str = FieldMapper.ToJiraRealFieldName(fieldMappingForTfsName.JiraField);
-			if (SyncProfileService.IsTimeTrackingField(str))
+			string jiraFieldName = FieldMapper.ToJiraRealFieldName(fieldMappingForTfsName.JiraField);
+			if (SyncProfileService.IsTimeTrackingField(jiraFieldName))
 			{
-				str = "timetracking";
+				jiraFieldName = "timetracking";
 			}
-			if (str.Equals("defaultValue"))
+			if (jiraFieldName.Equals("defaultValue"))
 			{
 				return fieldMappingForTfsName.JiraDefaultValue;
 			}
@@ -119,12 +119,11 @@ namespace synchronizer.Mapping
 			{
 				return null;
 			}
-			JToken item = issue["fields"][str];
-			object tfsMappedValueFor = FieldMapper.GetTfsMappedValueFor(syncProfile, collection, fieldMappingForTfsName, jiraFieldsMeta[fieldMappingForTfsName.JiraField], item, currentTfsValue, noDefault);
+			JToken jiraValue = issue["fields"][jiraFieldName];
+			object tfsMappedValueFor = FieldMapper.GetTfsMappedValueFor(syncProfile, collection, fieldMappingForTfsName, jiraFieldsMeta[fieldMappingForTfsName.JiraField], jiraValue, currentTfsValue, noDefault);
 			if (fieldMappingForTfsName.TfsType.Equals("TreePath"))
 			{
-				object left = tfsMappedValueFor;
-				if (left == null || left.ToString().Equals(""))
+				if (tfsMappedValueFor == null || tfsMappedValueFor.ToString().Equals(""))
 				{
 					if (currentTfsValue == null)
 					{
@@ -195,8 +194,8 @@ namespace synchronizer.Mapping
 			}
 			if (mappingMode == FieldMapping.MAPPING_MODE_CONVERT_TYPES || mappingMode == FieldMapping.MAPPING_MODE_COPY_LAST_PATH_PART || mappingMode == FieldMapping.MAPPING_MODE_WITHOUT_CONVERSION)
 			{
-				IntermediateFieldValue str = ValueCaster.TfsValueToIntermediateValue(syncProfile, collection, tfsValue, mapping, jiraFieldMeta);
-				return ValueCaster.IntermediateValueToJiraValue(syncProfile, str, mapping, jiraFieldMeta);
+				IntermediateFieldValue intermediateValue = ValueCaster.TfsValueToIntermediateValue(syncProfile, collection, tfsValue, mapping, jiraFieldMeta);
+				return ValueCaster.IntermediateValueToJiraValue(syncProfile, intermediateValue, mapping, jiraFieldMeta);
 			}
 			throw new MappingException(string.Concat("Mapping mode ", mapping.MappingMode, " not yet supported"), mapping);
 		}
@@ -210,8 +209,8 @@ namespace synchronizer.Mapping
 			}
 			if (mappingMode == FieldMapping.MAPPING_MODE_CONVERT_TYPES || mappingMode == FieldMapping.MAPPING_MODE_COPY_LAST_PATH_PART || mappingMode == FieldMapping.MAPPING_MODE_WITHOUT_CONVERSION)
 			{
-				IntermediateFieldValue str = ValueCaster.JiraValueToIntermediateValue(syncProfile, collection, jiraValue, mapping, jiraFieldMeta);
-				return ValueCaster.IntermediateValueToTfsValue(syncProfile, str, collection, mapping, jiraFieldMeta);
+				IntermediateFieldValue intermediateValue = ValueCaster.JiraValueToIntermediateValue(syncProfile, collection, jiraValue, mapping, jiraFieldMeta);
+				return ValueCaster.IntermediateValueToTfsValue(syncProfile, intermediateValue, collection, mapping, jiraFieldMeta);
 			}
 			throw new MappingException(string.Concat("Mapping mode ", mapping.MappingMode, " not yet supported"), mapping);
 		}
@@ -232,8 +231,8 @@ namespace synchronizer.Mapping
 				}
 				return ValueCaster.IntermediateValueToJiraValue(syncProfile, new IntermediateFieldValue(), mapping, jiraFieldMeta);
 			}
-			string str = Enumerable.FirstOrDefault(ValueCaster.JiraValueToIntermediateValue(syncProfile, collection, currentJiraValue, mapping, jiraFieldMeta).Value);
-			ValueMapping valueMapping = FieldMapper.GetValueMappingForTfsValue(mapping, tfsValue.ToString(), str);
+			string currentJiraText = Enumerable.FirstOrDefault(ValueCaster.JiraValueToIntermediateValue(syncProfile, collection, currentJiraValue, mapping, jiraFieldMeta).Value);
+			ValueMapping valueMapping = FieldMapper.GetValueMappingForTfsValue(mapping, tfsValue.ToString(), currentJiraText);
 			Log.Debug(string.Format("Value mappings to use: {0}", valueMapping));
 			if (valueMapping != null)
 			{
@@ -245,9 +244,9 @@ namespace synchronizer.Mapping
 			}
 			if (mapping.TfsDefaultValue != null)
 			{
-				string tfsDefaultValue1 = (mapping.TfsDefaultValue == "-empty-" ? null : mapping.TfsDefaultValue);
-				Log.Debug(string.Format("TFS default value: {0}", tfsDefaultValue1));
-				return ValueCaster.IntermediateValueToJiraValue(syncProfile, new IntermediateFieldValue(tfsDefaultValue1), mapping, jiraFieldMeta);
+				string tfsDefaultValue = (mapping.TfsDefaultValue == "-empty-" ? null : mapping.TfsDefaultValue);
+				Log.Debug(string.Format("TFS default value: {0}", tfsDefaultValue));
+				return ValueCaster.IntermediateValueToJiraValue(syncProfile, new IntermediateFieldValue(tfsDefaultValue), mapping, jiraFieldMeta);
 			}
 			if (mapping.TfsType.Equals("TreePath") && tfsValue.ToString().Split(new char[] { '\\' }).Length.Equals(1))
 			{
@@ -262,10 +261,10 @@ namespace synchronizer.Mapping
 			{
 				throw new MappingException("No value map available for mapping " + FieldMapper.DescribeMapping(mapping), mapping);
 			}
-			string str = Enumerable.FirstOrDefault(ValueCaster.JiraValueToIntermediateValue(syncProfile, collection, jiraValue, mapping, jiraFieldMeta).Value);
-			if (str != null)
+			string jiraText = Enumerable.FirstOrDefault(ValueCaster.JiraValueToIntermediateValue(syncProfile, collection, jiraValue, mapping, jiraFieldMeta).Value);
+			if (jiraText != null)
 			{
-				ValueMapping valueMappingForJiraValue = FieldMapper.GetValueMappingForJiraValue(mapping, str, StringExtensions.NullableToString(currentTfsValue));
+				ValueMapping valueMappingForJiraValue = FieldMapper.GetValueMappingForJiraValue(mapping, jiraText, StringExtensions.NullableToString(currentTfsValue));
 				if (valueMappingForJiraValue != null)
 				{
 					return valueMappingForJiraValue.TfsValue;
@@ -283,46 +282,46 @@ namespace synchronizer.Mapping
 				}
 				return null;
 			}
-			throw new MappingException(string.Concat(new string[] { "Cannot determine TFS ", mapping.TfsField, " field value: mapping mode is set to Map Values, no TFS value is mapped for JIRA value '", str, "' and no default value is selected. Add mapping for a given value, select default value or switch mapping type to Copy Values for (JIRA ", mapping.JiraField, " - TFS ", mapping.TfsField, ") field mapping." }), mapping);
+			throw new MappingException(string.Concat(new string[] { "Cannot determine TFS ", mapping.TfsField, " field value: mapping mode is set to Map Values, no TFS value is mapped for JIRA value '", jiraText, "' and no default value is selected. Add mapping for a given value, select default value or switch mapping type to Copy Values for (JIRA ", mapping.JiraField, " - TFS ", mapping.TfsField, ") field mapping." }), mapping);
 		}
 
 		public static ValueMapping GetValueMappingForTfsValue(FieldMapping fieldMapping, string tfsValue, string currentJiraValue)
 		{
 			Log.Debug(string.Format("Get value mapping for TFS '{0}' and current JIRA value '{1}'", tfsValue, currentJiraValue));
-			System.Collections.Generic.List<ValueMapping> list = Enumerable.ToList(Enumerable.Where(fieldMapping.ValueMappings, (ValueMapping valueMapping) => valueMapping.TfsValue.Equals(tfsValue)));
-			if (list.Count == 1)
+			System.Collections.Generic.List<ValueMapping> candidates = Enumerable.ToList(Enumerable.Where(fieldMapping.ValueMappings, (ValueMapping valueMapping) => valueMapping.TfsValue.Equals(tfsValue)));
+			if (candidates.Count == 1)
 			{
-				return list[0];
+				return candidates[0];
 			}
-			if (list.Count <= 1)
+			if (candidates.Count <= 1)
 			{
 				return null;
 			}
-			ValueMapping valueMapping1 = list.Find((ValueMapping valueMapping) => valueMapping.JiraValue.Equals(currentJiraValue));
-			if (valueMapping1 == null)
+			ValueMapping mappingForCurrentValue = candidates.Find((ValueMapping valueMapping) => valueMapping.JiraValue.Equals(currentJiraValue));
+			if (mappingForCurrentValue == null)
 			{
-				return list.Find((ValueMapping valueMapping) => valueMapping.IsDefault);
+				return candidates.Find((ValueMapping valueMapping) => valueMapping.IsDefault);
 			}
-			return valueMapping1;
+			return mappingForCurrentValue;
 		}
 
 		public static ValueMapping GetValueMappingForJiraValue(FieldMapping fieldMapping, string jiraValue, string currentTfsValue)
 		{
-			System.Collections.Generic.List<ValueMapping> list = Enumerable.ToList(Enumerable.Where(fieldMapping.ValueMappings, (ValueMapping valueMapping) => valueMapping.JiraValue.Equals(jiraValue)));
-			if (list.Count == 1)
+			System.Collections.Generic.List<ValueMapping> candidates = Enumerable.ToList(Enumerable.Where(fieldMapping.ValueMappings, (ValueMapping valueMapping) => valueMapping.JiraValue.Equals(jiraValue)));
+			if (candidates.Count == 1)
 			{
-				return list[0];
+				return candidates[0];
 			}
-			if (list.Count <= 1)
+			if (candidates.Count <= 1)
 			{
 				return null;
 			}
-			ValueMapping valueMapping1 = list.Find((ValueMapping valueMapping) => valueMapping.TfsValue.Equals(currentTfsValue));
-			if (valueMapping1 == null)
+			ValueMapping mappingForCurrentValue = candidates.Find((ValueMapping valueMapping) => valueMapping.TfsValue.Equals(currentTfsValue));
+			if (mappingForCurrentValue == null)
 			{
-				valueMapping1 = list.Find((ValueMapping valueMapping) => valueMapping.IsDefault);
+				mappingForCurrentValue = candidates.Find((ValueMapping valueMapping) => valueMapping.IsDefault);
 			}
-			return valueMapping1;
+			return mappingForCurrentValue;
 		}
 
 		public static bool IsJiraFieldMapped(System.Collections.Generic.IEnumerable<FieldMapping> mappings, string jiraFieldName)

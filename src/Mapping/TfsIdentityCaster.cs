@@ -59,14 +59,14 @@ namespace synchronizer.Mapping
         {
             if (tfsUserIdentity == null)
             {
-                return backupValue == null || backupValue.Count == 0 ? (string) null : backupValue[0];
+                return backupValue == null || backupValue.Count == 0 ? null : backupValue[0];
             }
 
             if (profile.UseCustomAdUserProperty)
             {
                 var userNameValue = Cache.loadLoginNameFromIdentity(profile.TfsCollection, tfsUserIdentity);
                 return userNameValue == null
-                    ? (backupValue == null || backupValue.Count == 0 ? (string) null : backupValue[0])
+                    ? (backupValue == null || backupValue.Count == 0 ? null : backupValue[0])
                     : userNameValue;
             }
 
@@ -181,7 +181,7 @@ namespace synchronizer.Mapping
         private static TeamFoundationIdentity loadTfsIdentityFromLoginName(SyncProfile profile,
             TfsTeamProjectCollection collection, string login)
         {
-            var login2 = login;
+            var accountName = login;
             if (profile.UseCustomAdUserProperty)
             {
                 using (var domain = openDomain(profile))
@@ -203,12 +203,12 @@ namespace synchronizer.Mapping
                         return null;
                     }
 
-                    login2 = userPrincipal.SamAccountName;
+                    accountName = userPrincipal.SamAccountName;
                 }
             }
 
             var tfsUser = collection.GetService<IIdentityManagementService>().ReadIdentity(IdentitySearchFactor.AccountName,
-                    login2, MembershipQuery.Direct, ReadIdentityOptions.IncludeReadFromSource);
+                    accountName, MembershipQuery.Direct, ReadIdentityOptions.IncludeReadFromSource);
 
             if (tfsUser == null)
             {
@@ -253,8 +253,8 @@ namespace synchronizer.Mapping
                         throw new Exception(msg);
                     }
 
-                    var enabledProperty = userEntry.Properties["userAccountControl"].Value;
-                    if (enabledProperty == null)
+                    var userAccountControlValue = userEntry.Properties["userAccountControl"].Value;
+                    if (userAccountControlValue == null)
                     {
                         Log.Warn("Unable to read 'userAccountControl' attribute of user object of " +
                                  userPrincipal.SamAccountName);
@@ -262,7 +262,7 @@ namespace synchronizer.Mapping
                     }
 
 
-                    var userAccountControl = (int) enabledProperty;
+                    var userAccountControl = (int) userAccountControlValue;
                     var isDisabled = Convert.ToBoolean(userAccountControl & 0x2);
                     if (isDisabled)
                     {

@@ -54,7 +54,7 @@ namespace synchronizer.Mapping
                 var login = value.TfsUserIdentity != null
                     ? TfsIdentityCaster.GetUserLoginFromTfsIdentity(syncProfile, value.TfsUserIdentity)
                     : values.FirstOrDefault();
-                return string.IsNullOrEmpty(login) ? (JToken)new TfsIdentityCaster.NullJiraJtoken() : new JObject(new JProperty("name", login));
+                return string.IsNullOrEmpty(login) ? new TfsIdentityCaster.NullJiraJtoken() : new JObject(new JProperty("name", login));
             }
             if (fieldMeta.IsSprintField)
             {

@@ -37,8 +37,8 @@ namespace synchronizer.Unity
             JiraIssueTransitionerService jiraIssueTransitionerService = new JiraIssueTransitionerService();
             container.RegisterInstance<IJiraIssueTransitionerService>(jiraIssueTransitionerService);
             
-            CheckinsScanningService tfsScanningService = new CheckinsScanningService();
-            container.RegisterInstance<ICheckinsScanningService>(tfsScanningService);
+            CheckinsScanningService checkinsScanningService = new CheckinsScanningService();
+            container.RegisterInstance<ICheckinsScanningService>(checkinsScanningService);
             CryptoService cryptoService = new CryptoService();
             container.RegisterInstance<ICryptoService>(cryptoService);
             
@@ -49,10 +49,10 @@ namespace synchronizer.Unity
             InitialSyncLogService initialSyncLogService = new InitialSyncLogService();
             container.RegisterInstance<IInitialSyncLogService>(initialSyncLogService);
 
-            tfsScanningService.TfsService = tfsService;
-            tfsScanningService.SyncProfileService = syncProfileService;
+            checkinsScanningService.TfsService = tfsService;
+            checkinsScanningService.SyncProfileService = syncProfileService;
             SchedulerService schedulerService = new SchedulerService(syncProfileService, jiraService,
-             synchronizationService, initialSynchronizationService, tfsScanningService, licenseService);
+             synchronizationService, initialSynchronizationService, checkinsScanningService, licenseService);
             container.RegisterInstance<ISchedulerService>(schedulerService);
 
             //data deps
@@ -86,7 +86,7 @@ namespace synchronizer.Unity
             container.RegisterType<IConfigurationExportService, ConfigurationExportService>(new ContainerControlledLifetimeManager());
 
             //services configuration
-            container.BuildUp(tfsScanningService);
+            container.BuildUp(checkinsScanningService);
             container.BuildUp(synchronizationService);
             container.BuildUp(initialSynchronizationService);
             container.BuildUp(jiraService);
@@ -102,8 +102,8 @@ namespace synchronizer.Unity
 
             jiraIssueTransitionerService.SynchronizationService = synchronizationService;
 
-            tfsScanningService.JiraService = jiraService;
-            tfsScanningService.ApplicationSettingsService = applicationSettingsService;
+            checkinsScanningService.JiraService = jiraService;
+            checkinsScanningService.ApplicationSettingsService = applicationSettingsService;
 
             tfsService.TfsWorkItemTransitionerService = tfsWorkItemTransitionerService;
             tfsService.JiraService = jiraService;
@@ -147,7 +147,7 @@ namespace synchronizer.Unity
             tfsService.configured();
             jiraService.configured();
             syncProfileService.configured();
-            tfsScanningService.configured();
+            checkinsScanningService.configured();
             cryptoService.configured();
             schedulerService.configured();
 
