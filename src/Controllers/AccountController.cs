@@ -71,13 +71,13 @@ namespace synchronizer.Controllers
             FormsAuthentication.SignOut();
             Session.Abandon();
             // clear authentication cookie
-            HttpCookie cookie1 = new HttpCookie(FormsAuthentication.FormsCookieName, "");
-            cookie1.Expires = DateTime.Now.AddYears(-1);
-            Response.Cookies.Add(cookie1);
+            HttpCookie authCookie = new HttpCookie(FormsAuthentication.FormsCookieName, "");
+            authCookie.Expires = DateTime.Now.AddYears(-1);
+            Response.Cookies.Add(authCookie);
             // clear session cookie
-            HttpCookie cookie2 = new HttpCookie("ASP.NET_SessionId", "");
-            cookie2.Expires = DateTime.Now.AddYears(-1);
-            Response.Cookies.Add(cookie2);
+            HttpCookie sessionCookie = new HttpCookie("ASP.NET_SessionId", "");
+            sessionCookie.Expires = DateTime.Now.AddYears(-1);
+            Response.Cookies.Add(sessionCookie);
             FormsAuthentication.RedirectToLoginPage();
             return Redirect("~/");
         }

@@ -81,10 +81,10 @@ namespace synchronizer.Controllers
         {
             string jiraUrl = Request.Params["jiraUrl"];
 		    string syncProfileGuid = Request.Params["syncProfileGuid"];
-            JiraCheckinsScanConfig newConfig = jiraUrl == null ? null : _checkinsScanningService.FindForJiraUrl(jiraUrl);
-            return newConfig == null
+            JiraCheckinsScanConfig existingConfig = jiraUrl == null ? null : _checkinsScanningService.FindForJiraUrl(jiraUrl);
+            return existingConfig == null
                    ? RedirectToAction("Index", new { id = "new", jiraUrl = jiraUrl, syncProfileGuid = syncProfileGuid})
-                   : RedirectToAction("Index", new { id = newConfig.Guid, syncProfileGuid = syncProfileGuid});
+                   : RedirectToAction("Index", new { id = existingConfig.Guid, syncProfileGuid = syncProfileGuid});
         }
 
         [CustomAuthorize]
@@ -216,8 +216,8 @@ namespace synchronizer.Controllers
             {
                 TfsRepository repository = ParseRepositoryFromRequest();
                 repository.Validate();
-                object success = _checkinsScanningService.TestTfsRepo(repository);
-                return Json(new { success = true, message = success }, JsonRequestBehavior.AllowGet);
+                object testResult = _checkinsScanningService.TestTfsRepo(repository);
+                return Json(new { success = true, message = testResult }, JsonRequestBehavior.AllowGet);
             }
             catch (Exception e)
             {
@@ -279,8 +279,8 @@ namespace synchronizer.Controllers
 
             try
             {
-                object success = _checkinsScanningService.TestTfsRepo(jiraCheckinsScanConfig, Request);
-                return Json(new { success = true, message = success }, JsonRequestBehavior.AllowGet);
+                object testResult = _checkinsScanningService.TestTfsRepo(jiraCheckinsScanConfig, Request);
+                return Json(new { success = true, message = testResult }, JsonRequestBehavior.AllowGet);
             }
             catch (Exception e)
             {
@@ -399,12 +399,12 @@ namespace synchronizer.Controllers
                 return Json(new { success = false, exception = "\"jiraurl\" parameter is required" }, JsonRequestBehavior.AllowGet);
             }
 
-            string repoguid = Request["repoguid"];
-            if (repoguid == null)
+            string repoGuidText = Request["repoguid"];
+            if (repoGuidText == null)
             {
                 return Json(new { success = false, exception = "\"repoguid\" parameter is required. Retrieve it using \"GetRepositoriesAuthorized\" REST call." }, JsonRequestBehavior.AllowGet);
             }
-            Guid repoGuid = new Guid(repoguid);
+            Guid repoGuid = new Guid(repoGuidText);
 
             string changeset = Request["changeset"];
             if (changeset == null)

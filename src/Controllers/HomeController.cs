@@ -41,8 +41,7 @@ namespace synchronizer.Controllers
         [CustomAuthorize]
         public JsonResult Log()
         {
-            var rez = new { log = this.logService.GetLog(), logPath = HttpContext.Server.MapPath("~/App_Data/log") };
-            return Json(rez, JsonRequestBehavior.AllowGet);
+            return Json(new { log = this.logService.GetLog(), logPath = HttpContext.Server.MapPath("~/App_Data/log") }, JsonRequestBehavior.AllowGet);
         }
 
         [CustomAuthorize]
@@ -91,8 +90,7 @@ namespace synchronizer.Controllers
         [CustomAuthorize]
         public JsonResult GetLogLevel()
         {
-            var rez = new { level = logService.GetMinLogLevel(), levels = logService.GetAllLogLevels() };
-            return Json(rez, JsonRequestBehavior.AllowGet);
+            return Json(new { level = logService.GetMinLogLevel(), levels = logService.GetAllLogLevels() }, JsonRequestBehavior.AllowGet);
         }
     }
 }

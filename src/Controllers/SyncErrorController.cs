@@ -52,18 +52,18 @@ namespace synchronizer.Controllers
         public ActionResult Index(string id)
         {
             CustomAuthorize.SetViewBag(ViewBag, HttpContext);
-            SyncErrorModel rez;
+            SyncErrorModel model;
 
             try
             {
-                rez = new SyncErrorModel(this.syncProfileService.Get(new Guid(id)));
+                model = new SyncErrorModel(this.syncProfileService.Get(new Guid(id)));
             }
             catch (Exception e)
             {
-                rez = new SyncErrorModel(e.Message);
+                model = new SyncErrorModel(e.Message);
             }
 
-            return View(rez);
+            return View(model);
         }
 
         private string GetTfsWorkItemUrlPrefix(SyncProfile syncProfile)
@@ -95,17 +95,17 @@ namespace synchronizer.Controllers
 
                 var tfsUriPrefix = GetTfsWorkItemUrlPrefix(syncProfile);
 
-                var rez = from error in syncProfile.GetSynchronizationErrors(limit, offset)
-                          select new SynchronizationErrorRepresentation(error)
-                          {
-                              ForceSynchronization = syncProfileService.IsMarkedForForcedSynchronization(syncProfile, error.JiraIssueKey, error.TfsWorkItemId),
-                              IssueUrl = syncProfile.JiraUrl + "/browse/" + error.JiraIssueKey,
-                              WorkItemUrl = tfsUriPrefix + error.TfsWorkItemId
-                          };
+                var errorRows = from error in syncProfile.GetSynchronizationErrors(limit, offset)
+                                select new SynchronizationErrorRepresentation(error)
+                                {
+                                    ForceSynchronization = syncProfileService.IsMarkedForForcedSynchronization(syncProfile, error.JiraIssueKey, error.TfsWorkItemId),
+                                    IssueUrl = syncProfile.JiraUrl + "/browse/" + error.JiraIssueKey,
+                                    WorkItemUrl = tfsUriPrefix + error.TfsWorkItemId
+                                };
 
                 int rowsCount = syncProfile.SynchronizationErrors.Count;
 
-                return Json(new { success = true, rows = rez, total = rowsCount }, JsonRequestBehavior.AllowGet);
+                return Json(new { success = true, rows = errorRows, total = rowsCount }, JsonRequestBehavior.AllowGet);
             }
             catch (Exception e)
             {

@@ -156,13 +156,13 @@ namespace synchronizer.Controllers
                     throw new Exception("Cannot find synchronization profile with GUID: " + guid);
                 }
 
-                var sourceProfile = _syncProfileService.CreateNewSyncProfileBasedOnExisting(profile, name, false);
+                var clonedProfile = _syncProfileService.CreateNewSyncProfileBasedOnExisting(profile, name, false);
 
                 return Json(new
                 {
                     success = true,
-                    guid = sourceProfile.Guid,
-                    url = Url.Action("Index", "Tfs", new { id = sourceProfile.Guid })
+                    guid = clonedProfile.Guid,
+                    url = Url.Action("Index", "Tfs", new { id = clonedProfile.Guid })
                 });
             }
             catch (Exception ex)
@@ -609,10 +609,10 @@ namespace synchronizer.Controllers
             {
                 var startTime = (DateTime)HttpContext.Session[WizardStep.LastStepChangeKey];
                 var currentTime = DateTime.UtcNow;
-                var selectionTime = currentTime - startTime;
+                var stepDuration = currentTime - startTime;
                 HttpContext.Session[WizardStep.LastStepChangeKey] = DateTime.UtcNow;
                 var stepName = WizardStep.Steps.Select(step => step.Id).ElementAtOrDefault(stepIndex - 1);
-                ProfileConfigurationAnalyticsService.StepFinished(stepName ?? "unknown", selectionTime);
+                ProfileConfigurationAnalyticsService.StepFinished(stepName ?? "unknown", stepDuration);
             }
         }
 
@@ -899,9 +899,9 @@ namespace synchronizer.Controllers
         {
             return OperateOnProfile(new[] { "subtasksyncdirection" }, profile =>
             {
-                var syncDirection = Request.Form["subtasksyncdirection"];
+                var subtaskSyncDirection = Request.Form["subtasksyncdirection"];
 
-                profile.SubtaskSyncDirection = Int32.Parse(syncDirection);
+                profile.SubtaskSyncDirection = Int32.Parse(subtaskSyncDirection);
                 _syncProfileService.Save(profile);
                 return new
                 {
@@ -931,9 +931,9 @@ namespace synchronizer.Controllers
         {
             return OperateOnProfile(new [] {"attachmentmappingmode"}, profile =>
             {
-                var syncDirection = Request.Form["attachmentmappingmode"];
+                var attachmentMappingMode = Request.Form["attachmentmappingmode"];
 
-                profile.AttachmentMappingMode = Int32.Parse(syncDirection);
+                profile.AttachmentMappingMode = Int32.Parse(attachmentMappingMode);
                 _syncProfileService.Save(profile);
                 return new
                 {
@@ -1030,12 +1030,12 @@ namespace synchronizer.Controllers
             return OperateOnMapping(new[] { "useCustomSeparator" }, (profile, mapping) =>
             {
                 var isChecked = Request.Form["useCustomSeparator"];
-                bool b;
-                if (!Boolean.TryParse(isChecked, out b))
+                bool useCustomSeparator;
+                if (!Boolean.TryParse(isChecked, out useCustomSeparator))
                 {
                     throw new WebException("Invalid data passed as value of useCustomSeparator checkbox");
                 }
-                _syncProfileService.SetTfsListSeparator(profile, mapping, b);
+                _syncProfileService.SetTfsListSeparator(profile, mapping, useCustomSeparator);
                 return null;
             });
         }
@@ -1495,9 +1495,9 @@ namespace synchronizer.Controllers
             return OperateOnProfile((new[] {"mappingid"}).Concat(requiredParams ?? new string[] {}), profile =>
                                                                                                          {
                                                                                                              var mappingId = Request.Form["mappingid"];
-                                                                                                             int mid = Int32.Parse(mappingId);
+                                                                                                             int fieldMappingId = Int32.Parse(mappingId);
                                                                                                              var mapping = profile.FieldMappings
-                                                                                                             .Where(m => m.FieldMappingId == mid)
+                                                                                                             .Where(m => m.FieldMappingId == fieldMappingId)
                                                                                                              .FirstOrDefault();
                                                                                                              if (mapping == null)
                                                                                                              {
