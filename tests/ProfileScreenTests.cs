@@ -27,7 +27,7 @@ namespace synchronizer.Tests
             Assert.True(answer["success"] == null || (bool)answer["success"], (string)answer["message"]);
         }
 
-        // The keys the profile form sends (P + enabled).
+        // The keys the profile form sends (keys + enabled).
         private static object Form(string guid, string name, string jiraproject)
         {
             return new

@@ -795,7 +795,7 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
             loadedLinks.AddRange(WorkItemType.Strings(rec["externalLinks"]).Select(u => new ExternalLink(u)));
             Links.Reset(loadedLinks);
 
-            var server = Project.Store.Collection;
+            var collection = Project.Store.Collection;
             var blobs = TfsStore.Array(coll, "attachments");
             Attachments.Reset(WorkItemType.Strings(rec["attachments"])
                 .Select(a => blobs.FirstOrDefault(b => (string)b["id"] == a))
@@ -804,7 +804,7 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
                 {
                     var content = (string)b["content"] ?? "";
                     var length = content.Length * 3L / 4 - (content.EndsWith("==") ? 2 : content.EndsWith("=") ? 1 : 0);
-                    var uri = server.Server.Url + "/" + server.CollectionName + "/_apis/wit/attachments/" + b["id"] + "?fileName=" + Uri.EscapeDataString((string)b["name"]);
+                    var uri = collection.Server.Url + "/" + collection.CollectionName + "/_apis/wit/attachments/" + b["id"] + "?fileName=" + Uri.EscapeDataString((string)b["name"]);
                     return new Attachment((string)b["name"], length, new Uri(uri));
                 }));
         }
